@@ -1,7 +1,7 @@
 /*
  * Hooks the game's network lifecycle to run and reset inventory operations. It also lets a client
  * confirm with the server that its copy of a chest's item bytes matches before it changes them.
- * The network start postfix registers one component, and the network destroy postfix clears many
+ * The network start postfix registers two components, and the network destroy postfix clears many
  * static stores and ends the mutation session. The per-frame postfix ticks components in a fixed
  * order, but stops after the first one until the operation network reports ready. Loading
  * character data clears the escrow, and once ready each deserialized object is projected through
@@ -23,6 +23,7 @@ namespace RunicAutomation
         private static void Postfix()
         {
             ManagedDrawerInteraction.Register();
+            ServerSnapshotBarrier.Register();
         }
     }
 
@@ -41,6 +42,7 @@ namespace RunicAutomation
             ManagedDrawerRetrieval.Clear();
             ManagedAnimalConsumption.Clear();
             ContainerAuthority.Clear();
+            ServerSnapshotBarrier.Clear();
             // The session ends only after every store above has been cleared.
             MutationGate.EndSession();
         }

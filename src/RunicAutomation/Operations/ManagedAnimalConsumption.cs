@@ -67,7 +67,7 @@ internal static class ManagedAnimalConsumption
             // Cleared before any check, so a failed or rejected request still frees the animal for
             // a later attempt.
             Pending.Remove(animalId);
-            if (status != (int)OperationClientStatus.Completed || ai == null || humanoid == null ||
+            if (status != (int)OperationStatus.Committed || ai == null || humanoid == null ||
                 !animalView.IsValid() || !animalView.IsOwner()) return;
             // The dropped item may be destroyed by the time the reply arrives, so the prefab's
             // ItemDrop stands in.
@@ -84,7 +84,7 @@ internal static class ManagedAnimalConsumption
                 Kind, body.GetArray(), complete);
             // A non-accepted submit never calls back by itself, so it is completed here to release
             // the pending entry.
-            if (started.Item1 != (int)OperationClientStatus.Accepted) complete(started.Item1, started.Item2, started.Item3);
+            if (started.Item1 != (int)OperationStatus.Accepted) complete(started.Item1, started.Item2, started.Item3);
         }
         else if (!InventoryOperationNetwork.Send(world, operationId, Kind, body.GetArray(), complete))
             Pending.Remove(animalId);

@@ -13,13 +13,13 @@ internal static class ManagedChestLedger
     const string CaptureRpc = "RunicOperations_CaptureChest_v2", CapturedRpc = "RunicOperations_CapturedChest_v2";
     const float CaptureWindow = .25f;
     const int MaximumSnapshot = 1 << 20, MaximumCapturePacket = MaximumSnapshot + 16384;
-    static Dictionary<string, Delegate> Routes => SharedState.Get("operations.chests.v2", () => new Ledger().Routes());
+    internal static Dictionary<string, Delegate> Routes => SharedState.Get("operations.chests.v2", () => new Ledger().Routes());
     internal static void Tick() => LiveChestWorld.Tick();
     internal static void Clear() { LiveChestWorld.Clear(); ((Action)Routes["clear"])(); }
-    internal static void Project(ZDO zdo) { }
+    internal static void Project(ZDO zdo) => ((Action<ZDO>)Routes["project"])(zdo);
     internal static byte[] Read(ZDO zdo) => LiveChestWorld.Read(zdo);
     internal static string Endpoint(ZDOID id) => LiveChestWorld.Endpoint(id);
-    internal static bool Managed(ZDO zdo) => false;
+    internal static bool Managed(ZDO zdo) => zdo != null && zdo.GetString(Marker, "").Length != 0;
     internal static byte[] CaptureRemoval(ZDO zdo)
     {
         string token = zdo.GetString(Marker, "");
@@ -84,7 +84,7 @@ internal static class ManagedChestLedger
         }
     }
     sealed class Capture { internal string Nonce; internal long Owner; internal float Retry, Started; internal string Failure; }
-    sealed class Ledger
+    internal sealed class Ledger
     {
         readonly Dictionary<ZDOID, Capture> captures = new();
         readonly Dictionary<ZDOID, byte[]> known = new();
@@ -334,7 +334,7 @@ internal static class ManagedChestLedger
         void Project(ZDO zdo)
         {
             if (projecting || zdo == null || ZNet.instance == null || !ZNet.instance.IsServer() || !SharedOperationHost.Active) return;
-            // Managed always returns false, so only chests this ledger has already seen are
+            // Only chests this ledger has already seen or that carry a ledger token are
             // projected.
             if (!known.ContainsKey(zdo.m_uid) && !ManagedChestLedger.Managed(zdo)) return;
             // Prefers the token from the last known image over the endpoint built from the ZDO id,

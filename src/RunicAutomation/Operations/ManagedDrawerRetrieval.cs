@@ -25,7 +25,7 @@ internal static class ManagedDrawerRetrieval
     /// Does no up-front authorization. Plan checks ownership itself and rejects.
     /// </summary>
     internal static void Register() => SharedOperationHost.RegisterBackground(
-        Kind, (_, _) => null, Plan, allowDuplicate: false);
+        Kind, (_, _) => null, Plan, revisionGuarded: false);
 
     private static bool Owner(string actor, ZDO drawer)
     {

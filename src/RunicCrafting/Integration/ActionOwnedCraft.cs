@@ -6,7 +6,6 @@
  * while finalizers pass exceptions through unchanged.
  */
 using HarmonyLib;
-using RunicCrafting.Assets;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -254,7 +254,7 @@ namespace RunicCrafting.Integration
         /// </summary>
         internal static void Clear() { bool changed = remote != null; remote = null; world = null; server = 0; nextRequest = 0; if (changed) CraftingRuntime.OnConfigurationChanged(); }
 
-        private static Limits Local()
+        internal static Limits Local()
         {
             // The range cap is kept within 1 to 50 m and candidates within 1 to 256. For example,
             // a 300 setting becomes 256.

@@ -1,0 +1,76 @@
+// Stand-in for BepInEx's plug-in model: the plug-in base class (a MonoBehaviour that the host adds
+// to a GameObject, as BepInEx's chainloader does), its attributes, its logger and its settings,
+// and HarmonyX's UnpatchSelf, which Lib.Harmony lacks.
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = new System.Version(Version);
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public System.Version Version { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID;
+            this.Flags = Flags;
+        }
+
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+    }
+
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>() ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0");
+            Info = new PluginInfo { Metadata = metadata, Instance = this };
+            Logger = new ManualLogSource(metadata.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
+        }
+
+        public PluginInfo Info { get; }
+        protected ManualLogSource Logger { get; }
+        public ConfigFile Config { get; }
+    }
+
+    public static class Paths
+    {
+        public static string ConfigPath => Path.Combine(Path.GetTempPath(), "RunicStandIn", "config");
+    }
+}
+
+namespace HarmonyLib
+{
+    public static class HarmonyXExtensions
+    {
+        public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);
+    }
+}
