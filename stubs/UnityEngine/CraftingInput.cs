@@ -1,5 +1,5 @@
 // Stand-in for Unity's key codes: the keys the game's input (ZInput) is asked about.
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, Escape = 27 }
+    public enum KeyCode { Escape = 27 }
 }

@@ -2,7 +2,6 @@
 // craft button starts the craft at the player's station, and when the craft time has passed
 // DoCrafting checks that the output fits, consumes the requirements and adds the output. There is
 // no panel to draw.
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -13,11 +12,6 @@ public partial class Recipe : UnityEngine.Object
     /// <summary>The station the player must work at; null for none.</summary>
     public CraftingStation m_craftingStation;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-}
-
-public partial class ObjectDB
-{
-    public List<Recipe> m_recipes = new List<Recipe>(StandInPrefabs.Recipes);
 }
 
 public partial class InventoryGui : MonoBehaviour

@@ -9,7 +9,7 @@ public static partial class StandInPrefabs
 {
     private static readonly List<Recipe> s_recipes = new List<Recipe>();
 
-    /// <summary>Every recipe of the stand-in game; ObjectDB.m_recipes starts with them.</summary>
+    /// <summary>Every recipe of the stand-in game.</summary>
     public static List<Recipe> Recipes
     {
         get

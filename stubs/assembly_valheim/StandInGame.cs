@@ -1,7 +1,8 @@
 // Stand-in host: the one entry tests and the example host use to run the stand-in game. It starts
-// a hosted world (this session is its server, with the local player on it), runs frames, ends the
-// world (ZNet.OnDestroy runs and the world is saved) and starts it again from its save, and spawns
-// prefabs. Add the plug-ins (GameObject.AddComponent, as BepInEx does) before the first world.
+// a hosted world (this session is its server, with the local player on it, the HUD and the crafting
+// panel), runs frames, ends the world (ZNet.OnDestroy runs and the world is saved) and starts it
+// again from its save, and spawns prefabs. Add the plug-ins (GameObject.AddComponent, as BepInEx
+// does) before the first world.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -26,6 +27,7 @@ public static partial class StandInGame
         Root("_ZoneSystem").AddComponent<ZoneSystem>();
         Root("Hud").AddComponent<Hud>();
         Root("MessageHud").AddComponent<MessageHud>();
+        Root("InventoryGui").AddComponent<InventoryGui>();
         Game game = Root("_Game").AddComponent<Game>();
         game.m_playerProfile = new PlayerProfile(playerName, FileHelpers.FileSource.Local);
         if (!game.m_playerProfile.Load()) game.m_playerProfile.SetName(playerName);
