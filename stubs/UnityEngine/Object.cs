@@ -20,7 +20,7 @@ namespace UnityEngine
         public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !Dead(o);
-        public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
+        public override bool Equals(object other) => ReferenceEquals(this, other) || other == null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name;
 
@@ -58,7 +58,6 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object target) => Destroy(target);
 
-        internal Object CloneFields() => (Object)MemberwiseClone();
     }
 
     public partial class GameObject : Object
@@ -103,6 +102,10 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => GetComponent<T>() ?? transform.children.Select(c => c.gameObject.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
         public T GetComponentInParent<T>() => GetComponent<T>() ?? (transform.parent == null ? default : transform.parent.gameObject.GetComponentInParent<T>());
 
+        // As in Unity, a copy's components are new ones that take the prefab's serialized (public)
+        // fields; what Unity does not serialize (private state, dictionaries, delegates) starts as
+        // in a new component. References to the prefab's own object or components point at the
+        // copy's.
         internal GameObject Copy(Vector3 position, Quaternion rotation)
         {
             var copy = new GameObject(name + "(Clone)") { active = false, layer = layer };
@@ -111,18 +114,20 @@ namespace UnityEngine
             var map = new Dictionary<object, object> { [this] = copy, [transform] = copy.transform };
             foreach (Component component in components.Skip(1))
             {
-                var clone = (Component)component.CloneFields();
+                var clone = (Component)Activator.CreateInstance(component.GetType(), true);
                 clone.gameObject = copy;
-                clone.awake = clone.started = false;
                 copy.components.Add(clone);
                 map[component] = clone;
             }
-            // References a component holds to its own object or siblings point at the copy's.
-            foreach (Component clone in copy.components.Skip(1))
-                for (Type type = clone.GetType(); type != typeof(Component); type = type.BaseType)
-                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (!field.FieldType.IsValueType && field.GetValue(clone) is object value && map.TryGetValue(value, out object mapped))
-                            field.SetValue(clone, mapped);
+            foreach (Component component in components.Skip(1))
+                for (Type type = component.GetType(); type != typeof(Component); type = type.BaseType)
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
+                        if (!field.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(field.FieldType) &&
+                            !(field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(Dictionary<,>)))
+                        {
+                            object value = field.GetValue(component);
+                            field.SetValue(map[component], value != null && map.TryGetValue(value, out object mapped) ? mapped : value);
+                        }
             copy.SetActive(true);
             return copy;
         }

@@ -40,6 +40,7 @@ public partial class Inventory
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAddItem(GameObject prefab, int stack = -1) => CanAddItem(prefab.GetComponent<ItemDrop>().m_itemData, stack);
 
     /// <summary>Whether stack units (the item's own stack when negative) fit, topping up like stacks first.</summary>
@@ -306,6 +307,7 @@ public partial class ItemDrop : MonoBehaviour
         return drop;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanPickup(bool autoPickupDelay = true) =>
         m_nview != null && m_nview.IsOwner() && (!autoPickupDelay || Time.time - m_spawnTime >= 0.5f);
 
@@ -315,6 +317,7 @@ public partial class ItemDrop : MonoBehaviour
     }
 
     /// <summary>The owner eats or takes one unit; the last one removes the object.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveOne()
     {
         if (m_nview == null || !m_nview.IsOwner()) return false;
@@ -328,6 +331,7 @@ public partial class ItemDrop : MonoBehaviour
     }
 
     /// <summary>Pulls like items within 4 m into this stack, when this session owns both.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AutoStackItems()
     {
         if (!m_nview.IsOwner() || m_itemData.m_shared.m_maxStackSize <= 1) return;

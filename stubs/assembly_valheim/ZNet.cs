@@ -45,7 +45,7 @@ public partial class ZNet : MonoBehaviour
     {
         instance = this;
         m_world = s_startWorld;
-        new ZRoutedRpc(m_isServer);
+        new ZRoutedRpc();
         new ZDOMan(s_startSession);
         string path = m_world.GetDBPath();
         if (!File.Exists(path)) return;
@@ -110,7 +110,7 @@ public partial class ZRoutedRpc
     /// <summary>Calls addressed to other sessions (and broadcasts), oldest first.</summary>
     public readonly List<Message> Outbox = new List<Message>();
 
-    public ZRoutedRpc(bool server) => instance = this;
+    public ZRoutedRpc() => instance = this;
 
     public void Register(string name, Action<long> f) => m_functions[name] = (sender, args) => f(sender);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0]);

@@ -1,25 +1,343 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using HarmonyLib;
 using RunicAutomation.Operations;
+using UnityEngine;
 using Xunit;
 
 namespace RunicAutomation.Tests;
 
+/// <summary>
+/// RunicAutomation's jobs 1-14 in a hosted world of the stand-in game. What a remote session does is
+/// delivered as the routed calls it would send; what the server sends it is read from the outbox.
+/// </summary>
 public class AutomationJobTests
 {
+    const string Hello = "RunicOperations_Hello_v2", Ready = "RunicOperations_Ready_v2", Request = "RunicOperations_Request_v2", Result = "RunicOperations_Result_v2";
+    static string World => ZNet.instance.GetWorldUID().ToString();
+    static long Actor(long peer) => peer * 7;
+
+    /// <summary>A remote session whose player stands at a point (its character object is owned by it).</summary>
+    static long Peer(Vector3 at, long uid = 0)
+    {
+        uid = uid != 0 ? uid : System.Random.Shared.NextInt64(1L << 40, 1L << 50);
+        ZDO character = ZDOMan.instance.CreateNewZDO(at, "RemotePlayer".GetStableHashCode());
+        character.Persistent = false;
+        character.SetOwner(uid);
+        character.Set(ZDOVars.s_playerID, Actor(uid));
+        ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = uid, m_characterID = character.m_uid });
+        return uid;
+    }
+
+    /// <summary>The peer says Hello with a build stamp; the server's reply says whether it matched, and its own stamp.</summary>
+    static (bool match, string build) Greet(long peer, string build)
+    {
+        var hello = new ZPackage();
+        hello.Write(2); hello.Write(World); hello.Write(build);
+        ZRoutedRpc.instance.Deliver(peer, Hello, hello);
+        ZPackage reply = Sent(peer, Ready);
+        reply.ReadInt(); reply.ReadString();
+        return (reply.ReadBool(), reply.ReadString());
+    }
+
+    /// <summary>A remote session with the server's own build.</summary>
+    static long Compatible(Vector3 at, long uid = 0)
+    {
+        long peer = Peer(at, uid);
+        Assert.True(Greet(peer, Greet(peer, "").build).match);
+        return peer;
+    }
+
+    static ZPackage Sent(long to, string method) => ZRoutedRpc.instance.Outbox.LastOrDefault(m => m.Target == to && m.Method == method)?.Package;
+
+    static void Ask(long peer, string id, string kind, byte[] payload)
+    {
+        var request = new ZPackage();
+        request.Write(2); request.Write(World); request.Write(id); request.Write(kind); request.Write(payload);
+        ZRoutedRpc.instance.Deliver(peer, Request, request);
+    }
+
+    /// <summary>The last answer the server sent the peer for a request id, if any.</summary>
+    static (OperationStatus status, string reason, byte[] payload)? Answer(long peer, string id)
+    {
+        foreach (var message in ZRoutedRpc.instance.Outbox.Where(m => m.Target == peer && m.Method == Result).Reverse())
+        {
+            ZPackage reply = message.Package;
+            reply.ReadInt(); reply.ReadString();
+            if (reply.ReadString() != id) continue;
+            return ((OperationStatus)reply.ReadInt(), reply.ReadString(), reply.ReadByteArray());
+        }
+        return null;
+    }
+
+    static string Id() => Guid.NewGuid().ToString("N");
+
+    static ItemDrop.ItemData Stack(string name, int amount)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = amount;
+        item.m_dropPrefab = prefab;
+        return item;
+    }
+
+    static byte[] Items(params ItemDrop.ItemData[] items)
+    {
+        var inventory = new Inventory("Escrow", null, 32, 32);
+        foreach (var item in items) inventory.AddItem(item);
+        return NativeInventoryCodec.Save(inventory);
+    }
+
+    /// <summary>What a drawer holds, as the drawer writes it to its object: (item, count).</summary>
+    static (string, int) Drawer(ZDOID drawer)
+    {
+        string items = ZDOMan.instance.GetZDO(drawer).GetString("items", "");
+        if (items.Length == 0) return ("", 0);
+        var pkg = new ZPackage(items);
+        pkg.ReadInt();
+        string item = pkg.ReadString();
+        return (item, item.Length == 0 ? 0 : pkg.ReadInt());
+    }
+
+    static ZDOID Id(Component component) => component.GetComponent<ZNetView>().GetZDO().m_uid;
+
+    /// <summary>A drawer that holds count of an item already.</summary>
+    static DrawerContainer Drawer(Vector3 at, string item, int count)
+    {
+        var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", at);
+        var pkg = new ZPackage();
+        pkg.Write(0); pkg.Write(item); pkg.Write(count);
+        drawer.GetComponent<ZNetView>().GetZDO().Set("items", pkg.GetBase64());
+        return drawer;
+    }
+
+    static ItemDrop.ItemData Put(Player player, string name, int amount, int x, int y)
+    {
+        ItemDrop.ItemData item = Stack(name, amount);
+        item.m_gridPos = new Vector2i(x, y);
+        player.GetInventory().GetAllItems().Add(item);
+        return item;
+    }
+
+    static Container Chest(Vector3 at, string item, int amount)
+    {
+        var chest = TestWorld.Spawn<Container>("piece_chest_wood", at);
+        chest.GetInventory().AddItem(Stack(item, amount));
+        return chest;
+    }
+
+    static T Find<T>(ZDOID id) where T : Component
+    {
+        GameObject instance = ZNetScene.instance.FindInstance(id);
+        return instance == null ? null : instance.GetComponent<T>();
+    }
+
+    /// <summary>The local player's request to the server (its own session); the answer, once it came.</summary>
+    static Func<(int status, string reason)?> Send(string id, string kind, byte[] payload)
+    {
+        (int, string)? answer = null;
+        Assert.True(InventoryOperationNetwork.Send(World, id, kind, payload, (status, reason, _) => answer = (status, reason)));
+        return () => answer;
+    }
+
+    /// <summary>A stationless build's request for materials from containers near the player (RunicCrafting's kind).</summary>
+    static byte[] Take(string item, int amount)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(1); pkg.Write(1); pkg.Write(ZDOID.None); pkg.Write(1); pkg.Write(item); pkg.Write(amount); pkg.Write(Items());
+        return pkg.GetArray();
+    }
+
+    static byte[] LastSave()
+    {
+        ZNet.instance.SaveWorld();
+        return File.ReadAllBytes(ZNet.instance.GetWorld().GetDBPath());
+    }
+
+    /// <summary>
+    /// A crash right after the authority journaled the requests: the world file is the one saved
+    /// last, and each request's record is in the journal as it was before it was applied.
+    /// </summary>
+    static Player Crash(TestWorld world, byte[] lastSave, params (string actor, string id)[] requests)
+    {
+        string uid = World, db = ZNet.instance.GetWorld().GetDBPath(), folder = Path.Combine(world.SavePath, "RunicOperations", uid, "journal");
+        StandInGame.EndWorld();
+        File.WriteAllBytes(db, lastSave);
+        OperationRecord[] records;
+        using (var journal = new FileOperationJournal(folder, uid))
+            records = requests.Select(r => journal.Find(new OperationRequest(uid, r.actor, r.id, "k", new byte[0]).Key)).ToArray();
+        foreach (OperationRecord record in records) File.Delete(Path.Combine(folder, record.Request.Key + ".operation"));
+        using (var journal = new FileOperationJournal(folder, uid))
+            foreach (OperationRecord record in records) journal.Save(new OperationRecord(record.Request, record.Plan, new OperationResult(OperationStatus.RecoveryPending)));
+        return world.Restart();
+    }
+
+    static int Count(Inventory inventory, string name) => inventory.GetAllItems().Where(i => i.m_dropPrefab?.name == name).Sum(i => i.m_stack);
+
+    // Job 1
     [Fact]
-    public void NetworkBecomesReadyAndTheAuthorityAnswersARegisteredKind()
+    public void PluginAwakeRegistersItsModuleWithTheNetworkAndPatchesTheGame()
+    {
+        using var world = new TestWorld();
+        MethodBase[] hooks = { AccessTools.Method(typeof(ZNet), "Start"), AccessTools.Method(typeof(ZNet), "Update"), AccessTools.Method(typeof(ZNet), "OnDestroy"),
+            AccessTools.Method(typeof(ZDOMan), "HandleDestroyedZDO"), AccessTools.Method(typeof(Humanoid), "Pickup"), AccessTools.Method(typeof(MonsterAI), "UpdateConsumeItem"),
+            AccessTools.Method(typeof(PlayerProfile), "LoadPlayerData"), AccessTools.Method(typeof(Container), "Load"), AccessTools.Method(typeof(Hud), "ProfileSaveStarted") };
+        foreach (MethodBase hook in hooks) Assert.Contains("lannenex.RunicInventory", Harmony.GetPatchInfo(hook)?.Owners.ToArray() ?? new string[0]);
+        // Peers compare a stamp made from every registered module with the build of the operation core it runs on.
+        string build = typeof(global::RunicAutomation.Plugin).Assembly.ManifestModule.ModuleVersionId.ToString("N");
+        string stamp = OperationRequest.Hash("RunicAutomation=" + build + ";RunicCrafting=" + build);
+        Assert.Equal((true, stamp), Greet(Peer(Vector3.zero), stamp));
+    }
+
+    // Job 2
+    [Fact]
+    public void TheNetworkBecomesReadyOnAWorldAndOnlyAPeerWithTheSameBuildBecomesCompatible()
     {
         using var world = new TestWorld();
         Assert.True(InventoryOperationNetwork.Ready);
-        string uid = ZNet.instance.GetWorldUID().ToString();
-        Assert.True(Directory.Exists(Path.Combine(world.SavePath, "RunicOperations", uid, "journal")) ||
-            Directory.GetFileSystemEntries(Path.Combine(world.SavePath, "RunicOperations", uid)).Length > 0);
-        int status = -1; string reason = null;
-        Assert.True(InventoryOperationNetwork.Send(uid, Guid.NewGuid().ToString("N"), "drawer.interact.v1", new byte[] { 1, 2, 3 }, (s, r, _) => { status = s; reason = r; }));
-        TestWorld.Run(1f);
-        Assert.Equal((int)OperationStatus.Denied, status);
-        Assert.NotEqual("unsupported-operation", reason);
+        Assert.True(File.Exists(Path.Combine(world.SavePath, "RunicOperations", World, "journal", "authority.lock")));
+        long other = Peer(Vector3.zero), same = Peer(Vector3.zero);
+        (bool match, string build) = Greet(other, "another build");
+        Assert.False(match);
+        Assert.False(InventoryOperationNetwork.Compatible(other));
+        Assert.Contains(Debug.Lines, l => l.Contains("Runic peer uses native inventory handling"));
+        Assert.True(Greet(same, build).match);
+        Assert.True(InventoryOperationNetwork.Compatible(same));
+        // A request from the other build is not taken at all; the same build's is answered.
+        Ask(other, Id(), "drawer.interact.v1", new byte[1]);
+        Assert.Null(Sent(other, Result));
+        string id = Id();
+        Ask(same, id, "drawer.interact.v1", new byte[1]);
+        TestWorld.Run(0.1f);
+        Assert.Equal(OperationStatus.Denied, Answer(same, id)?.status);
+    }
+
+    // Job 3
+    [Fact]
+    public void TheAuthorityAnswersAQueuedRequestOnceAndRecoversAnUnfinishedRecordAfterARestart()
+    {
+        using var world = new TestWorld();
+        ZDOID drawer = Id(TestWorld.Spawn<Container>("piece_drawer", new Vector3(2, 0, 0)));
+        long peer = Compatible(new Vector3(3, 0, 0));
+        byte[] Deposit(int wood)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(drawer); pkg.Write(0); pkg.Write(0); pkg.Write(Items(Stack("Wood", wood)));
+            return pkg.GetArray();
+        }
+        byte[] lastSave = LastSave();
+        string id = Id();
+        Ask(peer, id, "drawer.interact.v1", Deposit(5));
+        Assert.Null(Answer(peer, id));
+        TestWorld.Run(0.1f);
+        Assert.Equal(OperationStatus.Committed, Answer(peer, id)?.status);
+        Assert.Equal(("Wood", 5), Drawer(drawer));
+        // The same id again is answered from the journal and not run twice; another payload under it is a conflict.
+        ZRoutedRpc.instance.Outbox.Clear();
+        Ask(peer, id, "drawer.interact.v1", Deposit(5));
+        Assert.Equal(OperationStatus.Committed, Answer(peer, id)?.status);
+        Ask(peer, id, "drawer.interact.v1", Deposit(6));
+        Assert.Equal(OperationStatus.IdConflict, Answer(peer, id)?.status);
+        TestWorld.Run(0.1f);
+        Assert.Equal(("Wood", 5), Drawer(drawer));
+        // One actor may have 16 mutations waiting; the next is answered Busy at once.
+        string[] ids = Enumerable.Range(0, 17).Select(_ => Id()).ToArray();
+        foreach (string each in ids) Ask(peer, each, "drawer.interact.v1", Deposit(1));
+        Assert.Null(Answer(peer, ids[15]));
+        Assert.Equal((OperationStatus.Busy, "queue-full"), (Answer(peer, ids[16])?.status, Answer(peer, ids[16])?.reason));
+
+        Crash(world, lastSave, (Actor(peer).ToString(), id));
+        Assert.Equal(("Wood", 5), Drawer(drawer));
+        Compatible(new Vector3(3, 0, 0), peer);
+        Ask(peer, id, "drawer.interact.v1", Deposit(5));
+        Assert.Equal(OperationStatus.Committed, Answer(peer, id)?.status);
+    }
+
+    // Job 4
+    [Fact]
+    public void DepositedItemsWaitInASavedReceiptThroughAReloadAndComeBackToTheirSlotOrWaitForRoom()
+    {
+        using var world = new TestWorld();
+        var drawer = Drawer(new Vector3(2, 0, 0), "Wood", 995);
+        Assert.True(drawer.UseItem(world.Player, Put(world.Player, "Wood", 10, 3, 1)));
+        Assert.Equal(0, Count(world.Player.GetInventory(), "Wood"));
+        Assert.True(world.Player.m_customData.ContainsKey("runic.operations.character.v2"));
+        // The character is saved and loaded again before the server answers.
+        Player player = world.Restart();
+        TestWorld.Run(0.5f);
+        Assert.Equal(("Wood", 999), Drawer(Id(drawer)));
+        Assert.Equal(6, player.GetInventory().GetItemAt(3, 1)?.m_stack);
+        Assert.False(CharacterOperationEscrow.Busy);
+
+        // A rejection (a drawer out of reach) returns the items; into a full bag they wait for room.
+        var far = Drawer(new Vector3(20, 0, 0), "Wood", 1);
+        Assert.True(far.UseItem(player, player.GetInventory().GetItemAt(3, 1)));
+        for (int slot = 0; slot < 32; slot++) Put(player, "Stone", 50, slot % 8, slot / 8);
+        TestWorld.Run(0.5f);
+        Assert.Contains("Items are waiting for inventory space. You can deposit other items to make room.", MessageHud.instance.m_messages);
+        Assert.Equal(0, Count(player.GetInventory(), "Wood"));
+        player.GetInventory().RemoveItem(player.GetInventory().GetItemAt(5, 2));
+        TestWorld.Run(0.5f);
+        Assert.Equal(6, Count(player.GetInventory(), "Wood"));
+        Assert.Equal(("Wood", 1), Drawer(Id(far)));
+        Assert.Contains("Drawer: drawer access denied", MessageHud.instance.m_messages);
+    }
+
+    // Job 5
+    [Fact]
+    public void ACheckpointSavesTheCharacterSilentlyAndTheVaultsQueuedSaveReusesTheVerifiedBytes()
+    {
+        using var world = new TestWorld();
+        Put(world.Player, "Wood", 7, 0, 0);
+        PlayerProfile profile = Game.instance.GetPlayerProfile();
+        int notices = Hud.instance.m_saveNotices;
+        Assert.True(CharacterOperationCheckpoint.SaveAndVerify(world.Player, out string error), error);
+        byte[] saved = File.ReadAllBytes(profile.GetPath());
+        var check = new PlayerProfile(profile.GetFilename(), profile.m_fileSource);
+        Assert.True(check.Load());
+        var reloaded = TestWorld.Spawn<Player>("Player", Vector3.zero);
+        check.LoadPlayerData(reloaded);
+        Assert.Equal(7, Count(reloaded.GetInventory(), "Wood"));
+        // The vault uploaded the file; its queued save runs on the server's acknowledgement and uploads the same bytes without saving again.
+        TestWorld.Run(0.5f);
+        Assert.Equal(notices, Hud.instance.m_saveNotices);
+        Assert.Equal(saved, File.ReadAllBytes(profile.GetPath()));
+    }
+
+    // Job 6
+    [Fact]
+    public void OperationsChangeChestsInPlaceAndARecordLeftUnfinishedHoldsItsChestOrIsDenied()
+    {
+        using var world = new TestWorld();
+        string actor = world.Player.GetPlayerID().ToString();
+        ZDOID first = Id(Chest(new Vector3(2, 0, 0), "Wood", 10)), third = Id(Chest(new Vector3(-2, 0, 0), "Stone", 10));
+        byte[] lastSave = LastSave();
+        // Since the last save: a second chest was built and a player took 2 stone.
+        ZDOID second = Id(Chest(new Vector3(3, 0, 0), "Wood", 5));
+        Find<Container>(third).GetInventory().RemoveItem(Find<Container>(third).GetInventory().GetAllItems()[0], 2);
+        string wood = Id(), stone = Id();
+        var woodTaken = Send(wood, "crafting.materials.v2", Take("Wood", 12));
+        var stoneTaken = Send(stone, "crafting.materials.v2", Take("Stone", 4));
+        TestWorld.Run(0.2f);
+        Assert.Equal((2, ""), woodTaken());
+        Assert.Equal((2, ""), stoneTaken());
+        Assert.Equal(0, Count(Find<Container>(first).GetInventory(), "Wood"));
+        Assert.Equal(3, Count(Find<Container>(second).GetInventory(), "Wood"));
+        Assert.Equal(4, Count(Find<Container>(third).GetInventory(), "Stone"));
+        Assert.True(ContainerAuthority.Writable(Find<Container>(first), false));
+
+        // After the crash the second chest is not there: the first stays as it was and held; the third holds neither before nor after.
+        Crash(world, lastSave, (actor, wood), (actor, stone));
+        TestWorld.Run(0.2f);
+        Assert.Equal(10, Count(Find<Container>(first).GetInventory(), "Wood"));
+        Assert.False(ContainerAuthority.Writable(Find<Container>(first), false));
+        Assert.Equal(10, Count(Find<Container>(third).GetInventory(), "Stone"));
+        woodTaken = Send(wood, "crafting.materials.v2", Take("Wood", 12));
+        stoneTaken = Send(stone, "crafting.materials.v2", Take("Stone", 4));
+        TestWorld.Run(0.2f);
+        Assert.Equal(((int)OperationStatus.RecoveryPending, ""), woodTaken());
+        Assert.Equal(((int)OperationStatus.Denied, "live-chest-changed"), stoneTaken());
     }
 }

@@ -1,0 +1,150 @@
+using System;
+using System.Globalization;
+using itemdrawers;
+using RunicAutomation.Operations;
+using UnityEngine;
+using Xunit;
+
+namespace RunicAutomation.Tests;
+
+/// <summary>
+/// ItemDrawers drawers under the operation network: deposits, withdrawals and pulling nearby ground
+/// items all go through server operations, which keep the drawer's one kind and its capacity.
+/// </summary>
+public class DrawerTests
+{
+    private static string World => ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
+
+    private static ItemDrop.ItemData Item(string prefab, int stack)
+    {
+        var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = stack;
+        return item;
+    }
+
+    private static ItemDrop.ItemData Put(Inventory bag, string prefab, int stack, int x, int y)
+    {
+        var item = Item(prefab, stack);
+        item.m_gridPos = new Vector2i(x, y);
+        bag.GetAllItems().Add(item);
+        return item;
+    }
+
+    private static DrawerContainer Drawer(string item = "", int count = 0)
+    {
+        var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", new Vector3(2, 0, 0));
+        var pkg = new ZPackage();
+        pkg.Write(0);
+        pkg.Write(item);
+        if (item.Length > 0) pkg.Write(count);
+        Zdo(drawer).Set("items", pkg.GetBase64());
+        return drawer;
+    }
+
+    private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
+
+    private static Tuple<string, int> Stored(DrawerContainer drawer)
+    {
+        var pkg = new ZPackage(Zdo(drawer).GetString("items"));
+        pkg.ReadInt();
+        string item = pkg.ReadString();
+        return Tuple.Create(item, item.Length == 0 ? 0 : pkg.ReadInt());
+    }
+
+    // A request as a client whose view of the drawer is stale would send it.
+    private static Tuple<int, string, Inventory> Request(DrawerContainer drawer, int action, int amount, params ItemDrop.ItemData[] carried)
+    {
+        var escrow = new Inventory("escrow", null, 32, 32);
+        escrow.GetAllItems().AddRange(carried);
+        var pkg = new ZPackage();
+        pkg.Write(Zdo(drawer).m_uid);
+        pkg.Write(action);
+        pkg.Write(amount);
+        pkg.Write(NativeInventoryCodec.Save(escrow));
+        Tuple<int, string, Inventory> result = null;
+        Assert.True(InventoryOperationNetwork.Send(World, Guid.NewGuid().ToString("N"), "drawer.interact.v1", pkg.GetArray(),
+            (status, reason, payload) => result = Tuple.Create(status, reason, payload.Length == 0 ? null : NativeInventoryCodec.Load(payload, 32, 32))));
+        TestWorld.Run(1f);
+        return result;
+    }
+
+    private static ItemDrop Ground(string prefab, int stack, Vector3 at)
+    {
+        var drop = TestWorld.Spawn<ItemDrop>(prefab, at);
+        drop.m_itemData.m_stack = stack;
+        drop.Save();
+        return drop;
+    }
+
+    [Fact]
+    public void ADepositBeyondCapacityFillsTheDrawerAndReturnsTheRest()
+    {
+        using var world = new TestWorld();
+        int capacity = ItemDrawerPlugin.MaxItems;
+        ItemDrawerPlugin.MaxItems = 60;
+        try
+        {
+            var drawer = Drawer();
+            Inventory bag = world.Player.GetInventory();
+            var first = Put(bag, "Wood", 50, 0, 0);
+            Put(bag, "Wood", 30, 2, 1);
+
+            Assert.True(drawer.UseItem(world.Player, first));
+            TestWorld.Run(2f);
+
+            Assert.Equal(Tuple.Create("Wood", 60), Stored(drawer));
+            Assert.Equal(20, bag.CountItems("$item_wood"));
+        }
+        finally { ItemDrawerPlugin.MaxItems = capacity; }
+    }
+
+    [Fact]
+    public void NothingIsWithdrawnFromAnEmptyDrawer()
+    {
+        using var world = new TestWorld();
+        var drawer = Drawer();
+
+        Assert.False(drawer.ProcessInputInternal(world.Player, false, false));
+        Assert.False(CharacterOperationEscrow.Busy);
+        var result = Request(drawer, 1, 5);
+
+        Assert.Equal(3, result.Item1);
+        Assert.Equal("drawer-is-empty", result.Item2);
+        Assert.Equal(0, world.Player.GetInventory().NrOfItems());
+    }
+
+    [Fact]
+    public void ADrawerRefusesAnotherKindOfItem()
+    {
+        using var world = new TestWorld();
+        var drawer = Drawer("Wood", 10);
+        var stone = Put(world.Player.GetInventory(), "Stone", 5, 0, 0);
+
+        Assert.False(drawer.UseItem(world.Player, stone));
+        Assert.Equal(5, stone.m_stack);
+        var result = Request(drawer, 0, 0, Item("Stone", 5));
+
+        Assert.Equal(2, result.Item1);
+        Assert.Equal(5, result.Item3.CountItems("$item_stone"));
+        Assert.Equal(Tuple.Create("Wood", 10), Stored(drawer));
+    }
+
+    [Fact]
+    public void ADrawerPullsOnlyNearbyGroundItemsOfItsKind()
+    {
+        using var world = new TestWorld();
+        var drawer = Drawer("Wood", 5);
+        var near = Ground("Wood", 7, new Vector3(2, 1, 2));
+        var stone = Ground("Stone", 4, new Vector3(3, 1, 0));
+        var far = Ground("Wood", 6, new Vector3(2, 1, 12));
+
+        TestWorld.Run(4f);
+
+        Assert.Equal(Tuple.Create("Wood", 12), Stored(drawer));
+        Assert.True(near == null);
+        Assert.False(stone == null);
+        Assert.Equal(4, stone.m_itemData.m_stack);
+        Assert.False(far == null);
+        Assert.Equal(6, far.m_itemData.m_stack);
+    }
+}

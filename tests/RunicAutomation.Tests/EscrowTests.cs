@@ -1,0 +1,162 @@
+using System;
+using RunicAutomation.Operations;
+using UnityEngine;
+using Xunit;
+
+namespace RunicAutomation.Tests;
+
+/// <summary>
+/// The character escrow as the drawer interaction drives it: the player's items leave the bag into
+/// a receipt saved on the character, and the server's answer comes back into the bag.
+/// </summary>
+public class EscrowTests
+{
+    private const string ReceiptKey = "runic.operations.character.v2", PendingKey = "runic.operations.deliveries.v1";
+
+    private static ItemDrop.ItemData Put(Inventory bag, string prefab, int stack, int x, int y)
+    {
+        var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = stack;
+        item.m_gridPos = new Vector2i(x, y);
+        bag.GetAllItems().Add(item);
+        return item;
+    }
+
+    // A drawer beside the player, holding count of item as the ItemDrawers mod stores it.
+    private static DrawerContainer Drawer(string item = "", int count = 0)
+    {
+        var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", new Vector3(2, 0, 0));
+        var pkg = new ZPackage();
+        pkg.Write(0);
+        pkg.Write(item);
+        if (item.Length > 0) pkg.Write(count);
+        drawer.GetComponent<ZNetView>().GetZDO().Set("items", pkg.GetBase64());
+        return drawer;
+    }
+
+    private static int Stored(ZDO drawer)
+    {
+        var pkg = new ZPackage(drawer.GetString("items"));
+        pkg.ReadInt();
+        return pkg.ReadString().Length == 0 ? 0 : pkg.ReadInt();
+    }
+
+    private static int Wood(Player player) => player.GetInventory().CountItems("$item_wood");
+
+    [Fact]
+    public void ARejectedDepositReturnsEachStackToTheSlotItLeft()
+    {
+        using var world = new TestWorld();
+        var drawer = Drawer();
+        // Another player's ward covers the drawer, so the server refuses the deposit.
+        ZDO ward = StandInGame.Spawn("guard_stone", new Vector3(2, 0, 0)).GetComponent<ZNetView>().GetZDO();
+        ward.Set(ZDOVars.s_creator, 424242L);
+        ward.Set(ZDOVars.s_enabled, true);
+        Inventory bag = world.Player.GetInventory();
+        Put(bag, "Stone", 3, 0, 0);
+        var wood = Put(bag, "Wood", 7, 4, 1);
+        Put(bag, "Wood", 5, 6, 3);
+
+        Assert.True(drawer.UseItem(world.Player, wood));
+        Assert.Equal(0, Wood(world.Player));
+        Assert.True(world.Player.m_customData.ContainsKey(ReceiptKey));
+        TestWorld.Run(2f);
+
+        Assert.Equal(7, bag.GetItemAt(4, 1)?.m_stack);
+        Assert.Equal(5, bag.GetItemAt(6, 3)?.m_stack);
+        Assert.Equal(12, Wood(world.Player));
+        Assert.Contains("Drawer: drawer access denied", MessageHud.instance.m_messages);
+    }
+
+    [Fact]
+    public void OneUnfitEntryRefusesTheWholeCallBeforeAnythingMoves()
+    {
+        using var world = new TestWorld();
+        var drawer = Drawer();
+        Inventory bag = world.Player.GetInventory();
+        var wood = Put(bag, "Wood", 10, 0, 0);
+        Put(bag, "Wood", 5, 1, 0).m_equipped = true;
+
+        Assert.False(drawer.UseItem(world.Player, wood));
+        Assert.False(CharacterOperationEscrow.Busy);
+        Assert.Equal(15, Wood(world.Player));
+    }
+
+    [Fact]
+    public void AResultWithNoRoomIsParkedAndArrivesOnceRoomAppears()
+    {
+        using var world = new TestWorld();
+        var drawer = Drawer("Wood", 30);
+        Inventory bag = world.Player.GetInventory();
+        Assert.True(drawer.ProcessInputInternal(world.Player, false, false));
+        // The bag fills up before the server's answer arrives.
+        for (int slot = 0; slot < 32; slot++) Put(bag, "Stone", 50, slot % 8, slot / 8);
+        TestWorld.Run(2f);
+
+        Assert.Equal(0, Stored(drawer.GetComponent<ZNetView>().GetZDO()));
+        Assert.Equal(0, Wood(world.Player));
+        Assert.True(world.Player.m_customData.ContainsKey(PendingKey));
+        Assert.False(CharacterOperationEscrow.Busy);
+
+        bag.RemoveItem(bag.GetItemAt(5, 2));
+        TestWorld.Run(1f);
+        Assert.Equal(30, Wood(world.Player));
+        Assert.False(world.Player.m_customData.ContainsKey(PendingKey));
+    }
+
+    [Fact]
+    public void AReceiptSurvivesAReloadOfTheCharacterAndIsCompletedAfterIt()
+    {
+        using var world = new TestWorld();
+        ZDOID drawer = Drawer().GetComponent<ZNetView>().GetZDO().m_uid;
+        var wood = Put(world.Player.GetInventory(), "Wood", 20, 3, 3);
+        Assert.True(ZNetScene.instance.FindInstance(drawer).GetComponent<DrawerContainer>().UseItem(world.Player, wood));
+
+        // The world ends before the request went out; only the character's receipt knows of it.
+        Player player = world.Restart();
+        TestWorld.Run(2f);
+
+        Assert.Equal(0, Wood(player));
+        Assert.Equal(20, Stored(ZDOMan.instance.GetZDO(drawer)));
+    }
+
+    [Fact]
+    public void AReceiptWaitsForTheWorldItWasMadeIn()
+    {
+        using var world = new TestWorld();
+        long home = ZNet.instance.GetWorldUID();
+        ZDOID drawer = Drawer().GetComponent<ZNetView>().GetZDO().m_uid;
+        var wood = Put(world.Player.GetInventory(), "Wood", 20, 3, 3);
+        Assert.True(ZNetScene.instance.FindInstance(drawer).GetComponent<DrawerContainer>().UseItem(world.Player, wood));
+
+        StandInGame.StartWorld("Elsewhere", home + 7);
+        TestWorld.Run(3f);
+        Assert.Equal("Return to the original world to reconcile the pending transfer", CharacterOperationEscrow.Status);
+        Assert.Equal(0, Wood(Player.m_localPlayer));
+
+        StandInGame.StartWorld("TestWorld", home);
+        TestWorld.Run(2f);
+        Assert.Equal(20, Stored(ZDOMan.instance.GetZDO(drawer)));
+    }
+
+    [Fact]
+    public void ACorruptReceiptHoldsTheEscrowUntilRecovered()
+    {
+        using var world = new TestWorld();
+        var unknownWire = new ZPackage();
+        unknownWire.Write(9);
+        world.Player.m_customData[ReceiptKey] = unknownWire.GetBase64();
+        Player player = world.Restart();
+        try
+        {
+            Assert.True(CharacterOperationEscrow.Busy);
+            Assert.Equal("Character operation receipt needs recovery", CharacterOperationEscrow.Status);
+            var wood = Put(player.GetInventory(), "Wood", 10, 0, 0);
+            Assert.False(Drawer().UseItem(player, wood));
+            Assert.Equal(10, Wood(player));
+            Assert.Equal(unknownWire.GetBase64(), player.m_customData[ReceiptKey]);
+        }
+        // The stand-in's players share one custom data dictionary (see report), so it must not leak.
+        finally { player.m_customData.Remove(ReceiptKey); }
+    }
+}

@@ -1,0 +1,151 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using RunicAutomation.Operations;
+using RunicCrafting.Domain;
+using RunicCrafting.Integration;
+using UnityEngine;
+using Xunit;
+
+namespace RunicAutomation.Tests;
+
+/// <summary>
+/// Chests changed in place by the operation queue (LiveChestWorld): the queue's snapshot check,
+/// the all-or-nothing apply and its outcomes, the blocking of chests an unfinished record holds,
+/// and chests read through their ledger.
+/// </summary>
+public class LiveChestTests
+{
+    private static string World => ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
+
+    private static Container Chest(Vector3 at, int wood)
+    {
+        var chest = TestWorld.Spawn<Container>("piece_chest_wood", at);
+        var item = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = wood;
+        chest.GetInventory().AddItem(item);
+        return chest;
+    }
+
+    private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
+    private static int Count(ZDO chest, string name) => NativeInventoryCodec.Load(chest.GetByteArray(ZDOVars.s_items), 5, 2).CountItems(name);
+    private static string Live(ZDO chest) => "valheim.zdo:" + chest.m_uid;
+
+    // Takes n wood from the chest's image as a planner does, with the world racing it in between.
+    private static Tuple<Tuple<string, byte[], byte[]>[], byte[]> TakeWood(ZDO chest, int n, Action between = null)
+    {
+        byte[] before = ManagedChestLedger.Read(chest);
+        Inventory contents = ManagedChestLedger.Inventory(before);
+        contents.RemoveItem(contents.GetAllItems().First(), n);
+        between?.Invoke();
+        return Tuple.Create(new[] { Tuple.Create(ManagedChestLedger.Endpoint(chest.m_uid), before, ManagedChestLedger.Next(before, contents)) }, Array.Empty<byte>());
+    }
+
+    private static Tuple<int, string> Submit(string kind, Func<string, byte[], string> authorize, Func<Tuple<Tuple<string, byte[], byte[]>[], byte[]>> plan)
+    {
+        SharedOperationHost.Register(kind, authorize, (_, _, _) => plan());
+        Tuple<int, string> result = null;
+        SharedOperationHost.Submit(World, "test-actor", Guid.NewGuid().ToString("N"), kind, new byte[1], (status, reason, _) => result = Tuple.Create(status, reason));
+        TestWorld.Run(0.5f);
+        return result;
+    }
+
+    private static void AddStone(Container chest)
+    {
+        var stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone();
+        stone.m_stack = 3;
+        chest.GetInventory().AddItem(stone);
+    }
+
+    [Fact]
+    public void AWithdrawalChangesTheChestInPlaceAndReleasesIt()
+    {
+        using var world = new TestWorld();
+        var chest = Chest(new Vector3(3, 0, 0), 10);
+        Assert.True(AuthorityCraftExecution.Stage(world.Player, ZDOID.None, 1, new[] { new MaterialRequirement("Wood", 4) }));
+        TestWorld.Run(2f);
+
+        Assert.Equal(4, world.Player.GetInventory().CountItems("$item_wood"));
+        Assert.Equal(6, Count(Zdo(chest), "$item_wood"));
+        Assert.Equal(6, chest.GetInventory().CountItems("$item_wood"));
+        Assert.False(MutationGate.IsBlocked(Live(Zdo(chest))));
+        // The chest's image is transient: nothing is stored for it beside the world.
+        Assert.Null(SharedOperationHost.ReadStored(Live(Zdo(chest))));
+    }
+
+    [Fact]
+    public void AChestChangedAfterPlanningAnswersBusyAndKeepsTheChange()
+    {
+        using var world = new TestWorld();
+        var chest = Chest(new Vector3(3, 0, 0), 10);
+
+        var result = Submit("test.live.replanned", (_, _) => null, () => TakeWood(Zdo(chest), 5, () => AddStone(chest)));
+
+        Assert.Equal(Tuple.Create(1, "snapshot-changed"), result);
+        Assert.Equal(10, Count(Zdo(chest), "$item_wood"));
+        Assert.Equal(3, Count(Zdo(chest), "$item_stone"));
+        Assert.False(MutationGate.IsBlocked(Live(Zdo(chest))));
+    }
+
+    [Fact]
+    public void AChestHoldingNeitherBeforeNorAfterDeniesTheRecord()
+    {
+        using var world = new TestWorld();
+        var chest = Chest(new Vector3(3, 0, 0), 10);
+        int checks = 0;
+
+        // The second authorization runs after the snapshot check; the chest changes right then.
+        var result = Submit("test.live.raced", (_, _) => { if (++checks == 2) AddStone(chest); return null; }, () => TakeWood(Zdo(chest), 5));
+
+        Assert.Equal(Tuple.Create(3, "live-chest-changed"), result);
+        Assert.Equal(10, Count(Zdo(chest), "$item_wood"));
+        Assert.Equal(3, Count(Zdo(chest), "$item_stone"));
+        Assert.False(MutationGate.IsBlocked(Live(Zdo(chest))));
+    }
+
+    [Fact]
+    public void AChestThatCannotBeWrittenStaysBlockedUntilRecoveryAppliesTheRecord()
+    {
+        using var world = new TestWorld();
+        var chest = Chest(new Vector3(3, 0, 0), 10);
+        ZDO zdo = Zdo(chest);
+        // The last world save holds the chest with its ten wood.
+        ZNet.instance.SaveWorld();
+        string db = ZNet.instance.GetWorld().GetDBPath();
+        byte[] saved = File.ReadAllBytes(db);
+        int checks = 0;
+
+        var result = Submit("test.live.unloaded", (_, _) => { if (++checks == 2) ZNetScene.instance.Destroy(chest.gameObject); return null; }, () => TakeWood(zdo, 4));
+        Assert.Equal(Tuple.Create(5, "live-chest-not-loaded"), result);
+        Assert.True(MutationGate.IsBlocked(Live(zdo)));
+
+        // The server stops before the world is saved again, then starts from the last save.
+        StandInGame.EndWorld();
+        File.WriteAllBytes(db, saved);
+        world.Restart();
+        TestWorld.Run(1f);
+
+        ZDO back = ZDOMan.instance.GetZDO(zdo.m_uid);
+        Assert.Equal(6, Count(back, "$item_wood"));
+        Assert.False(MutationGate.IsBlocked(Live(back)));
+    }
+
+    [Fact]
+    public void AChestCarryingALedgerTokenIsReadAndChangedThroughItsLedger()
+    {
+        using var world = new TestWorld();
+        var chest = Chest(new Vector3(3, 0, 0), 10);
+        string token = Guid.NewGuid().ToString("N");
+        Zdo(chest).Set(ManagedChestLedger.Marker, token);
+
+        Assert.True(AuthorityCraftExecution.Stage(world.Player, ZDOID.None, 1, new[] { new MaterialRequirement("Wood", 4) }));
+        TestWorld.Run(2f);
+
+        Assert.Equal(4, world.Player.GetInventory().CountItems("$item_wood"));
+        byte[] ledger = SharedOperationHost.Read("chest:" + token);
+        Assert.Equal(1L, FileOperationEndpoints.Revision(ledger));
+        Assert.Equal(6, ManagedChestLedger.Inventory(ledger).CountItems("$item_wood"));
+        Assert.Equal(6, Count(Zdo(chest), "$item_wood"));
+    }
+}

@@ -1,0 +1,201 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using BepInEx.Configuration;
+using RunicAutomation.Operations;
+using RunicCrafting;
+using RunicCrafting.Integration;
+using UnityEngine;
+using Xunit;
+
+namespace RunicAutomation.Tests;
+
+/// <summary>
+/// RunicCrafting's server material requests ("crafting.materials.v2") as a client sends them: what
+/// the server refuses to decode, which containers it never draws from, and the limits it applies.
+/// </summary>
+public class MaterialTests
+{
+    private static string World => ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
+    private static readonly byte[] EmptyEscrow = NativeInventoryCodec.Save(new Inventory("escrow", null, 32, 32));
+
+    private static ZDO Chest(string prefab, Vector3 at, int wood)
+    {
+        var chest = TestWorld.Spawn<Container>(prefab, at);
+        var item = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = wood;
+        chest.GetInventory().AddItem(item);
+        return chest.GetComponent<ZNetView>().GetZDO();
+    }
+
+    private static int Wood(ZDO chest) => NativeInventoryCodec.Load(chest.GetByteArray(ZDOVars.s_items), 5, 2).CountItems("$item_wood");
+
+    // Building without a station (mode 1) searches around the player.
+    private static byte[] Wants(int wood, int mode = 1, ZDOID station = default, byte[] escrow = null)
+    {
+        var request = new AuthorityMaterialRequest { Mode = mode, Station = station, Escrow = escrow ?? EmptyEscrow };
+        request.Needed["Wood"] = wood;
+        return request.Encode();
+    }
+
+    private static byte[] Raw(int version, int mode, int count, Action<ZPackage> items, bool trailing = false)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(version);
+        pkg.Write(mode);
+        pkg.Write(ZDOID.None);
+        pkg.Write(count);
+        items(pkg);
+        pkg.Write(EmptyEscrow);
+        if (trailing) pkg.Write((byte)0);
+        return pkg.GetArray();
+    }
+
+    private static Action<ZPackage> Pairs(params (string, int)[] pairs) => pkg => { foreach (var (item, quantity) in pairs) { pkg.Write(item); pkg.Write(quantity); } };
+
+    private static Tuple<int, string>[] Send(params byte[][] payloads)
+    {
+        var results = new Tuple<int, string>[payloads.Length];
+        for (int i = 0; i < payloads.Length; i++)
+        {
+            int index = i;
+            Assert.True(InventoryOperationNetwork.Send(World, Guid.NewGuid().ToString("N"), AuthorityMaterials.Kind, payloads[i], (status, reason, _) => results[index] = Tuple.Create(status, reason)));
+        }
+        TestWorld.Run(1f);
+        return results;
+    }
+
+    private static IDisposable Set<T>(ConfigEntry<T> entry, T value)
+    {
+        T old = entry.Value;
+        entry.Value = value;
+        return new Restore(() => entry.Value = old);
+    }
+
+    private sealed class Restore : IDisposable
+    {
+        private readonly Action undo;
+        public Restore(Action undo) => this.undo = undo;
+        public void Dispose() => undo();
+    }
+
+    private static readonly Tuple<int, string> Insufficient = Tuple.Create(3, "insufficient-materials:Wood");
+
+    [Fact]
+    public void MalformedOrOversizedRequestsAreRefused()
+    {
+        using var world = new TestWorld();
+        ZDO chest = Chest("piece_chest_wood", new Vector3(3, 0, 0), 10);
+        var carried = new Inventory("escrow", null, 32, 32);
+        carried.AddItem(ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone());
+
+        var results = Send(
+            Raw(2, 1, 1, Pairs(("Wood", 1))),
+            Raw(1, 3, 1, Pairs(("Wood", 1))),
+            Raw(1, 1, 0, Pairs()),
+            Raw(1, 1, 129, Pairs(Enumerable.Range(0, 129).Select(i => ("Item" + i, 1)).ToArray())),
+            Raw(1, 1, 1, Pairs(("Wood", 70000))),
+            Raw(1, 1, 1, Pairs((new string('W', 129), 1))),
+            Raw(1, 1, 2, Pairs(("Wood", 1), ("Wood", 1))),
+            Raw(1, 1, 1, Pairs(("Wood", 1)), trailing: true),
+            Wants(1, escrow: NativeInventoryCodec.Save(carried)),
+            Wants(1));
+
+        foreach (var refused in results.Take(8)) Assert.Equal(Tuple.Create(3, "invalid-material-request"), refused);
+        Assert.Equal(Tuple.Create(3, "unexpected-carried-items"), results[8]);
+        Assert.Equal(Tuple.Create(2, ""), results[9]);
+        Assert.Equal(9, Wood(chest));
+    }
+
+    [Fact]
+    public void ContainersOutOfRangeWardedOrAnotherPlayersPrivateOnesAreNotUsed()
+    {
+        using var world = new TestWorld();
+        ZDO far = Chest("piece_chest_wood", new Vector3(15, 0, 0), 10);
+        ZDO warded = Chest("piece_chest_wood", new Vector3(0, 0, 8), 10);
+        ZDO ward = StandInGame.Spawn("guard_stone", new Vector3(0, 0, 30)).GetComponent<ZNetView>().GetZDO();
+        ward.Set(ZDOVars.s_creator, 777L);
+        ward.Set(ZDOVars.s_enabled, true);
+        ZDO personal = Chest("piece_chest_private", new Vector3(0, 0, -8), 10);
+        personal.Set(ZDOVars.s_creator, 777L);
+
+        Assert.Equal(Insufficient, Send(Wants(1))[0]);
+        Assert.Equal(new[] { 10, 10, 10 }, new[] { Wood(far), Wood(warded), Wood(personal) });
+    }
+
+    [Fact]
+    public void OnesOwnPrivateChestIsNotUsedWhilePersonalChestsAreExcluded()
+    {
+        using var world = new TestWorld();
+        ZDO own = Chest("piece_chest_private", new Vector3(0, 0, -5), 10);
+
+        using (Set(Configuration.ExcludePersonalContainers, true)) Assert.Equal(Insufficient, Send(Wants(1))[0]);
+        Assert.Equal(10, Wood(own));
+        Assert.Equal(Tuple.Create(2, ""), Send(Wants(1))[0]);
+        Assert.Equal(9, Wood(own));
+    }
+
+    [Fact]
+    public void ACraftingStationBeyondReachIsRefused()
+    {
+        using var world = new TestWorld();
+        ZDOID bench = StandInGame.Spawn("piece_workbench", new Vector3(12, 0, 0)).GetComponent<ZNetView>().GetZDO().m_uid;
+
+        Assert.Equal(Tuple.Create(3, "station-out-of-range"), Send(Wants(1, 0, bench))[0]);
+    }
+
+    [Fact]
+    public void OutOfBoundsLimitSettingsAreClamped()
+    {
+        using var world = new TestWorld();
+        ZDO inside = Chest("piece_chest_wood", new Vector3(45, 0, 0), 10);
+        ZDO beyond = Chest("piece_chest_wood", new Vector3(60, 0, 0), 10);
+        using (Set(Configuration.RangeCapMeters, 300f))
+        using (Set(Configuration.StationlessBuildRangeMeters, 300f))
+        {
+            // The search stops at the 50 m cap: the chest at 60 m is never reached.
+            Assert.Equal(Insufficient, Send(Wants(15))[0]);
+            Assert.Equal(Tuple.Create(2, ""), Send(Wants(10))[0]);
+            Assert.Equal(new[] { 0, 10 }, new[] { Wood(inside), Wood(beyond) });
+        }
+        ZDO near = Chest("piece_chest_wood", new Vector3(3, 0, 0), 5);
+        // No candidates at all is raised to one.
+        using (Set(Configuration.MaximumCandidateContainers, 0)) Assert.Equal(Tuple.Create(2, ""), Send(Wants(2))[0]);
+        Assert.Equal(3, Wood(near));
+    }
+
+    [Fact]
+    public void AClientUsesTheServersLimitsOnlyWhenTheyAreValid()
+    {
+        using var world = new TestWorld();
+        const long server = 4242;
+        ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = server, m_server = true });
+        // From here on this session plays a client of that server.
+        ZNet.instance.m_isServer = false;
+        TestWorld.Run(0.2f);
+        Assert.Contains(ZRoutedRpc.instance.Outbox, m => m.Target == server && m.Method == "RunicCrafting_MaterialLimits_Request_v1");
+
+        void Reply(float range, float interaction, float stationless, int candidates, int returned)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(World);
+            pkg.Write(1);
+            pkg.Write(range);
+            pkg.Write(interaction);
+            pkg.Write(stationless);
+            pkg.Write(candidates);
+            pkg.Write(returned);
+            ZRoutedRpc.instance.Deliver(server, "RunicCrafting_MaterialLimits_Reply_v1", pkg);
+        }
+        Reply(80f, 10f, 10f, 64, 32);
+        Reply(30f, 40f, 10f, 64, 32);
+        Reply(30f, 10f, 10f, 16, 20);
+        Assert.Null(AuthorityMaterialSettings.Current);
+        Assert.Equal(20f, Configuration.SafeRangeCap);
+
+        Reply(12f, 6f, 8f, 16, 8);
+        Assert.Equal(12f, Configuration.SafeRangeCap);
+        Assert.Equal(8f, Configuration.SafeStationlessBuildRange);
+        Assert.Equal(8, Configuration.SafeMaximumReturned);
+    }
+}
