@@ -60,7 +60,6 @@ internal static class Program
     static readonly List<BaseUnityPlugin> Plugins = new();
     static TextWriter Out;
     static Player player;
-    static InventoryGui gui;
     static float step = 2f;
     static int logged;
 
@@ -78,7 +77,6 @@ internal static class Program
                 Out.WriteLine("plug-in " + type.GetCustomAttribute<BepInPlugin>().GUID + " loaded");
             }
         AddContent();
-        gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
         player = StandInGame.StartWorld("RunicHost", 4242, Path.Combine(Path.GetTempPath(), "runic-host", Guid.NewGuid().ToString("N")));
         StandInGame.Run(0.5f);
         Flush();
@@ -231,8 +229,8 @@ internal static class Program
             ?? throw new ArgumentException("unknown recipe '" + name + "'");
         if (recipe.m_craftingStation != null)
             player.SetCraftingStation(Nearest<CraftingStation>(s => s.m_name == recipe.m_craftingStation.m_name) ?? throw new ArgumentException("no " + recipe.m_craftingStation.m_name + " in the world"));
-        gui.SelectRecipe(recipe, amount);
-        gui.OnCraftPressed();
+        InventoryGui.instance.SelectRecipe(recipe, amount);
+        InventoryGui.instance.OnCraftPressed();
     }
 
     static void Drawer(DrawerContainer drawer, string[] a)
@@ -254,8 +252,7 @@ internal static class Program
     {
         foreach (BaseUnityPlugin plugin in Plugins)
         {
-            var entries = (System.Collections.IDictionary)typeof(ConfigFile).GetField("entries", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin.Config);
-            foreach (ConfigEntryBase entry in entries.Values)
+            foreach (ConfigEntryBase entry in plugin.Config.Values)
                 if (string.Equals(entry.Definition.Key, key, StringComparison.OrdinalIgnoreCase))
                 {
                     entry.BoxedValue = Convert.ChangeType(value, entry.BoxedValue.GetType(), CultureInfo.InvariantCulture);

@@ -56,8 +56,6 @@ namespace UnityEngine
             StandInEngine.Objects.Remove(gameObject);
         }
 
-        public static void DestroyImmediate(Object target) => Destroy(target);
-
     }
 
     public partial class GameObject : Object
@@ -74,7 +72,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public int layer { get; set; }
 

@@ -12,7 +12,6 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float realtimeSinceStartup => time;
-        public static float unscaledTime => time;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float seconds)

@@ -3,7 +3,7 @@
 // and SharedData, the item database (ObjectDB) and drop tables.
 //
 // Item format 109: int 109, ushort count, then per item: int prefab hash (of the drop prefab's
-// name, 0 for none), int stack, float durability, int x, int y, bool equipped, int quality,
+// name, 0 for none), int stack, int x, int y, bool equipped, int quality,
 // int variant, long crafter id, string crafter name, int custom data count and its (key, value)
 // strings, int world level, bool picked up, bool cheated.
 using System;
@@ -156,7 +156,6 @@ public partial class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
         public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
@@ -186,7 +185,6 @@ public partial class ItemDrop : MonoBehaviour
         {
             pkg.Write(m_dropPrefab == null ? 0 : m_dropPrefab.name.GetStableHashCode());
             pkg.Write(m_stack);
-            pkg.Write(m_durability);
             pkg.Write(m_gridPos);
             pkg.Write(m_equipped);
             pkg.Write(m_quality);
@@ -215,7 +213,6 @@ public partial class ItemDrop : MonoBehaviour
             ItemData item = dropPrefab == null ? new ItemData { m_shared = null } : dropPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_dropPrefab = dropPrefab;
             item.m_stack = pkg.ReadInt();
-            item.m_durability = pkg.ReadSingle();
             item.m_gridPos = pkg.ReadVector2i();
             item.m_equipped = pkg.ReadBool();
             item.m_quality = pkg.ReadInt();
@@ -263,7 +260,6 @@ public partial class ItemDrop : MonoBehaviour
 
     public static void SaveToZDO(ItemData itemData, ZDO zdo)
     {
-        zdo.Set(ZDOVars.s_durability, itemData.m_durability);
         zdo.Set(ZDOVars.s_stack, itemData.m_stack);
         zdo.Set(ZDOVars.s_quality, itemData.m_quality);
         zdo.Set(ZDOVars.s_variant, itemData.m_variant);
@@ -283,7 +279,6 @@ public partial class ItemDrop : MonoBehaviour
     /// <summary>The stand-in keeps one item per object; the index is taken and not used.</summary>
     public static void LoadFromZDO(ItemData itemData, ZDO zdo, int index = -1)
     {
-        itemData.m_durability = zdo.GetFloat(ZDOVars.s_durability, itemData.m_durability);
         itemData.m_stack = zdo.GetInt(ZDOVars.s_stack, itemData.m_stack);
         itemData.m_quality = zdo.GetInt(ZDOVars.s_quality, itemData.m_quality);
         itemData.m_variant = zdo.GetInt(ZDOVars.s_variant, itemData.m_variant);
@@ -368,7 +363,6 @@ public partial class DropTable
     public partial struct DropData
     {
         public GameObject m_item;
-        public int m_stackMin, m_stackMax;
     }
 
     public List<DropData> m_drops = new List<DropData>();

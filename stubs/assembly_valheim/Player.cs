@@ -11,7 +11,6 @@ using UnityEngine;
 
 public partial class Character : MonoBehaviour
 {
-    public string m_name = "";
     public float m_health = 100f;
     protected ZNetView m_nview;
 

@@ -27,10 +27,10 @@ public static partial class StandInPrefabs
         ward.AddComponent<WearNTear>();
         prefabs.Add(ward);
         GameObject player = Template("Player", false);
-        player.AddComponent<Player>().m_name = "Human";
+        player.AddComponent<Player>();
         prefabs.Add(player);
         GameObject boar = Template("Boar");
-        boar.AddComponent<Humanoid>().m_name = "$enemy_boar";
+        boar.AddComponent<Humanoid>();
         boar.AddComponent<ZSyncAnimation>();
         boar.AddComponent<MonsterAI>().m_consumeItems.Add(Find(prefabs, "Carrot").GetComponent<ItemDrop>());
         prefabs.Add(boar);

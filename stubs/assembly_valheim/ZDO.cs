@@ -64,8 +64,6 @@ public partial class ZDO
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue((typeof(T), hash), out object value) ? (T)value : defaultValue;
 
     public void Set(int hash, float value) => Put(hash, value);
-    public void Set(int hash, Vector3 value) => Put(hash, value);
-    public void Set(int hash, Quaternion value) => Put(hash, value);
     public void Set(int hash, int value) => Put(hash, value);
     public void Set(int hash, long value) => Put(hash, value);
     public void Set(int hash, string value) => Put(hash, value ?? "");
@@ -73,8 +71,6 @@ public partial class ZDO
     // A bool is kept as the int 1 or 0.
     public void Set(int hash, bool value) => Put(hash, value ? 1 : 0);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
@@ -82,23 +78,19 @@ public partial class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
 
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => (byte[])Get(hash, defaultValue)?.Clone();
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
 
-    private static readonly Type[] ValueTypes = { typeof(float), typeof(Vector3), typeof(Quaternion), typeof(int), typeof(long), typeof(string), typeof(byte[]) };
+    private static readonly Type[] ValueTypes = { typeof(float), typeof(int), typeof(long), typeof(string), typeof(byte[]) };
 
     /// <summary>
     /// The object's state as peers exchange it: shape, owner, revisions, then every value as
@@ -122,8 +114,6 @@ public partial class ZDO
             switch (pair.Value)
             {
                 case float f: pkg.Write(f); break;
-                case Vector3 v: pkg.Write(v); break;
-                case Quaternion q: pkg.Write(q); break;
                 case int i: pkg.Write(i); break;
                 case long l: pkg.Write(l); break;
                 case string s: pkg.Write(s); break;
@@ -148,8 +138,7 @@ public partial class ZDO
         {
             Type type = ValueTypes[pkg.ReadByte()];
             int key = pkg.ReadInt();
-            m_values[(type, key)] = type == typeof(float) ? pkg.ReadSingle() : type == typeof(Vector3) ? pkg.ReadVector3() :
-                type == typeof(Quaternion) ? pkg.ReadQuaternion() : type == typeof(int) ? pkg.ReadInt() :
+            m_values[(type, key)] = type == typeof(float) ? pkg.ReadSingle() : type == typeof(int) ? pkg.ReadInt() :
                 type == typeof(long) ? pkg.ReadLong() : type == typeof(string) ? pkg.ReadString() : (object)pkg.ReadByteArray();
         }
     }
@@ -179,7 +168,6 @@ public static partial class ZDOVars
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_variant = "variant".GetStableHashCode();
     public static readonly int s_crafterID = "crafterID".GetStableHashCode();

@@ -147,7 +147,6 @@ public partial class ZNetView : MonoBehaviour
     /// <summary>The object ZNetScene is creating an instance for; null for a new object.</summary>
     internal static ZDO s_initZDO;
     public bool m_persistent = true;
-    public ZDO.ObjectType m_type;
     private ZDO m_zdo;
 
     private void Awake()
@@ -159,7 +158,6 @@ public partial class ZNetView : MonoBehaviour
             if (ZDOMan.instance == null) return;
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
             m_zdo.Persistent = m_persistent;
-            m_zdo.Type = m_type;
             m_zdo.SetRotation(transform.rotation);
         }
         ZNetScene.instance?.AddInstance(m_zdo, this);

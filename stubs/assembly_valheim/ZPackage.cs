@@ -34,7 +34,6 @@ public partial class ZPackage
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
     public void Write(ushort data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
@@ -80,7 +79,6 @@ public partial class ZPackage
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();

@@ -128,6 +128,18 @@ public class AutomationJobTests
         return chest;
     }
 
+    /// <summary>A chest with a ledger token, as chests enrolled by the authority carry one.</summary>
+    static Container Ledgered(Vector3 at, string item, int amount)
+    {
+        Container chest = Chest(at, item, amount);
+        chest.GetComponent<ZNetView>().GetZDO().Set(ManagedChestLedger.Marker, Id());
+        return chest;
+    }
+
+    static ItemDrop[] Drops(string item) => ItemDrop.s_instances.Where(d => d != null && d.m_itemData.m_dropPrefab?.name == item).ToArray();
+
+    static bool Managed(ItemDrop drop) => ManagedWorldDrops.Managed(drop.GetComponent<ZNetView>().GetZDO());
+
     static T Find<T>(ZDOID id) where T : Component
     {
         GameObject instance = ZNetScene.instance.FindInstance(id);
@@ -278,7 +290,7 @@ public class AutomationJobTests
         TestWorld.Run(0.5f);
         Assert.Contains("Items are waiting for inventory space. You can deposit other items to make room.", MessageHud.instance.m_messages);
         Assert.Equal(0, Count(player.GetInventory(), "Wood"));
-        player.GetInventory().RemoveItem(player.GetInventory().GetItemAt(5, 2));
+        player.GetInventory().RemoveItem(player.GetInventory().GetItemAt(5, 2), 50);
         TestWorld.Run(0.5f);
         Assert.Equal(6, Count(player.GetInventory(), "Wood"));
         Assert.Equal(("Wood", 1), Drawer(Id(far)));
@@ -339,5 +351,204 @@ public class AutomationJobTests
         TestWorld.Run(0.2f);
         Assert.Equal(((int)OperationStatus.RecoveryPending, ""), woodTaken());
         Assert.Equal(((int)OperationStatus.Denied, "live-chest-changed"), stoneTaken());
+    }
+
+    // Job 7
+    [Fact]
+    public void TheServerConfirmsAClientsChestBytesOnlyWhileOwnerRevisionsAndDigestMatch()
+    {
+        using var world = new TestWorld();
+        long peer = Peer(new Vector3(3, 0, 0));
+        ZDO chest = ZDOMan.instance.GetZDO(Id(Chest(new Vector3(2, 0, 0), "Wood", 10)));
+        chest.SetOwner(peer);
+        string nonce = Id();
+        bool Confirmed(int ownerRevision, uint dataRevision, byte[] items)
+        {
+            TestWorld.Run(2.1f);
+            ZRoutedRpc.instance.Outbox.Clear();
+            var check = new ZPackage();
+            check.Write(chest.m_uid); check.Write(nonce); check.Write(ownerRevision); check.Write(dataRevision);
+            check.Write(Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(items)));
+            ZRoutedRpc.instance.Deliver(peer, "RunicAutomation_SnapshotCheck_v2", check);
+            ZPackage reply = Sent(peer, "RunicAutomation_SnapshotAck_v2");
+            return reply != null && reply.GetArray().AsSpan().SequenceEqual(check.GetArray());
+        }
+        byte[] items = chest.GetByteArray(ZDOVars.s_items);
+        Assert.True(Confirmed(chest.OwnerRevision, chest.DataRevision, items));
+        Assert.False(Confirmed(chest.OwnerRevision, chest.DataRevision, Items(Stack("Wood", 9))));
+        Assert.False(Confirmed(chest.OwnerRevision, chest.DataRevision - 1, items));
+        Assert.False(Confirmed(chest.OwnerRevision + 1, chest.DataRevision, items));
+        chest.SetOwner(ZDOMan.GetSessionID());
+        Assert.False(Confirmed(chest.OwnerRevision, chest.DataRevision, items));
+    }
+
+    // Job 8
+    [Fact]
+    public void ManagedDropsArePickedUpThroughAnOperationAndRecreatedFromTheirLedgerAfterACrash()
+    {
+        using var world = new TestWorld();
+        Container chest = Ledgered(new Vector3(2, 0, 0), "Stone", 60);
+        // A ground item a drawer claimed (its marker) that no ledger took over.
+        ItemDrop stray = ItemDrop.DropItem(Stack("Resin", 3), 3, new Vector3(-2, 0, 0), Quaternion.identity);
+        stray.GetComponent<ZNetView>().GetZDO().Set(ManagedWorldDrops.Marker, Id());
+        byte[] lastSave = LastSave();
+        chest.GetComponent<WearNTear>().Remove();
+        TestWorld.Run(1f);
+        Assert.Equal(new[] { 10, 50 }, Drops("Stone").Where(Managed).Select(d => d.m_itemData.m_stack).OrderBy(n => n));
+        ItemDrop full = Drops("Stone").First(d => d.m_itemData.m_stack == 50);
+        Assert.True(world.Player.Pickup(full.gameObject));
+        Assert.Equal(0, Count(world.Player.GetInventory(), "Stone"));
+        TestWorld.Run(1f);
+        Assert.Equal(50, Count(world.Player.GetInventory(), "Stone"));
+        Assert.Equal(new[] { 10 }, Drops("Stone").Select(d => d.m_itemData.m_stack));
+
+        // The world file lost the drops: the one not picked up comes back from its ledger; the stray marker is cleared.
+        Player player = Crash(world, lastSave);
+        TestWorld.Run(6f);
+        Assert.Equal(new[] { 10 }, Drops("Stone").Select(d => d.m_itemData.m_stack));
+        Assert.Equal(50, Count(player.GetInventory(), "Stone"));
+        Assert.Null(Find<Container>(Id(chest)));
+        ItemDrop resin = Drops("Resin").Single();
+        Assert.False(Managed(resin));
+        Assert.True(player.Pickup(resin.gameObject));
+    }
+
+    // Job 9
+    [Fact]
+    public void AnAnimalEatingAManagedDropConsumesOneUnitPerOperation()
+    {
+        using var world = new TestWorld();
+        Ledgered(new Vector3(2, 0, 0), "Carrot", 3).GetComponent<WearNTear>().Remove();
+        TestWorld.Run(0.5f);
+        ItemDrop carrots = Drops("Carrot").Single(Managed);
+        ZDO food = carrots.GetComponent<ZNetView>().GetZDO();
+        var boar = TestWorld.Spawn<MonsterAI>("Boar", new Vector3(3, 0, 0));
+        var stacks = new System.Collections.Generic.List<int>();
+        boar.m_onConsumedItem = _ => stacks.Add(food.GetInt(ZDOVars.s_stack));
+        TestWorld.Run(2f);
+        Assert.Equal(new[] { 3, 2, 1 }, stacks);
+        Assert.Empty(Drops("Carrot"));
+        Assert.Equal("consume", boar.GetComponent<ZSyncAnimation>().m_lastTrigger);
+    }
+
+    // Job 10
+    [Fact]
+    public void DrawerDepositWithdrawAndClearGoThroughOperationsAndADrawerPullsNearbyMatchingItems()
+    {
+        using var world = new TestWorld();
+        Player player = world.Player;
+        var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", new Vector3(2, 0, 0));
+        Assert.True(drawer.UseItem(player, Put(player, "Wood", 20, 0, 0)));
+        TestWorld.Run(0.3f);
+        Assert.Equal(("Wood", 20), Drawer(Id(drawer)));
+        ItemDrop.DropItem(Stack("Wood", 5), 5, new Vector3(3, 1, 0), Quaternion.identity);
+        ItemDrop.DropItem(Stack("Stone", 5), 5, new Vector3(3, 1, 1), Quaternion.identity);
+        TestWorld.Run(1.5f);
+        Assert.Equal(("Wood", 25), Drawer(Id(drawer)));
+        Assert.Empty(Drops("Wood"));
+        Assert.Single(Drops("Stone"));
+        Assert.True(drawer.ProcessInputInternal(player, false, true));
+        TestWorld.Run(0.3f);
+        Assert.True(drawer.ProcessInputInternal(player, false, false));
+        TestWorld.Run(0.3f);
+        Assert.Equal(("Wood", 0), Drawer(Id(drawer)));
+        Assert.Equal(25, Count(player.GetInventory(), "Wood"));
+        Assert.True(drawer.ProcessInputInternal(player, false, true));
+        TestWorld.Run(0.3f);
+        Assert.Equal(("", 0), Drawer(Id(drawer)));
+    }
+
+    // Job 11
+    [Fact]
+    public void RemovingAManagedChestRetiresItsLedgerAndItsPiecesDropResourcesOnceAndSalvageNone()
+    {
+        using var world = new TestWorld();
+        Container chest = Ledgered(new Vector3(2, 0, 0), "Stone", 5);
+        // A destruction that did not finish already dropped the building resources once.
+        chest.GetComponent<Piece>().DropResources();
+        chest.GetComponent<WearNTear>().Remove();
+        var salvage = TestWorld.Spawn<Container>("piece_chest_wood", new Vector3(-2, 0, 0));
+        salvage.GetComponent<ZNetView>().GetZDO().Set(ManagedChestLedger.SalvageKey, true);
+        salvage.GetComponent<WearNTear>().Remove();
+        TestWorld.Run(1f);
+        Assert.Equal(10, Drops("Wood").Sum(d => d.m_itemData.m_stack));
+        ItemDrop contents = Drops("Stone").Single(Managed);
+        Assert.Equal(5, contents.m_itemData.m_stack);
+        // A managed drop that leaves the world retires its ledger too.
+        string drop = "world-drop:" + contents.GetComponent<ZNetView>().GetZDO().GetString(ManagedWorldDrops.Marker);
+        long revision = FileOperationEndpoints.Revision(SharedOperationHost.Read(drop));
+        ZNetScene.instance.Destroy(contents.gameObject);
+        TestWorld.Run(0.5f);
+        Assert.Equal(revision + 1, FileOperationEndpoints.Revision(SharedOperationHost.Read(drop)));
+        Assert.Empty(Drops("Stone"));
+    }
+
+    // Job 12
+    [Fact]
+    public void LoadedChestsGetADurableOriginThatBindsTheirLedgerAgainAfterARollback()
+    {
+        using var world = new TestWorld();
+        ZDOID chest = Id(Chest(new Vector3(2, 0, 0), "Wood", 10)), ward = Id(TestWorld.Spawn<Piece>("guard_stone", new Vector3(-2, 0, 0)));
+        world.Restart();
+        string origin = ZDOMan.instance.GetZDO(chest).GetString(WorldInventoryOrigin.Key);
+        Assert.Equal(64, origin.Length);
+        Assert.Equal("", ZDOMan.instance.GetZDO(ward).GetString(WorldInventoryOrigin.Key));
+        byte[] lastSave = LastSave();
+        string token = Id();
+        ZDOMan.instance.GetZDO(chest).Set(ManagedChestLedger.Marker, token);
+        var taken = Send(Id(), "crafting.materials.v2", Take("Wood", 3));
+        TestWorld.Run(0.3f);
+        Assert.Equal((2, ""), taken());
+        // Rolled back to before the chest had its ledger: the ledger finds it by its origin.
+        Crash(world, lastSave);
+        Assert.Equal(origin, ZDOMan.instance.GetZDO(chest).GetString(WorldInventoryOrigin.Key));
+        TestWorld.Run(0.3f);
+        Assert.Equal(token, ZDOMan.instance.GetZDO(chest).GetString(ManagedChestLedger.Marker));
+        Assert.Equal(7, Count(Find<Container>(chest).GetInventory(), "Wood"));
+    }
+
+    // Job 13
+    [Fact]
+    public void ALedgerChestIsReadThroughItsLedgerAndPlayerEditsAreMergedAndKeptThroughALoadedSnapshot()
+    {
+        using var world = new TestWorld();
+        Container chest = Ledgered(new Vector3(2, 0, 0), "Wood", 10);
+        ZDO zdo = chest.GetComponent<ZNetView>().GetZDO();
+        Inventory Stored() => NativeInventoryCodec.Load(zdo.GetByteArray(ZDOVars.s_items), 5, 2);
+        var taken = Send(Id(), "crafting.materials.v2", Take("Wood", 3));
+        TestWorld.Run(0.3f);
+        Assert.Equal(7, Count(chest.GetInventory(), "Wood"));
+        // The server takes 2 wood while the player puts in stone, then resin: the chest loads the server's
+        // snapshot before the edits are in it, and keeps showing them.
+        taken = Send(Id(), "crafting.materials.v2", Take("Wood", 2));
+        TestWorld.Run(0.05f);
+        chest.GetInventory().AddItem(Stack("Stone", 5));
+        chest.GetInventory().AddItem(Stack("Resin", 3));
+        Assert.Equal((7, 0), (Count(Stored(), "Wood"), Count(Stored(), "Stone")));
+        TestWorld.Run(0.05f);
+        Assert.Equal((2, ""), taken());
+        Assert.Equal((5, 0), (Count(Stored(), "Wood"), Count(Stored(), "Resin")));
+        Assert.Equal((5, 5, 3), (Count(chest.GetInventory(), "Wood"), Count(chest.GetInventory(), "Stone"), Count(chest.GetInventory(), "Resin")));
+        TestWorld.Run(0.3f);
+        Assert.Equal((5, 5, 3), (Count(Stored(), "Wood"), Count(Stored(), "Stone"), Count(Stored(), "Resin")));
+    }
+
+    // Job 14
+    [Fact]
+    public void LeavingAWorldDropsItsQueuedRequestsAndEndsTheAuthority()
+    {
+        using var world = new TestWorld();
+        ZDOID chest = Id(Chest(new Vector3(2, 0, 0), "Wood", 10));
+        string journal = Path.Combine(world.SavePath, "RunicOperations", World, "journal");
+        var taken = Send(Id(), "crafting.materials.v2", Take("Wood", 3));
+        Assert.Throws<IOException>(() => new FileOperationJournal(journal, World));
+        string uid = World;
+        StandInGame.EndWorld();
+        Assert.False(InventoryOperationNetwork.Ready);
+        new FileOperationJournal(journal, uid).Dispose();
+        world.Restart();
+        TestWorld.Run(1f);
+        Assert.Null(taken());
+        Assert.Equal(10, Count(Find<Container>(chest).GetInventory(), "Wood"));
     }
 }

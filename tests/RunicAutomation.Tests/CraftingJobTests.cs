@@ -103,8 +103,7 @@ public class CraftingJobTests
         Container far = Chest(new Vector3(40, 0, 0), "Wood", 10);
         int messages = MessageHud.instance.m_messages.Count;
         Craft(player, workbench, club);
-        Assert.Equal(10, Count(far.GetInventory(), "Wood"));
-        Assert.Equal(1, Count(player.GetInventory(), "Club"));
+        Assert.Equal(new[] { 10, 0, 1 }, new[] { Count(far.GetInventory(), "Wood"), Count(player.GetInventory(), "Wood"), Count(player.GetInventory(), "Club") });
         Assert.Equal(1, NewMessages(messages, "Nearby crafting: insufficient materials"));
     }
 
@@ -119,6 +118,9 @@ public class CraftingJobTests
         TestWorld.Run(0.5f);
         Assert.Equal(1, Placed("wood_wall"));
         Assert.Equal(8, Count(chest.GetInventory(), "Wood"));
+        // The reserved wood was used up: leaving build mode hands nothing back.
+        world.Player.SetSelectedPiece(null);
+        TestWorld.Run(0.1f);
         Assert.Equal(0, Count(world.Player.GetInventory(), "Wood"));
     }
 

@@ -130,21 +130,25 @@ public class DrawerTests
     }
 
     [Fact]
-    public void ADrawerPullsOnlyNearbyGroundItemsOfItsKind()
+    public void ADrawerPullsWhatFitsFromNearbyGroundItemsOfItsKind()
     {
         using var world = new TestWorld();
-        var drawer = Drawer("Wood", 5);
-        var near = Ground("Wood", 7, new Vector3(2, 1, 2));
-        var stone = Ground("Stone", 4, new Vector3(3, 1, 0));
-        var far = Ground("Wood", 6, new Vector3(2, 1, 12));
+        int capacity = ItemDrawerPlugin.MaxItems;
+        ItemDrawerPlugin.MaxItems = 9;
+        try
+        {
+            var drawer = Drawer("Wood", 5);
+            var near = Ground("Wood", 7, new Vector3(2, 1, 2));
+            var far = Ground("Wood", 6, new Vector3(2, 1, 12));
+            TestWorld.Run(4f);
 
-        TestWorld.Run(4f);
-
-        Assert.Equal(Tuple.Create("Wood", 12), Stored(drawer));
-        Assert.True(near == null);
-        Assert.False(stone == null);
-        Assert.Equal(4, stone.m_itemData.m_stack);
-        Assert.False(far == null);
-        Assert.Equal(6, far.m_itemData.m_stack);
+            Assert.Equal(Tuple.Create("Wood", 9), Stored(drawer));
+            // What did not fit stays on the ground, now held by its ledger.
+            Assert.Equal(3, Zdo(near).GetInt(ZDOVars.s_stack));
+            Assert.True(ManagedWorldDrops.Managed(Zdo(near)));
+            Assert.Equal(6, Zdo(far).GetInt(ZDOVars.s_stack));
+            Assert.False(ManagedWorldDrops.Managed(Zdo(far)));
+        }
+        finally { ItemDrawerPlugin.MaxItems = capacity; }
     }
 }

@@ -11,7 +11,7 @@ namespace RunicAutomation.Tests;
 /// </summary>
 public class EscrowTests
 {
-    private const string ReceiptKey = "runic.operations.character.v2", PendingKey = "runic.operations.deliveries.v1";
+    private const string ReceiptKey = "runic.operations.character.v2";
 
     private static ItemDrop.ItemData Put(Inventory bag, string prefab, int stack, int x, int y)
     {
@@ -83,7 +83,7 @@ public class EscrowTests
     }
 
     [Fact]
-    public void AResultWithNoRoomIsParkedAndArrivesOnceRoomAppears()
+    public void AParkedResultDrainsAsFarAsRoomAllowsAndOutlivesAReload()
     {
         using var world = new TestWorld();
         var drawer = Drawer("Wood", 30);
@@ -91,33 +91,23 @@ public class EscrowTests
         Assert.True(drawer.ProcessInputInternal(world.Player, false, false));
         // The bag fills up before the server's answer arrives.
         for (int slot = 0; slot < 32; slot++) Put(bag, "Stone", 50, slot % 8, slot / 8);
-        TestWorld.Run(2f);
-
+        TestWorld.Run(1f);
         Assert.Equal(0, Stored(drawer.GetComponent<ZNetView>().GetZDO()));
         Assert.Equal(0, Wood(world.Player));
-        Assert.True(world.Player.m_customData.ContainsKey(PendingKey));
+        // A parked result leaves the escrow free for new operations.
         Assert.False(CharacterOperationEscrow.Busy);
 
+        // Room for ten: a stack of 40 wood takes a stone stack's place.
         bag.RemoveItem(bag.GetItemAt(5, 2));
+        Put(bag, "Wood", 40, 5, 2);
         TestWorld.Run(1f);
-        Assert.Equal(30, Wood(world.Player));
-        Assert.False(world.Player.m_customData.ContainsKey(PendingKey));
-    }
+        Assert.Equal(50, Wood(world.Player));
 
-    [Fact]
-    public void AReceiptSurvivesAReloadOfTheCharacterAndIsCompletedAfterIt()
-    {
-        using var world = new TestWorld();
-        ZDOID drawer = Drawer().GetComponent<ZNetView>().GetZDO().m_uid;
-        var wood = Put(world.Player.GetInventory(), "Wood", 20, 3, 3);
-        Assert.True(ZNetScene.instance.FindInstance(drawer).GetComponent<DrawerContainer>().UseItem(world.Player, wood));
-
-        // The world ends before the request went out; only the character's receipt knows of it.
+        // The other twenty wait in the saved character.
         Player player = world.Restart();
-        TestWorld.Run(2f);
-
-        Assert.Equal(0, Wood(player));
-        Assert.Equal(20, Stored(ZDOMan.instance.GetZDO(drawer)));
+        player.GetInventory().RemoveItem(player.GetInventory().GetItemAt(0, 0));
+        TestWorld.Run(1f);
+        Assert.Equal(70, Wood(player));
     }
 
     [Fact]

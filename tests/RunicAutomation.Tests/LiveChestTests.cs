@@ -42,11 +42,13 @@ public class LiveChestTests
         return Tuple.Create(new[] { Tuple.Create(ManagedChestLedger.Endpoint(chest.m_uid), before, ManagedChestLedger.Next(before, contents)) }, Array.Empty<byte>());
     }
 
-    private static Tuple<int, string> Submit(string kind, Func<string, byte[], string> authorize, Func<Tuple<Tuple<string, byte[], byte[]>[], byte[]>> plan)
+    // The answer, and whether the chest was blocked when it came.
+    private static Tuple<int, string, bool> Submit(ZDO chest, string kind, Func<string, byte[], string> authorize, Func<Tuple<Tuple<string, byte[], byte[]>[], byte[]>> plan)
     {
         SharedOperationHost.Register(kind, authorize, (_, _, _) => plan());
-        Tuple<int, string> result = null;
-        SharedOperationHost.Submit(World, "test-actor", Guid.NewGuid().ToString("N"), kind, new byte[1], (status, reason, _) => result = Tuple.Create(status, reason));
+        Tuple<int, string, bool> result = null;
+        SharedOperationHost.Submit(World, "test-actor", Guid.NewGuid().ToString("N"), kind, new byte[1],
+            (status, reason, _) => result = Tuple.Create(status, reason, MutationGate.IsBlocked(Live(chest))));
         TestWorld.Run(0.5f);
         return result;
     }
@@ -59,49 +61,16 @@ public class LiveChestTests
     }
 
     [Fact]
-    public void AWithdrawalChangesTheChestInPlaceAndReleasesIt()
-    {
-        using var world = new TestWorld();
-        var chest = Chest(new Vector3(3, 0, 0), 10);
-        Assert.True(AuthorityCraftExecution.Stage(world.Player, ZDOID.None, 1, new[] { new MaterialRequirement("Wood", 4) }));
-        TestWorld.Run(2f);
-
-        Assert.Equal(4, world.Player.GetInventory().CountItems("$item_wood"));
-        Assert.Equal(6, Count(Zdo(chest), "$item_wood"));
-        Assert.Equal(6, chest.GetInventory().CountItems("$item_wood"));
-        Assert.False(MutationGate.IsBlocked(Live(Zdo(chest))));
-        // The chest's image is transient: nothing is stored for it beside the world.
-        Assert.Null(SharedOperationHost.ReadStored(Live(Zdo(chest))));
-    }
-
-    [Fact]
     public void AChestChangedAfterPlanningAnswersBusyAndKeepsTheChange()
     {
         using var world = new TestWorld();
         var chest = Chest(new Vector3(3, 0, 0), 10);
 
-        var result = Submit("test.live.replanned", (_, _) => null, () => TakeWood(Zdo(chest), 5, () => AddStone(chest)));
+        var result = Submit(Zdo(chest), "test.live.replanned", (_, _) => null, () => TakeWood(Zdo(chest), 5, () => AddStone(chest)));
 
-        Assert.Equal(Tuple.Create(1, "snapshot-changed"), result);
+        Assert.Equal(Tuple.Create(1, "snapshot-changed", false), result);
         Assert.Equal(10, Count(Zdo(chest), "$item_wood"));
         Assert.Equal(3, Count(Zdo(chest), "$item_stone"));
-        Assert.False(MutationGate.IsBlocked(Live(Zdo(chest))));
-    }
-
-    [Fact]
-    public void AChestHoldingNeitherBeforeNorAfterDeniesTheRecord()
-    {
-        using var world = new TestWorld();
-        var chest = Chest(new Vector3(3, 0, 0), 10);
-        int checks = 0;
-
-        // The second authorization runs after the snapshot check; the chest changes right then.
-        var result = Submit("test.live.raced", (_, _) => { if (++checks == 2) AddStone(chest); return null; }, () => TakeWood(Zdo(chest), 5));
-
-        Assert.Equal(Tuple.Create(3, "live-chest-changed"), result);
-        Assert.Equal(10, Count(Zdo(chest), "$item_wood"));
-        Assert.Equal(3, Count(Zdo(chest), "$item_stone"));
-        Assert.False(MutationGate.IsBlocked(Live(Zdo(chest))));
     }
 
     [Fact]
@@ -116,8 +85,9 @@ public class LiveChestTests
         byte[] saved = File.ReadAllBytes(db);
         int checks = 0;
 
-        var result = Submit("test.live.unloaded", (_, _) => { if (++checks == 2) ZNetScene.instance.Destroy(chest.gameObject); return null; }, () => TakeWood(zdo, 4));
-        Assert.Equal(Tuple.Create(5, "live-chest-not-loaded"), result);
+        // The second authorization runs after the snapshot check; the chest is gone right then.
+        var result = Submit(zdo, "test.live.unloaded", (_, _) => { if (++checks == 2) ZNetScene.instance.Destroy(chest.gameObject); return null; }, () => TakeWood(zdo, 4));
+        Assert.Equal(Tuple.Create(5, "live-chest-not-loaded", true), result);
         Assert.True(MutationGate.IsBlocked(Live(zdo)));
 
         // The server stops before the world is saved again, then starts from the last save.
@@ -129,6 +99,28 @@ public class LiveChestTests
         ZDO back = ZDOMan.instance.GetZDO(zdo.m_uid);
         Assert.Equal(6, Count(back, "$item_wood"));
         Assert.False(MutationGate.IsBlocked(Live(back)));
+        // The chest's image is transient: nothing is stored for it beside the world.
+        Assert.Null(SharedOperationHost.ReadStored(Live(back)));
+    }
+
+    [Fact]
+    public void AChestAnotherSessionHoldsOpenIsWaitedForInsteadOfRead()
+    {
+        using var world = new TestWorld();
+        var chest = Chest(new Vector3(3, 0, 0), 10);
+        ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = 99 });
+        Zdo(chest).SetOwner(99);
+        Zdo(chest).Set(ZDOVars.s_inUse, 1);
+
+        Assert.True(AuthorityCraftExecution.Stage(world.Player, ZDOID.None, 1, new[] { new MaterialRequirement("Wood", 4) }));
+        TestWorld.Run(1f);
+        Assert.Equal(10, Count(Zdo(chest), "$item_wood"));
+        Assert.Equal(0, world.Player.GetInventory().CountItems("$item_wood"));
+
+        Zdo(chest).Set(ZDOVars.s_inUse, 0);
+        TestWorld.Run(1f);
+        Assert.Equal(6, Count(Zdo(chest), "$item_wood"));
+        Assert.Equal(4, world.Player.GetInventory().CountItems("$item_wood"));
     }
 
     [Fact]

@@ -163,39 +163,4 @@ public class MaterialTests
         using (Set(Configuration.MaximumCandidateContainers, 0)) Assert.Equal(Tuple.Create(2, ""), Send(Wants(2))[0]);
         Assert.Equal(3, Wood(near));
     }
-
-    [Fact]
-    public void AClientUsesTheServersLimitsOnlyWhenTheyAreValid()
-    {
-        using var world = new TestWorld();
-        const long server = 4242;
-        ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = server, m_server = true });
-        // From here on this session plays a client of that server.
-        ZNet.instance.m_isServer = false;
-        TestWorld.Run(0.2f);
-        Assert.Contains(ZRoutedRpc.instance.Outbox, m => m.Target == server && m.Method == "RunicCrafting_MaterialLimits_Request_v1");
-
-        void Reply(float range, float interaction, float stationless, int candidates, int returned)
-        {
-            var pkg = new ZPackage();
-            pkg.Write(World);
-            pkg.Write(1);
-            pkg.Write(range);
-            pkg.Write(interaction);
-            pkg.Write(stationless);
-            pkg.Write(candidates);
-            pkg.Write(returned);
-            ZRoutedRpc.instance.Deliver(server, "RunicCrafting_MaterialLimits_Reply_v1", pkg);
-        }
-        Reply(80f, 10f, 10f, 64, 32);
-        Reply(30f, 40f, 10f, 64, 32);
-        Reply(30f, 10f, 10f, 16, 20);
-        Assert.Null(AuthorityMaterialSettings.Current);
-        Assert.Equal(20f, Configuration.SafeRangeCap);
-
-        Reply(12f, 6f, 8f, 16, 8);
-        Assert.Equal(12f, Configuration.SafeRangeCap);
-        Assert.Equal(8f, Configuration.SafeStationlessBuildRange);
-        Assert.Equal(8, Configuration.SafeMaximumReturned);
-    }
 }

@@ -93,6 +93,8 @@ public sealed class NetworkTests : IDisposable
         ZNet.instance.m_isServer = false;
         ZNet.instance.GetPeers()[0].m_server = true;
         int lines = Debug.Lines.Count;
+        // The same server build is told of once.
+        Deliver(Peer, Ready, 2, Uid, false, "server-build");
         Deliver(Peer, Ready, 2, Uid, false, "server-build");
         Assert.False(InventoryOperationNetwork.Ready);
         Assert.Single(LinesAfter(lines), l => l.Contains("Runic uses native inventory handling for this server"));

@@ -123,9 +123,9 @@ public sealed class SnapshotBarrierTests : IDisposable
         Assert.True(Answered(first));
         Assert.False(Answered(first));
         Assert.True(Answered(second));
-        TestWorld.Run(1f);
+        TestWorld.Run(1.5f);
         Assert.False(Answered(first));
-        TestWorld.Run(1.1f);
+        TestWorld.Run(0.6f);
         Assert.True(Answered(first));
     }
 }

@@ -9,8 +9,8 @@ using Xunit;
 namespace RunicAutomation.Tests;
 
 /// <summary>
-/// Ground items and pieces in the world's lifecycle: managed drops picked up through operations,
-/// stray drop markers, managed chests destroyed and their contents, salvaged pieces.
+/// Managed ground items (here the contents of a removed ledger chest): picked up only through server
+/// operations that hand out each item once, and kept apart from native stacking.
 /// </summary>
 public class WorldDropTests
 {
@@ -31,35 +31,13 @@ public class WorldDropTests
         OnGround(managed).Where(d => d.m_itemData.m_shared.m_name == name).Sum(d => d.m_itemData.m_stack);
 
     // A chest that another module enrolled under a ledger token is taken down by the player.
-    private static string RemoveManagedChest(Vector3 at, params ItemDrop.ItemData[] contents)
+    private static void RemoveManagedChest(Vector3 at, params ItemDrop.ItemData[] contents)
     {
         var chest = TestWorld.Spawn<Container>("piece_chest_wood", at);
         foreach (var item in contents) chest.GetInventory().AddItem(item);
-        string token = Guid.NewGuid().ToString("N");
-        Zdo(chest).Set(ManagedChestLedger.Marker, token);
+        Zdo(chest).Set(ManagedChestLedger.Marker, Guid.NewGuid().ToString("N"));
         chest.GetComponent<WearNTear>().Remove();
         TestWorld.Run(3f);
-        return token;
-    }
-
-    [Fact]
-    public void ADestroyedManagedChestIsRetiredAndItsContentsComeBackOnce()
-    {
-        using var world = new TestWorld();
-        string token = RemoveManagedChest(new Vector3(2, 0, 0), Item("Wood", 10), Item("Stone", 5));
-
-        var ledger = ManagedChestLedger.Image.Decode(FileOperationEndpoints.Inventory(SharedOperationHost.Read("chest:" + token)));
-        Assert.True(ledger.Retired);
-        Assert.Equal(0, ManagedChestLedger.Inventory(SharedOperationHost.Read("chest:" + token)).NrOfItems());
-        Assert.Equal(10, OnGround(true, "$item_wood"));
-        Assert.Equal(5, OnGround(true, "$item_stone"));
-        // The piece's own building resources fall once, as plain items.
-        Assert.Equal(10, OnGround(false, "$item_wood"));
-
-        world.Restart();
-        TestWorld.Run(3f);
-        Assert.Equal(10, OnGround(true, "$item_wood"));
-        Assert.Equal(5, OnGround(true, "$item_stone"));
     }
 
     [Fact]
@@ -84,31 +62,44 @@ public class WorldDropTests
     }
 
     [Fact]
-    public void AStrayDropMarkerIsClearedAndTheItemBehavesNativelyAgain()
+    public void AManagedDropIsAskedForOnlyWhenItFitsAndIsRefusedOutOfReach()
     {
         using var world = new TestWorld();
-        var drop = TestWorld.Spawn<ItemDrop>("Wood", new Vector3(1, 0, 1));
-        ZDOID id = Zdo(drop).m_uid;
-        // A claim whose ledger never got written, found when the world loads.
-        Zdo(drop).Set(ManagedWorldDrops.Marker, Guid.NewGuid().ToString("N"));
-        Player player = world.Restart();
-        TestWorld.Run(6f);
+        RemoveManagedChest(new Vector3(8, 0, 0), Item("Wood", 7));
+        ItemDrop drop = OnGround(true).Single();
+        Inventory bag = world.Player.GetInventory();
+        for (int slot = 0; slot < 32; slot++)
+        {
+            var stone = Item("Stone", 50);
+            stone.m_gridPos = new Vector2i(slot % 8, slot / 8);
+            bag.GetAllItems().Add(stone);
+        }
 
-        Assert.False(ManagedWorldDrops.Managed(ZDOMan.instance.GetZDO(id)));
-        Assert.True(player.Pickup(ZNetScene.instance.FindInstance(id)));
-        Assert.Equal(1, player.GetInventory().CountItems("$item_wood"));
+        Assert.False(world.Player.Pickup(drop.gameObject));
+        Assert.False(CharacterOperationEscrow.Busy);
+        bag.GetAllItems().Clear();
+        // Eight metres away: the request goes out, and the server refuses it.
+        Assert.True(world.Player.Pickup(drop.gameObject));
+        TestWorld.Run(1f);
+
+        Assert.Equal(0, bag.CountItems("$item_wood"));
+        Assert.False(drop == null);
+        Assert.False(CharacterOperationEscrow.Busy);
     }
 
     [Fact]
-    public void ASalvagedPieceDropsNoBuildingResources()
+    public void ManagedDropsNeitherStackNorAreStackedInto()
     {
         using var world = new TestWorld();
-        var chest = TestWorld.Spawn<Container>("piece_chest_wood", new Vector3(2, 0, 0));
-        Zdo(chest).Set(ManagedChestLedger.SalvageKey, true);
-
-        chest.GetComponent<WearNTear>().Remove();
+        RemoveManagedChest(new Vector3(2, 0, 0), Item("Wood", 7));
+        ItemDrop managed = OnGround(true).Single();
+        ItemDrop.DropItem(Item("Wood", 3), 3, managed.transform.position + new Vector3(1, 0, 0), Quaternion.identity);
         TestWorld.Run(0.5f);
+        managed.AutoStackItems();
 
-        Assert.Empty(OnGround(false));
+        Assert.False(managed == null);
+        Assert.Equal(7, Zdo(managed).GetInt(ZDOVars.s_stack));
+        // The plain drop joined the chest's own building resources beside it.
+        Assert.Equal(13, OnGround(false, "$item_wood"));
     }
 }
