@@ -312,8 +312,11 @@ public class AutomationJobTests
         var reloaded = TestWorld.Spawn<Player>("Player", Vector3.zero);
         check.LoadPlayerData(reloaded);
         Assert.Equal(7, Count(reloaded.GetInventory(), "Wood"));
-        // The vault uploaded the file; its queued save runs on the server's acknowledgement and uploads the same bytes without saving again.
+        // The vault's queued save runs on the server's acknowledgement: it uploads the verified bytes
+        // again instead of saving the character (which by now holds stone too), and shows no notice.
+        Put(world.Player, "Stone", 3, 1, 0);
         TestWorld.Run(0.5f);
+        Assert.Null(AccessTools.Field(typeof(RunicCharacterVault.ProfileTransferService), "_pendingRequest").GetValue(RunicCharacterVault.VaultPlugin.Service));
         Assert.Equal(notices, Hud.instance.m_saveNotices);
         Assert.Equal(saved, File.ReadAllBytes(profile.GetPath()));
     }
@@ -447,6 +450,8 @@ public class AutomationJobTests
         Assert.Equal(("Wood", 25), Drawer(Id(drawer)));
         Assert.Empty(Drops("Wood"));
         Assert.Single(Drops("Stone"));
+        // The ground item went through the authority: its ledger took it over and handed it on.
+        Assert.Single(SharedOperationHost.Enumerate("world-drop:"));
         Assert.True(drawer.ProcessInputInternal(player, false, true));
         TestWorld.Run(0.3f);
         Assert.True(drawer.ProcessInputInternal(player, false, false));

@@ -68,8 +68,11 @@ public class CraftingJobTests
         long peer = 31337;
         ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = peer });
         var hello = new ZPackage();
-        hello.Write(2); hello.Write(ZNet.instance.GetWorldUID().ToString()); hello.Write(OperationRequest.Hash("RunicAutomation=" + typeof(InventoryOperationNetwork).Assembly.ManifestModule.ModuleVersionId.ToString("N")));
+        // A client that runs RunicAutomation alone says Hello with that build and stays native.
+        string automationOnly = "RunicAutomation=" + typeof(InventoryOperationNetwork).Assembly.ManifestModule.ModuleVersionId.ToString("N");
+        hello.Write(2); hello.Write(ZNet.instance.GetWorldUID().ToString()); hello.Write(OperationRequest.Hash(automationOnly));
         ZRoutedRpc.instance.Deliver(peer, "RunicOperations_Hello_v2", hello);
+        Assert.Contains(ZRoutedRpc.instance.Outbox, m => m.Target == peer && m.Method == "RunicOperations_Ready_v2");
         Assert.False(InventoryOperationNetwork.Compatible(peer));
 
         TestWorld.Spawn<CraftingStation>("piece_workbench", new Vector3(0, 0, 2));

@@ -30,9 +30,9 @@ public class DrawerTests
         return item;
     }
 
-    private static DrawerContainer Drawer(string item = "", int count = 0)
+    private static DrawerContainer Drawer(string item = "", int count = 0, float z = 0)
     {
-        var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", new Vector3(2, 0, 0));
+        var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", new Vector3(2, 0, z));
         var pkg = new ZPackage();
         pkg.Write(0);
         pkg.Write(item);
@@ -51,7 +51,7 @@ public class DrawerTests
         return Tuple.Create(item, item.Length == 0 ? 0 : pkg.ReadInt());
     }
 
-    // A request as a client whose view of the drawer is stale would send it.
+    // A drawer request as a client sends it; its view of the drawer may be stale.
     private static Tuple<int, string, Inventory> Request(DrawerContainer drawer, int action, int amount, params ItemDrop.ItemData[] carried)
     {
         var escrow = new Inventory("escrow", null, 32, 32);
@@ -99,18 +99,21 @@ public class DrawerTests
     }
 
     [Fact]
-    public void NothingIsWithdrawnFromAnEmptyDrawer()
+    public void AnEmptyDrawerGivesNothingAndOnlyAnEmptyOneIsCleared()
     {
         using var world = new TestWorld();
         var drawer = Drawer();
+        var stocked = Drawer("Wood", 10, 2);
 
         Assert.False(drawer.ProcessInputInternal(world.Player, false, false));
         Assert.False(CharacterOperationEscrow.Busy);
-        var result = Request(drawer, 1, 5);
+        var withdrawn = Request(drawer, 1, 5);
+        var cleared = Request(stocked, 2, 0);
 
-        Assert.Equal(3, result.Item1);
-        Assert.Equal("drawer-is-empty", result.Item2);
+        Assert.Equal((3, "drawer-is-empty"), (withdrawn.Item1, withdrawn.Item2));
         Assert.Equal(0, world.Player.GetInventory().NrOfItems());
+        Assert.Equal((3, "only-empty-drawers-can-be-cleared"), (cleared.Item1, cleared.Item2));
+        Assert.Equal(Tuple.Create("Wood", 10), Stored(stocked));
     }
 
     [Fact]

@@ -115,10 +115,11 @@ public class EscrowTests
     {
         using var world = new TestWorld();
         long home = ZNet.instance.GetWorldUID();
-        ZDOID drawer = Drawer().GetComponent<ZNetView>().GetZDO().m_uid;
-        var wood = Put(world.Player.GetInventory(), "Wood", 20, 3, 3);
-        Assert.True(ZNetScene.instance.FindInstance(drawer).GetComponent<DrawerContainer>().UseItem(world.Player, wood));
+        var drawer = Drawer();
+        ZDOID id = drawer.GetComponent<ZNetView>().GetZDO().m_uid;
+        Assert.True(drawer.UseItem(world.Player, Put(world.Player.GetInventory(), "Wood", 20, 3, 3)));
 
+        // The character goes to another world before the request went out, then comes back.
         StandInGame.StartWorld("Elsewhere", home + 7);
         TestWorld.Run(3f);
         Assert.Equal("Return to the original world to reconcile the pending transfer", CharacterOperationEscrow.Status);
@@ -126,11 +127,11 @@ public class EscrowTests
 
         StandInGame.StartWorld("TestWorld", home);
         TestWorld.Run(2f);
-        Assert.Equal(20, Stored(ZDOMan.instance.GetZDO(drawer)));
+        Assert.Equal(20, Stored(ZDOMan.instance.GetZDO(id)));
     }
 
     [Fact]
-    public void ACorruptReceiptHoldsTheEscrowUntilRecovered()
+    public void ACorruptReceiptIsKeptAndRefusesNewOperations()
     {
         using var world = new TestWorld();
         var unknownWire = new ZPackage();
@@ -146,7 +147,7 @@ public class EscrowTests
             Assert.Equal(10, Wood(player));
             Assert.Equal(unknownWire.GetBase64(), player.m_customData[ReceiptKey]);
         }
-        // The stand-in's players share one custom data dictionary (see report), so it must not leak.
+        // Copies of the stand-in's Player share one custom data dictionary: leave no corrupt receipt behind.
         finally { player.m_customData.Remove(ReceiptKey); }
     }
 }

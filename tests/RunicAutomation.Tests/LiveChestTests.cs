@@ -11,9 +11,9 @@ using Xunit;
 namespace RunicAutomation.Tests;
 
 /// <summary>
-/// Chests changed in place by the operation queue (LiveChestWorld): the queue's snapshot check,
-/// the all-or-nothing apply and its outcomes, the blocking of chests an unfinished record holds,
-/// and chests read through their ledger.
+/// Chests changed in place by the operation queue (LiveChestWorld): the queue's snapshot check, a
+/// record that cannot be applied yet keeping its chest blocked until recovery applies it once, a
+/// chest another session holds open, and chests read through their ledger.
 /// </summary>
 public class LiveChestTests
 {
@@ -43,11 +43,11 @@ public class LiveChestTests
     }
 
     // The answer, and whether the chest was blocked when it came.
-    private static Tuple<int, string, bool> Submit(ZDO chest, string kind, Func<string, byte[], string> authorize, Func<Tuple<Tuple<string, byte[], byte[]>[], byte[]>> plan)
+    private static Tuple<int, string, bool> Submit(ZDO chest, string kind, Func<string, byte[], string> authorize, Func<Tuple<Tuple<string, byte[], byte[]>[], byte[]>> plan, string id = null)
     {
         SharedOperationHost.Register(kind, authorize, (_, _, _) => plan());
         Tuple<int, string, bool> result = null;
-        SharedOperationHost.Submit(World, "test-actor", Guid.NewGuid().ToString("N"), kind, new byte[1],
+        SharedOperationHost.Submit(World, "test-actor", id ?? Guid.NewGuid().ToString("N"), kind, new byte[1],
             (status, reason, _) => result = Tuple.Create(status, reason, MutationGate.IsBlocked(Live(chest))));
         TestWorld.Run(0.5f);
         return result;
@@ -104,10 +104,33 @@ public class LiveChestTests
     }
 
     [Fact]
+    public void ARecordRecoveredAfterItsChestWasWrittenIsNotAppliedAgain()
+    {
+        using var world = new TestWorld();
+        var chest = Chest(new Vector3(3, 0, 0), 10);
+        ZDOID id = Zdo(chest).m_uid;
+        string request = Guid.NewGuid().ToString("N"), uid = World, folder = Path.Combine(world.SavePath, "RunicOperations", uid, "journal");
+        Assert.Equal(2, Submit(Zdo(chest), "test.live.replayed", (_, _) => null, () => TakeWood(Zdo(chest), 4), request).Item1);
+
+        // The server stops with the chest written and saved, but its record still unfinished.
+        StandInGame.EndWorld();
+        string key = new OperationRequest(uid, "test-actor", request, "test.live.replayed", new byte[1]).Key;
+        OperationRecord record;
+        using (var journal = new FileOperationJournal(folder, uid)) record = journal.Find(key);
+        File.Delete(Path.Combine(folder, key + ".operation"));
+        using (var journal = new FileOperationJournal(folder, uid)) journal.Save(new OperationRecord(record.Request, record.Plan, new OperationResult(OperationStatus.RecoveryPending)));
+        world.Restart();
+
+        Assert.Equal(6, Count(ZDOMan.instance.GetZDO(id), "$item_wood"));
+        Assert.Equal(2, SharedOperationHost.Submit(uid, "test-actor", request, "test.live.replayed", new byte[1], null).Item1);
+    }
+
+    [Fact]
     public void AChestAnotherSessionHoldsOpenIsWaitedForInsteadOfRead()
     {
         using var world = new TestWorld();
         var chest = Chest(new Vector3(3, 0, 0), 10);
+        // A connected session owns the chest and has it open: its bytes may be ahead of the world's.
         ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = 99 });
         Zdo(chest).SetOwner(99);
         Zdo(chest).Set(ZDOVars.s_inUse, 1);

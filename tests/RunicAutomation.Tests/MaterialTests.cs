@@ -90,16 +90,16 @@ public class MaterialTests
         carried.AddItem(ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone());
 
         var results = Send(
-            Raw(2, 1, 1, Pairs(("Wood", 1))),
-            Raw(1, 3, 1, Pairs(("Wood", 1))),
-            Raw(1, 1, 0, Pairs()),
-            Raw(1, 1, 129, Pairs(Enumerable.Range(0, 129).Select(i => ("Item" + i, 1)).ToArray())),
-            Raw(1, 1, 1, Pairs(("Wood", 70000))),
-            Raw(1, 1, 1, Pairs((new string('W', 129), 1))),
-            Raw(1, 1, 2, Pairs(("Wood", 1), ("Wood", 1))),
-            Raw(1, 1, 1, Pairs(("Wood", 1)), trailing: true),
-            Wants(1, escrow: NativeInventoryCodec.Save(carried)),
-            Wants(1));
+            Raw(2, 1, 1, Pairs(("Wood", 1))),                                                   // unknown version
+            Raw(1, 3, 1, Pairs(("Wood", 1))),                                                   // unknown mode
+            Raw(1, 1, 0, Pairs()),                                                              // nothing asked for
+            Raw(1, 1, 129, Pairs(Enumerable.Range(0, 129).Select(i => ("Item" + i, 1)).ToArray())), // over 128 items
+            Raw(1, 1, 1, Pairs(("Wood", 70000))),                                               // over 65535 of one
+            Raw(1, 1, 1, Pairs((new string('W', 129), 1))),                                     // a name over 128
+            Raw(1, 1, 2, Pairs(("Wood", 1), ("Wood", 1))),                                      // one item twice
+            Raw(1, 1, 1, Pairs(("Wood", 1)), trailing: true),                                   // bytes after the end
+            Wants(1, escrow: NativeInventoryCodec.Save(carried)),                               // items carried in
+            Wants(1));                                                                          // well formed
 
         foreach (var refused in results.Take(8)) Assert.Equal(Tuple.Create(3, "invalid-material-request"), refused);
         Assert.Equal(Tuple.Create(3, "unexpected-carried-items"), results[8]);
@@ -136,12 +136,14 @@ public class MaterialTests
     }
 
     [Fact]
-    public void ACraftingStationBeyondReachIsRefused()
+    public void ARequestTheSettingsTurnOffOrAStationBeyondReachIsRefused()
     {
         using var world = new TestWorld();
+        Chest("piece_chest_wood", new Vector3(3, 0, 0), 10);
         ZDOID bench = StandInGame.Spawn("piece_workbench", new Vector3(12, 0, 0)).GetComponent<ZNetView>().GetZDO().m_uid;
 
         Assert.Equal(Tuple.Create(3, "station-out-of-range"), Send(Wants(1, 0, bench))[0]);
+        using (Set(Configuration.BuildFromContainers, false)) Assert.Equal(Tuple.Create(3, "nearby-materials-disabled"), Send(Wants(1))[0]);
     }
 
     [Fact]

@@ -67,6 +67,7 @@ public class WorldDropTests
         using var world = new TestWorld();
         RemoveManagedChest(new Vector3(8, 0, 0), Item("Wood", 7));
         ItemDrop drop = OnGround(true).Single();
+        // A full bag: the whole stack would not fit, so nothing is asked for.
         Inventory bag = world.Player.GetInventory();
         for (int slot = 0; slot < 32; slot++)
         {
