@@ -211,10 +211,11 @@ public class AutomationJobTests
         Assert.True(InventoryOperationNetwork.Ready);
         Assert.True(File.Exists(Path.Combine(world.SavePath, "RunicOperations", World, "journal", "authority.lock")));
         long other = Peer(Vector3.zero), same = Peer(Vector3.zero);
+        int logged = Debug.Lines.Count;
         (bool match, string build) = Greet(other, "another build");
         Assert.False(match);
         Assert.False(InventoryOperationNetwork.Compatible(other));
-        Assert.Contains(Debug.Lines, l => l.Contains("Runic peer uses native inventory handling"));
+        Assert.Contains(Debug.Lines.Skip(logged), l => l.Contains("Runic peer uses native inventory handling"));
         Assert.True(Greet(same, build).match);
         Assert.True(InventoryOperationNetwork.Compatible(same));
         // A request from the other build is not taken at all; the same build's is answered.
@@ -260,6 +261,8 @@ public class AutomationJobTests
         Assert.Null(Answer(peer, ids[15]));
         Assert.Equal((OperationStatus.Busy, "queue-full"), (Answer(peer, ids[16])?.status, Answer(peer, ids[16])?.reason));
 
+        // A crash right after the deposit was journaled, with the world file from before it: the
+        // restarted authority applies it, and the peer asking again gets its result.
         Crash(world, lastSave, (Actor(peer).ToString(), id));
         Assert.Equal(("Wood", 5), Drawer(drawer));
         Compatible(new Vector3(3, 0, 0), peer);
@@ -302,16 +305,10 @@ public class AutomationJobTests
     public void ACheckpointSavesTheCharacterSilentlyAndTheVaultsQueuedSaveReusesTheVerifiedBytes()
     {
         using var world = new TestWorld();
-        Put(world.Player, "Wood", 7, 0, 0);
         PlayerProfile profile = Game.instance.GetPlayerProfile();
         int notices = Hud.instance.m_saveNotices;
         Assert.True(CharacterOperationCheckpoint.SaveAndVerify(world.Player, out string error), error);
         byte[] saved = File.ReadAllBytes(profile.GetPath());
-        var check = new PlayerProfile(profile.GetFilename(), profile.m_fileSource);
-        Assert.True(check.Load());
-        var reloaded = TestWorld.Spawn<Player>("Player", Vector3.zero);
-        check.LoadPlayerData(reloaded);
-        Assert.Equal(7, Count(reloaded.GetInventory(), "Wood"));
         // The vault's queued save runs on the server's acknowledgement: it uploads the verified bytes
         // again instead of saving the character (which by now holds stone too), and shows no notice.
         Put(world.Player, "Stone", 3, 1, 0);

@@ -138,16 +138,11 @@ public class EscrowTests
         unknownWire.Write(9);
         world.Player.m_customData[ReceiptKey] = unknownWire.GetBase64();
         Player player = world.Restart();
-        try
-        {
-            Assert.True(CharacterOperationEscrow.Busy);
-            Assert.Equal("Character operation receipt needs recovery", CharacterOperationEscrow.Status);
-            var wood = Put(player.GetInventory(), "Wood", 10, 0, 0);
-            Assert.False(Drawer().UseItem(player, wood));
-            Assert.Equal(10, Wood(player));
-            Assert.Equal(unknownWire.GetBase64(), player.m_customData[ReceiptKey]);
-        }
-        // Copies of the stand-in's Player share one custom data dictionary: leave no corrupt receipt behind.
-        finally { player.m_customData.Remove(ReceiptKey); }
+        Assert.True(CharacterOperationEscrow.Busy);
+        Assert.Equal("Character operation receipt needs recovery", CharacterOperationEscrow.Status);
+        var wood = Put(player.GetInventory(), "Wood", 10, 0, 0);
+        Assert.False(Drawer().UseItem(player, wood));
+        Assert.Equal(10, Wood(player));
+        Assert.Equal(unknownWire.GetBase64(), player.m_customData[ReceiptKey]);
     }
 }
