@@ -123,6 +123,7 @@ public partial class PlayerProfile
     }
 
     /// <summary>Writes the character file (file version, id, name, player data); the HUD shows the save notice.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Save()
     {
         if (m_filename.Length == 0) return false;

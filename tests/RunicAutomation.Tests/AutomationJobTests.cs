@@ -224,7 +224,8 @@ public class AutomationJobTests
         string id = Id();
         Ask(same, id, "drawer.interact.v1", new byte[1]);
         TestWorld.Run(0.1f);
-        Assert.Equal(OperationStatus.Denied, Answer(same, id)?.status);
+        // Denied by the drawer kind registered at ZNet start, not as an unknown kind.
+        Assert.Equal((OperationStatus.Denied, "invalid-drawer-request"), (Answer(same, id)?.status, Answer(same, id)?.reason));
     }
 
     // Job 3
