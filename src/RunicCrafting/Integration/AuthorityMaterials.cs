@@ -158,6 +158,19 @@ namespace RunicCrafting.Integration
         private static string Authorize(string actor, byte[] payload) { try { return Scope(actor, AuthorityMaterialRequest.Decode(payload), out _, out _); } catch (Exception) { return "invalid-material-request"; } }
 
         /// <summary>
+        /// Candidate order is nearest first, with ties broken by uid text and capped at the
+        /// candidate limit, so the same world state always yields the same plan. Drawers take part
+        /// only when their prefab is on the configured pull list. The client's nearby query
+        /// (ContainerQueryRuntime) walks the same list.
+        /// </summary>
+        internal static IEnumerable<ZDO> Candidates(Vector3 origin, float range)
+        {
+            string pull = ModdedContainerCompatibility.PullIds(Configuration.PullPrefabIds.Value);
+            return NetworkInventoryAccess.Nearby(origin, range).Where(z => NetworkInventoryAccess.Descriptor(z) != null).OrderBy(z => (z.GetPosition() - origin).sqrMagnitude).ThenBy(z => z.m_uid.ToString(), StringComparer.Ordinal).Take(Configuration.SafeMaximumCandidates)
+                .Where(z => !ManagedDrawerInventory.IsDrawer(NetworkInventoryAccess.Descriptor(z)) || ManagedDrawerInventory.Listed(z, pull));
+        }
+
+        /// <summary>
         /// Returns one entry per changed container (endpoint, ledger id, next ledger image), plus
         /// the serialized escrow that now holds the withdrawn items. Nothing is written here; the
         /// caller receives the planned images.
@@ -172,14 +185,10 @@ namespace RunicCrafting.Integration
             // The escrow must start empty, so the carried bytes hold only what this plan withdrew.
             if (escrow.NrOfItems() != 0) throw new OperationRejectedException("unexpected-carried-items");
             NetworkInventoryAccess.TryPosition(actor, out _, out var actorPosition);
-            // Candidate order is nearest first, with ties broken by uid text and capped at the
-            // candidate limit, so the same world state always yields the same plan.
-            var candidates = NetworkInventoryAccess.Nearby(origin, range).Where(z => NetworkInventoryAccess.Descriptor(z) != null).OrderBy(z => (z.GetPosition() - origin).sqrMagnitude).ThenBy(z => z.m_uid.ToString(), StringComparer.Ordinal).Take(Configuration.SafeMaximumCandidates).ToArray();
+            var candidates = Candidates(origin, range).ToArray();
             var accessible = new List<Tuple<ZDO, byte[], Inventory>>(); bool deferred = false, liveDeferred = false;
             foreach (var zdo in candidates)
             {
-                // Drawers take part only when their prefab is on the configured pull list.
-                if (ManagedDrawerInventory.IsDrawer(NetworkInventoryAccess.Descriptor(zdo)) && !ManagedDrawerInventory.Listed(zdo, ModdedContainerCompatibility.PullIds(Configuration.PullPrefabIds.Value))) continue;
                 // The access distance is the search range plus the distance from the origin to the
                 // actor, capped at 100. For example, range 20 with the station 6 m away allows 26.
                 string reason; if (!NetworkInventoryAccess.CanAccess(actor, zdo, Math.Min(100f, range + Vector3.Distance(origin, actorPosition)), Configuration.RequireWardAccess.Value, Configuration.ExcludePersonalContainers.Value, out reason)) continue;

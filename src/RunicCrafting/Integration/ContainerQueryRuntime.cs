@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RunicAutomation.Operations;
-using Runic.Compatibility;
 using RunicCrafting.Domain;
 using UnityEngine;
 
@@ -38,10 +37,9 @@ internal sealed class ContainerQueryRuntime
             if (!decision.Allowed) { reason = decision.ReasonCode; CraftingDiagnostics.TraceAction(purpose, "denied", reason); return sources; }
         }
         Vector3 position = player.transform.position; int containers = 0;
-        foreach (var zdo in NetworkInventoryAccess.Nearby(origin, range).Where(z => NetworkInventoryAccess.Descriptor(z) != null).OrderBy(z => (z.GetPosition() - origin).sqrMagnitude).ThenBy(z => z.m_uid.ToString(), StringComparer.Ordinal).Take(Configuration.SafeMaximumCandidates))
+        foreach (var zdo in AuthorityMaterials.Candidates(origin, range))
         {
             var descriptor = NetworkInventoryAccess.Descriptor(zdo); bool drawer = ManagedDrawerInventory.IsDrawer(descriptor);
-            if (drawer && !ManagedDrawerInventory.Listed(zdo, ModdedContainerCompatibility.PullIds(Configuration.PullPrefabIds.Value))) continue;
             if (!NetworkInventoryAccess.CanAccessPrincipal(player.GetPlayerID(), position, zdo, Math.Min(100f, range + Vector3.Distance(origin, position)), Configuration.RequireWardAccess.Value, Configuration.ExcludePersonalContainers.Value, out string denied)) { reason ??= denied; continue; }
             byte[] items = drawer ? ManagedDrawerInventory.ReadNative(zdo) : zdo.GetByteArray(ZDOVars.s_items, null);
             if (items == null) continue;
