@@ -96,6 +96,7 @@ internal static class CraftingRuntime
     }
 
     internal static void BeginPlacementScope() => placementFailed = null;
+    // TryPlacePiece's postfix (AuthorityBuildingPlacementPatch) tells who tried and failed.
     internal static void PlacementReturned(Player player, bool placed) { if (!placed) placementFailed = player; }
 
     internal static void FinishPlacementScope(Exception error)
@@ -150,15 +151,6 @@ internal static class CraftingRuntime
         (requirements ?? Array.Empty<Piece.Requirement>()).Where(r => r != null && r.m_resItem != null)
             .GroupBy(r => ValheimReflection.ResourceId(r.m_resItem), StringComparer.Ordinal)
             .Select(g => new MaterialRequirement(g.Key, g.Sum(r => r.GetAmount(qualityLevel)) * multiplier)).Where(r => r.Quantity > 0).ToArray();
-}
-
-/// <summary>
-/// Placements end in TryPlacePiece; a failed one tells CraftingRuntime who tried.
-/// </summary>
-[HarmonyPatch(typeof(Player), "TryPlacePiece")]
-internal static class PlacementAttemptPatch
-{
-    static void Postfix(Player __instance, bool __result) => CraftingRuntime.PlacementReturned(__instance, __result);
 }
 
 /// <summary>
