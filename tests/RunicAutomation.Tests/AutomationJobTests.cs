@@ -6,6 +6,7 @@ using HarmonyLib;
 using RunicAutomation.Operations;
 using UnityEngine;
 using Xunit;
+using static RunicAutomation.Tests.TestWorld;
 
 namespace RunicAutomation.Tests;
 
@@ -74,15 +75,6 @@ public class AutomationJobTests
 
     static string Id() => Guid.NewGuid().ToString("N");
 
-    static ItemDrop.ItemData Stack(string name, int amount)
-    {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
-        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_stack = amount;
-        item.m_dropPrefab = prefab;
-        return item;
-    }
-
     static byte[] Items(params ItemDrop.ItemData[] items)
     {
         var inventory = new Inventory("Escrow", null, 32, 32);
@@ -102,31 +94,6 @@ public class AutomationJobTests
     }
 
     static ZDOID Id(Component component) => component.GetComponent<ZNetView>().GetZDO().m_uid;
-
-    /// <summary>A drawer that holds count of an item already.</summary>
-    static DrawerContainer Drawer(Vector3 at, string item, int count)
-    {
-        var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", at);
-        var pkg = new ZPackage();
-        pkg.Write(0); pkg.Write(item); pkg.Write(count);
-        drawer.GetComponent<ZNetView>().GetZDO().Set("items", pkg.GetBase64());
-        return drawer;
-    }
-
-    static ItemDrop.ItemData Put(Player player, string name, int amount, int x, int y)
-    {
-        ItemDrop.ItemData item = Stack(name, amount);
-        item.m_gridPos = new Vector2i(x, y);
-        player.GetInventory().GetAllItems().Add(item);
-        return item;
-    }
-
-    static Container Chest(Vector3 at, string item, int amount)
-    {
-        var chest = TestWorld.Spawn<Container>("piece_chest_wood", at);
-        chest.GetInventory().AddItem(Stack(item, amount));
-        return chest;
-    }
 
     /// <summary>A chest with a ledger token, as chests enrolled by the authority carry one.</summary>
     static Container Ledgered(Vector3 at, string item, int amount)
@@ -276,8 +243,8 @@ public class AutomationJobTests
     public void DepositedItemsWaitInASavedReceiptThroughAReloadAndComeBackToTheirSlotOrWaitForRoom()
     {
         using var world = new TestWorld();
-        var drawer = Drawer(new Vector3(2, 0, 0), "Wood", 995);
-        Assert.True(drawer.UseItem(world.Player, Put(world.Player, "Wood", 10, 3, 1)));
+        var drawer = TestWorld.Drawer("Wood", 995);
+        Assert.True(drawer.UseItem(world.Player, Put(world.Player.GetInventory(), "Wood", 10, 3, 1)));
         Assert.Equal(0, Count(world.Player.GetInventory(), "Wood"));
         Assert.True(world.Player.m_customData.ContainsKey("runic.operations.character.v2"));
         // The character is saved and loaded again before the server answers.
@@ -288,9 +255,9 @@ public class AutomationJobTests
         Assert.False(CharacterOperationEscrow.Busy);
 
         // A rejection (a drawer out of reach) returns the items; into a full bag they wait for room.
-        var far = Drawer(new Vector3(20, 0, 0), "Wood", 1);
+        var far = TestWorld.Drawer("Wood", 1, 20);
         Assert.True(far.UseItem(player, player.GetInventory().GetItemAt(3, 1)));
-        for (int slot = 0; slot < 32; slot++) Put(player, "Stone", 50, slot % 8, slot / 8);
+        for (int slot = 0; slot < 32; slot++) Put(player.GetInventory(), "Stone", 50, slot % 8, slot / 8);
         TestWorld.Run(0.5f);
         Assert.Contains("Items are waiting for inventory space. You can deposit other items to make room.", MessageHud.instance.m_messages);
         Assert.Equal(0, Count(player.GetInventory(), "Wood"));
@@ -312,7 +279,7 @@ public class AutomationJobTests
         byte[] saved = File.ReadAllBytes(profile.GetPath());
         // The vault's queued save runs on the server's acknowledgement: it uploads the verified bytes
         // again instead of saving the character (which by now holds stone too), and shows no notice.
-        Put(world.Player, "Stone", 3, 1, 0);
+        Put(world.Player.GetInventory(), "Stone", 3, 1, 0);
         TestWorld.Run(0.5f);
         Assert.Null(AccessTools.Field(typeof(RunicCharacterVault.ProfileTransferService), "_pendingRequest").GetValue(RunicCharacterVault.VaultPlugin.Service));
         Assert.Equal(notices, Hud.instance.m_saveNotices);
@@ -439,7 +406,7 @@ public class AutomationJobTests
         using var world = new TestWorld();
         Player player = world.Player;
         var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", new Vector3(2, 0, 0));
-        Assert.True(drawer.UseItem(player, Put(player, "Wood", 20, 0, 0)));
+        Assert.True(drawer.UseItem(player, Put(player.GetInventory(), "Wood", 20, 0, 0)));
         TestWorld.Run(0.3f);
         Assert.Equal(("Wood", 20), Drawer(Id(drawer)));
         ItemDrop.DropItem(Stack("Wood", 5), 5, new Vector3(3, 1, 0), Quaternion.identity);

@@ -4,6 +4,7 @@ using RunicAgriculture.Integration;
 using RunicAutomation.Operations;
 using UnityEngine;
 using Xunit;
+using static RunicAutomation.Tests.TestWorld;
 
 namespace RunicAutomation.Tests;
 
@@ -21,21 +22,6 @@ public class CraftingJobTests
     });
 
     static ItemDrop Drop(string name) => StandInPrefabs.Find(StandInPrefabs.All, name).GetComponent<ItemDrop>();
-
-    static ItemDrop.ItemData Stack(string name, int amount)
-    {
-        ItemDrop.ItemData item = Drop(name).m_itemData.Clone();
-        item.m_stack = amount;
-        item.m_dropPrefab = Drop(name).gameObject;
-        return item;
-    }
-
-    static Container Chest(Vector3 at, string item, int amount)
-    {
-        var chest = TestWorld.Spawn<Container>("piece_chest_wood", at);
-        chest.GetInventory().AddItem(Stack(item, amount));
-        return chest;
-    }
 
     static int Count(Inventory inventory, string item) => inventory.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == item).Sum(i => i.m_stack);
 

@@ -4,6 +4,7 @@ using itemdrawers;
 using RunicAutomation.Operations;
 using UnityEngine;
 using Xunit;
+using static RunicAutomation.Tests.TestWorld;
 
 namespace RunicAutomation.Tests;
 
@@ -15,33 +16,6 @@ public class DrawerTests
 {
     private static string World => ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
 
-    private static ItemDrop.ItemData Item(string prefab, int stack)
-    {
-        var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_stack = stack;
-        return item;
-    }
-
-    private static ItemDrop.ItemData Put(Inventory bag, string prefab, int stack, int x, int y)
-    {
-        var item = Item(prefab, stack);
-        item.m_gridPos = new Vector2i(x, y);
-        bag.GetAllItems().Add(item);
-        return item;
-    }
-
-    private static DrawerContainer Drawer(string item = "", int count = 0, float z = 0)
-    {
-        var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", new Vector3(2, 0, z));
-        var pkg = new ZPackage();
-        pkg.Write(0);
-        pkg.Write(item);
-        if (item.Length > 0) pkg.Write(count);
-        Zdo(drawer).Set("items", pkg.GetBase64());
-        return drawer;
-    }
-
-    private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
 
     private static Tuple<string, int> Stored(DrawerContainer drawer)
     {
@@ -103,7 +77,7 @@ public class DrawerTests
     {
         using var world = new TestWorld();
         var drawer = Drawer();
-        var stocked = Drawer("Wood", 10, 2);
+        var stocked = Drawer("Wood", 10, z: 2);
 
         Assert.False(drawer.ProcessInputInternal(world.Player, false, false));
         Assert.False(CharacterOperationEscrow.Busy);
@@ -125,7 +99,7 @@ public class DrawerTests
 
         Assert.False(drawer.UseItem(world.Player, stone));
         Assert.Equal(5, stone.m_stack);
-        var result = Request(drawer, 0, 0, Item("Stone", 5));
+        var result = Request(drawer, 0, 0, Stack("Stone", 5));
 
         Assert.Equal(2, result.Item1);
         Assert.Equal(5, result.Item3.CountItems("$item_stone"));

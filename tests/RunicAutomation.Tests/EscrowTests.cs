@@ -2,6 +2,7 @@ using System;
 using RunicAutomation.Operations;
 using UnityEngine;
 using Xunit;
+using static RunicAutomation.Tests.TestWorld;
 
 namespace RunicAutomation.Tests;
 
@@ -12,27 +13,6 @@ namespace RunicAutomation.Tests;
 public class EscrowTests
 {
     private const string ReceiptKey = "runic.operations.character.v2";
-
-    private static ItemDrop.ItemData Put(Inventory bag, string prefab, int stack, int x, int y)
-    {
-        var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_stack = stack;
-        item.m_gridPos = new Vector2i(x, y);
-        bag.GetAllItems().Add(item);
-        return item;
-    }
-
-    // A drawer beside the player, holding count of item as the ItemDrawers mod stores it.
-    private static DrawerContainer Drawer(string item = "", int count = 0)
-    {
-        var drawer = TestWorld.Spawn<DrawerContainer>("piece_drawer", new Vector3(2, 0, 0));
-        var pkg = new ZPackage();
-        pkg.Write(0);
-        pkg.Write(item);
-        if (item.Length > 0) pkg.Write(count);
-        drawer.GetComponent<ZNetView>().GetZDO().Set("items", pkg.GetBase64());
-        return drawer;
-    }
 
     private static int Stored(ZDO drawer)
     {

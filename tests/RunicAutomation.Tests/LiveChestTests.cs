@@ -7,6 +7,7 @@ using RunicCrafting.Domain;
 using RunicCrafting.Integration;
 using UnityEngine;
 using Xunit;
+using static RunicAutomation.Tests.TestWorld;
 
 namespace RunicAutomation.Tests;
 
@@ -19,16 +20,6 @@ public class LiveChestTests
 {
     private static string World => ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
 
-    private static Container Chest(Vector3 at, int wood)
-    {
-        var chest = TestWorld.Spawn<Container>("piece_chest_wood", at);
-        var item = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_stack = wood;
-        chest.GetInventory().AddItem(item);
-        return chest;
-    }
-
-    private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
     private static int Count(ZDO chest, string name) => NativeInventoryCodec.Load(chest.GetByteArray(ZDOVars.s_items), 5, 2).CountItems(name);
     private static string Live(ZDO chest) => "valheim.zdo:" + chest.m_uid;
 
@@ -64,7 +55,7 @@ public class LiveChestTests
     public void AChestChangedAfterPlanningAnswersBusyAndKeepsTheChange()
     {
         using var world = new TestWorld();
-        var chest = Chest(new Vector3(3, 0, 0), 10);
+        var chest = Chest(new Vector3(3, 0, 0), "Wood", 10);
 
         var result = Submit(Zdo(chest), "test.live.replanned", (_, _) => null, () => TakeWood(Zdo(chest), 5, () => AddStone(chest)));
 
@@ -77,7 +68,7 @@ public class LiveChestTests
     public void AChestThatCannotBeWrittenStaysBlockedUntilRecoveryAppliesTheRecord()
     {
         using var world = new TestWorld();
-        var chest = Chest(new Vector3(3, 0, 0), 10);
+        var chest = Chest(new Vector3(3, 0, 0), "Wood", 10);
         ZDO zdo = Zdo(chest);
         // The last world save holds the chest with its ten wood.
         ZNet.instance.SaveWorld();
@@ -107,7 +98,7 @@ public class LiveChestTests
     public void ARecordRecoveredAfterItsChestWasWrittenIsNotAppliedAgain()
     {
         using var world = new TestWorld();
-        var chest = Chest(new Vector3(3, 0, 0), 10);
+        var chest = Chest(new Vector3(3, 0, 0), "Wood", 10);
         ZDOID id = Zdo(chest).m_uid;
         string request = Guid.NewGuid().ToString("N"), uid = World, folder = Path.Combine(world.SavePath, "RunicOperations", uid, "journal");
         Assert.Equal(2, Submit(Zdo(chest), "test.live.replayed", (_, _) => null, () => TakeWood(Zdo(chest), 4), request).Item1);
@@ -129,7 +120,7 @@ public class LiveChestTests
     public void AChestAnotherSessionHoldsOpenIsWaitedForInsteadOfRead()
     {
         using var world = new TestWorld();
-        var chest = Chest(new Vector3(3, 0, 0), 10);
+        var chest = Chest(new Vector3(3, 0, 0), "Wood", 10);
         // A connected session owns the chest and has it open: its bytes may be ahead of the world's.
         ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = 99 });
         Zdo(chest).SetOwner(99);
@@ -150,7 +141,7 @@ public class LiveChestTests
     public void AChestCarryingALedgerTokenIsReadAndChangedThroughItsLedger()
     {
         using var world = new TestWorld();
-        var chest = Chest(new Vector3(3, 0, 0), 10);
+        var chest = Chest(new Vector3(3, 0, 0), "Wood", 10);
         string token = Guid.NewGuid().ToString("N");
         Zdo(chest).Set(ManagedChestLedger.Marker, token);
 

@@ -7,6 +7,7 @@ using RunicCrafting;
 using RunicCrafting.Integration;
 using UnityEngine;
 using Xunit;
+using static RunicAutomation.Tests.TestWorld;
 
 namespace RunicAutomation.Tests;
 
@@ -19,14 +20,7 @@ public class MaterialTests
     private static string World => ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
     private static readonly byte[] EmptyEscrow = NativeInventoryCodec.Save(new Inventory("escrow", null, 32, 32));
 
-    private static ZDO Chest(string prefab, Vector3 at, int wood)
-    {
-        var chest = TestWorld.Spawn<Container>(prefab, at);
-        var item = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_stack = wood;
-        chest.GetInventory().AddItem(item);
-        return chest.GetComponent<ZNetView>().GetZDO();
-    }
+    private static ZDO Chest(string prefab, Vector3 at, int wood) => Zdo(TestWorld.Chest(at, "Wood", wood, prefab));
 
     private static int Wood(ZDO chest) => NativeInventoryCodec.Load(chest.GetByteArray(ZDOVars.s_items), 5, 2).CountItems("$item_wood");
 

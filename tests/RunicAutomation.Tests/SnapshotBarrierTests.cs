@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using RunicAutomation.Operations;
 using UnityEngine;
 using Xunit;
+using static RunicAutomation.Tests.TestWorld;
 
 namespace RunicAutomation.Tests;
 
@@ -27,11 +28,7 @@ public sealed class SnapshotBarrierTests : IDisposable
     /// <summary>A chest with some wood in it, held (owned) by the peer as a client holds the chest it uses.</summary>
     private static ZDO Chest(float x = 0f)
     {
-        var chest = TestWorld.Spawn<Container>("piece_chest_wood", new Vector3(x, 0f, 5f));
-        ItemDrop.ItemData wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
-        wood.m_stack = 5;
-        chest.GetInventory().AddItem(wood);
-        ZDO zdo = chest.GetComponent<ZNetView>().GetZDO();
+        ZDO zdo = Zdo(TestWorld.Chest(new Vector3(x, 0f, 5f), "Wood", 5));
         zdo.SetOwner(Peer);
         return zdo;
     }

@@ -42,6 +42,44 @@ public sealed class TestWorld : IDisposable
 
     public static T Spawn<T>(string prefab, Vector3 position) where T : Component => StandInGame.Spawn(prefab, position).GetComponent<T>();
 
+    public static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
+
+    /// <summary>A stack of a catalogued item, as the game makes one.</summary>
+    public static ItemDrop.ItemData Stack(string prefab, int amount)
+    {
+        ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_stack = amount;
+        return item;
+    }
+
+    /// <summary>A stack put straight into a slot of a bag.</summary>
+    public static ItemDrop.ItemData Put(Inventory bag, string prefab, int amount, int x, int y)
+    {
+        ItemDrop.ItemData item = Stack(prefab, amount);
+        item.m_gridPos = new Vector2i(x, y);
+        bag.GetAllItems().Add(item);
+        return item;
+    }
+
+    public static Container Chest(Vector3 at, string item, int amount, string prefab = "piece_chest_wood")
+    {
+        var chest = Spawn<Container>(prefab, at);
+        chest.GetInventory().AddItem(Stack(item, amount));
+        return chest;
+    }
+
+    /// <summary>A drawer beside the player, holding count of item as the ItemDrawers mod stores it.</summary>
+    public static DrawerContainer Drawer(string item = "", int count = 0, float x = 2, float z = 0)
+    {
+        var drawer = Spawn<DrawerContainer>("piece_drawer", new Vector3(x, 0, z));
+        var pkg = new ZPackage();
+        pkg.Write(0);
+        pkg.Write(item);
+        if (item.Length > 0) pkg.Write(count);
+        Zdo(drawer).Set("items", pkg.GetBase64());
+        return drawer;
+    }
+
     public void Dispose()
     {
         StandInGame.EndWorld();

@@ -5,6 +5,7 @@ using System.Linq;
 using RunicAutomation.Operations;
 using UnityEngine;
 using Xunit;
+using static RunicAutomation.Tests.TestWorld;
 
 namespace RunicAutomation.Tests;
 
@@ -15,14 +16,6 @@ namespace RunicAutomation.Tests;
 public class WorldDropTests
 {
     private static string World => ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
-    private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
-
-    private static ItemDrop.ItemData Item(string prefab, int stack)
-    {
-        var item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_stack = stack;
-        return item;
-    }
 
     private static IEnumerable<ItemDrop> OnGround(bool managed) =>
         ItemDrop.s_instances.Where(d => d != null && ManagedWorldDrops.Managed(Zdo(d)) == managed);
@@ -44,7 +37,7 @@ public class WorldDropTests
     public void AManagedDropPickedUpTwiceGivesItsItemOnce()
     {
         using var world = new TestWorld();
-        RemoveManagedChest(new Vector3(2, 0, 0), Item("Wood", 7));
+        RemoveManagedChest(new Vector3(2, 0, 0), Stack("Wood", 7));
         ItemDrop drop = OnGround(true).Single();
         var pkg = new ZPackage();
         pkg.Write(Zdo(drop).m_uid);
@@ -65,13 +58,13 @@ public class WorldDropTests
     public void AManagedDropIsAskedForOnlyWhenItFitsAndIsRefusedOutOfReach()
     {
         using var world = new TestWorld();
-        RemoveManagedChest(new Vector3(8, 0, 0), Item("Wood", 7));
+        RemoveManagedChest(new Vector3(8, 0, 0), Stack("Wood", 7));
         ItemDrop drop = OnGround(true).Single();
         // A full bag: the whole stack would not fit, so nothing is asked for.
         Inventory bag = world.Player.GetInventory();
         for (int slot = 0; slot < 32; slot++)
         {
-            var stone = Item("Stone", 50);
+            var stone = Stack("Stone", 50);
             stone.m_gridPos = new Vector2i(slot % 8, slot / 8);
             bag.GetAllItems().Add(stone);
         }
@@ -92,9 +85,9 @@ public class WorldDropTests
     public void ManagedDropsNeitherStackNorAreStackedInto()
     {
         using var world = new TestWorld();
-        RemoveManagedChest(new Vector3(2, 0, 0), Item("Wood", 7));
+        RemoveManagedChest(new Vector3(2, 0, 0), Stack("Wood", 7));
         ItemDrop managed = OnGround(true).Single();
-        ItemDrop.DropItem(Item("Wood", 3), 3, managed.transform.position + new Vector3(1, 0, 0), Quaternion.identity);
+        ItemDrop.DropItem(Stack("Wood", 3), 3, managed.transform.position + new Vector3(1, 0, 0), Quaternion.identity);
         TestWorld.Run(0.5f);
         managed.AutoStackItems();
 
