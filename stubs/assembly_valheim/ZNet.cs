@@ -24,7 +24,6 @@ public partial class ZNetPeer
 {
     public long m_uid;
     public ZDOID m_characterID = ZDOID.None;
-    public string m_playerName = "";
     /// <summary>The peer is this session's server (only when this session is a client).</summary>
     public bool m_server;
     public bool IsReady() => m_uid != 0L;

@@ -27,7 +27,6 @@ public partial class ZPackage
 
     public int Size() => (int)m_stream.Length;
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
     public byte[] GetArray() => m_stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
 

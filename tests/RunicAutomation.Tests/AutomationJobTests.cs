@@ -11,7 +11,7 @@ using static RunicAutomation.Tests.TestWorld;
 namespace RunicAutomation.Tests;
 
 /// <summary>
-/// RunicAutomation's jobs 1-14 in a hosted world of the stand-in game. What a remote session does is
+/// RunicAutomation's jobs, one test each, in a hosted world of the stand-in game. What a remote session does is
 /// delivered as the routed calls it would send; what the server sends it is read from the outbox.
 /// </summary>
 public class AutomationJobTests
@@ -155,7 +155,6 @@ public class AutomationJobTests
 
     static int Count(Inventory inventory, string name) => inventory.GetAllItems().Where(i => i.m_dropPrefab?.name == name).Sum(i => i.m_stack);
 
-    // Job 1
     [Fact]
     public void PluginAwakeRegistersItsModuleWithTheNetworkAndPatchesTheGame()
     {
@@ -170,7 +169,6 @@ public class AutomationJobTests
         Assert.Equal((true, stamp), Greet(Peer(Vector3.zero), stamp));
     }
 
-    // Job 2
     [Fact]
     public void TheNetworkBecomesReadyOnAWorldAndOnlyAPeerWithTheSameBuildBecomesCompatible()
     {
@@ -195,7 +193,6 @@ public class AutomationJobTests
         Assert.Equal((OperationStatus.Denied, "invalid-drawer-request"), (Answer(same, id)?.status, Answer(same, id)?.reason));
     }
 
-    // Job 3
     [Fact]
     public void TheAuthorityAnswersAQueuedRequestOnceAndRecoversAnUnfinishedRecordAfterARestart()
     {
@@ -238,7 +235,6 @@ public class AutomationJobTests
         Assert.Equal(OperationStatus.Committed, Answer(peer, id)?.status);
     }
 
-    // Job 4
     [Fact]
     public void DepositedItemsWaitInASavedReceiptThroughAReloadAndComeBackToTheirSlotOrWaitForRoom()
     {
@@ -268,7 +264,6 @@ public class AutomationJobTests
         Assert.Contains("Drawer: drawer access denied", MessageHud.instance.m_messages);
     }
 
-    // Job 5
     [Fact]
     public void ACheckpointSavesTheCharacterSilentlyAndTheVaultsQueuedSaveReusesTheVerifiedBytes()
     {
@@ -286,7 +281,6 @@ public class AutomationJobTests
         Assert.Equal(saved, File.ReadAllBytes(profile.GetPath()));
     }
 
-    // Job 6
     [Fact]
     public void OperationsChangeChestsInPlaceAndARecordLeftUnfinishedHoldsItsChestOrIsDenied()
     {
@@ -321,7 +315,6 @@ public class AutomationJobTests
         Assert.Equal(((int)OperationStatus.Denied, "live-chest-changed"), stoneTaken());
     }
 
-    // Job 7
     [Fact]
     public void TheServerConfirmsAClientsChestBytesOnlyWhileOwnerRevisionsAndDigestMatch()
     {
@@ -350,7 +343,6 @@ public class AutomationJobTests
         Assert.False(Confirmed(chest.OwnerRevision, chest.DataRevision, items));
     }
 
-    // Job 8
     [Fact]
     public void ManagedDropsArePickedUpThroughAnOperationAndRecreatedFromTheirLedgerAfterACrash()
     {
@@ -381,7 +373,6 @@ public class AutomationJobTests
         Assert.True(player.Pickup(resin.gameObject));
     }
 
-    // Job 9
     [Fact]
     public void AnAnimalEatingAManagedDropConsumesOneUnitPerOperation()
     {
@@ -399,7 +390,6 @@ public class AutomationJobTests
         Assert.Equal("consume", boar.GetComponent<ZSyncAnimation>().m_lastTrigger);
     }
 
-    // Job 10
     [Fact]
     public void DrawerDepositWithdrawAndClearGoThroughOperationsAndADrawerPullsNearbyMatchingItems()
     {
@@ -428,7 +418,6 @@ public class AutomationJobTests
         Assert.Equal(("", 0), Drawer(Id(drawer)));
     }
 
-    // Job 11
     [Fact]
     public void RemovingAManagedChestRetiresItsLedgerAndItsPiecesDropResourcesOnceAndSalvageNone()
     {
@@ -453,7 +442,6 @@ public class AutomationJobTests
         Assert.Empty(Drops("Stone"));
     }
 
-    // Job 12
     [Fact]
     public void LoadedChestsGetADurableOriginThatBindsTheirLedgerAgainAfterARollback()
     {
@@ -477,7 +465,6 @@ public class AutomationJobTests
         Assert.Equal(7, Count(Find<Container>(chest).GetInventory(), "Wood"));
     }
 
-    // Job 13
     [Fact]
     public void ALedgerChestIsReadThroughItsLedgerAndPlayerEditsAreMergedAndKeptThroughALoadedSnapshot()
     {
@@ -503,7 +490,6 @@ public class AutomationJobTests
         Assert.Equal((5, 5, 3), (Count(Stored(), "Wood"), Count(Stored(), "Stone"), Count(Stored(), "Resin")));
     }
 
-    // Job 14
     [Fact]
     public void LeavingAWorldDropsItsQueuedRequestsAndEndsTheAuthority()
     {

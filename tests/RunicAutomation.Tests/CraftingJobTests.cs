@@ -9,7 +9,7 @@ using static RunicAutomation.Tests.TestWorld;
 namespace RunicAutomation.Tests;
 
 /// <summary>
-/// RunicCrafting's jobs (15-22 of JOBS.md), each played through the stand-in game the way a player
+/// RunicCrafting's jobs, each played through the stand-in game the way a player
 /// or the game triggers it, with both plug-ins started by their own Awake (TestWorld).
 /// </summary>
 public class CraftingJobTests
@@ -45,7 +45,7 @@ public class CraftingJobTests
         TestWorld.Run(0.05f);
     }
 
-    // Job 15: the module is part of the build peers compare, and the plug-in's frame tick hands
+    // The module is part of the build peers compare, and the plug-in's frame tick hands
     // reserved building materials back once build mode is left.
     [Fact]
     public void StartedPluginNamesItsModuleAndTicksReservedMaterialsBackOutsideBuildMode()
@@ -73,7 +73,6 @@ public class CraftingJobTests
         Assert.Equal(2, Count(world.Player.GetInventory(), "Wood"));
     }
 
-    // Job 16, the acceptance test.
     [Fact]
     public void CraftingAtAWorkbenchTakesTheMissingWoodFromAChestInRangeOnly()
     {
@@ -96,7 +95,6 @@ public class CraftingJobTests
         Assert.Equal(1, NewMessages(messages, "Nearby crafting: insufficient materials"));
     }
 
-    // Job 17.
     [Fact]
     public void PlacingAWallWithoutWoodReservesItFromAChestThenPlacesIt()
     {
@@ -113,7 +111,6 @@ public class CraftingJobTests
         Assert.Equal(0, Count(world.Player.GetInventory(), "Wood"));
     }
 
-    // Job 18.
     [Fact]
     public void CookingOvenSmelterAndFireEachFetchOneItemFromAChestThenResume()
     {
@@ -137,7 +134,7 @@ public class CraftingJobTests
         Assert.Empty(player.GetInventory().GetAllItems());
     }
 
-    // Job 19: this session plays a client of a remote server.
+    // This session plays a client of a remote server.
     [Fact]
     public void AClientAsksTheServerForItsLimitsAndSearchesWithinThem()
     {
@@ -162,7 +159,7 @@ public class CraftingJobTests
         Assert.Equal(0, NearbySeedResourceService.AvailablePlantings(world.Player, Crop.Value, 10f));
     }
 
-    // Job 20: a workbench reaches 20 m, 24 m with one extension.
+    // A workbench reaches 20 m, 24 m with one extension.
     [Fact]
     public void AnExtensionLetsAWallBePlaced22MetresFromTheWorkbench()
     {
@@ -176,7 +173,6 @@ public class CraftingJobTests
         Assert.Equal(8, Count(chest.GetInventory(), "Wood"));
     }
 
-    // Job 21.
     [Fact]
     public void BatchPlantingTakesTheMissingSeedsFromAChest()
     {
@@ -191,7 +187,7 @@ public class CraftingJobTests
         Assert.Equal(0, Count(world.Player.GetInventory(), "CarrotSeeds"));
     }
 
-    // Job 22: the bottled water comes from the chest, so the reserved consumption replaces the native one.
+    // The bottled water comes from the chest, so the reserved consumption replaces the native one.
     [Fact]
     public void CraftingWithBottledWaterFromAChestStillReturnsTheEmptyBottle()
     {

@@ -68,27 +68,43 @@ public class LiveChestTests
     public void AChestThatCannotBeWrittenStaysBlockedUntilRecoveryAppliesTheRecord()
     {
         using var world = new TestWorld();
-        var chest = Chest(new Vector3(3, 0, 0), "Wood", 10);
-        ZDO zdo = Zdo(chest);
-        // The last world save holds the chest with its ten wood.
+        var far = Chest(new Vector3(3, 0, 0), "Wood", 10);
+        ZDO zdo = Zdo(far);
+        // One world save holds only the first chest; the last one holds the new chest too.
         ZNet.instance.SaveWorld();
         string db = ZNet.instance.GetWorld().GetDBPath();
+        byte[] before = File.ReadAllBytes(db);
+        var near = Chest(new Vector3(2, 0, 0), "Wood", 4);
+        ZDO added = Zdo(near);
+        ZNet.instance.SaveWorld();
         byte[] saved = File.ReadAllBytes(db);
         int checks = 0;
 
-        // The second authorization runs after the snapshot check; the chest is gone right then.
-        var result = Submit(zdo, "test.live.unloaded", (_, _) => { if (++checks == 2) ZNetScene.instance.Destroy(chest.gameObject); return null; }, () => TakeWood(zdo, 4));
+        // The second authorization runs after the snapshot check; the new chest is gone right then.
+        var result = Submit(zdo, "test.live.unloaded", (_, _) => { if (++checks == 2) ZNetScene.instance.Destroy(near.gameObject); return null; },
+            () => Tuple.Create(new[] { TakeWood(added, 4).Item1[0], TakeWood(zdo, 5).Item1[0] }, Array.Empty<byte>()));
         Assert.Equal(Tuple.Create(5, "live-chest-not-loaded", true), result);
-        Assert.True(MutationGate.IsBlocked(Live(zdo)));
+        Assert.True(MutationGate.IsBlocked(Live(added)));
 
-        // The server stops before the world is saved again, then starts from the last save.
+        // The server stops before the world is saved again, then starts from the save that lacks
+        // the new chest: the chest listed after the missing one stays blocked all the same.
+        StandInGame.EndWorld();
+        File.WriteAllBytes(db, before);
+        world.Restart();
+        TestWorld.Run(1f);
+        Assert.Null(ZDOMan.instance.GetZDO(added.m_uid));
+        Assert.True(MutationGate.IsBlocked(Live(zdo)));
+        Assert.False(ContainerAuthority.Writable(ZNetScene.instance.FindInstance(zdo.m_uid).GetComponent<Container>(), false));
+
+        // Started from the last save, recovery applies the record.
         StandInGame.EndWorld();
         File.WriteAllBytes(db, saved);
         world.Restart();
         TestWorld.Run(1f);
 
         ZDO back = ZDOMan.instance.GetZDO(zdo.m_uid);
-        Assert.Equal(6, Count(back, "$item_wood"));
+        Assert.Equal(5, Count(back, "$item_wood"));
+        Assert.Equal(0, Count(ZDOMan.instance.GetZDO(added.m_uid), "$item_wood"));
         Assert.False(MutationGate.IsBlocked(Live(back)));
         // The chest's image is transient: nothing is stored for it beside the world.
         Assert.Null(SharedOperationHost.ReadStored(Live(back)));

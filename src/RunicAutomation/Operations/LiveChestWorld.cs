@@ -76,10 +76,11 @@ internal static class LiveChestWorld
         reason = "";
         string key = record.Request.Key;
         Journaled.Add(key);
+        var live = record.Plan.Changes.Where(x => IsLive(x.Endpoint)).ToList();
+        foreach (EndpointChange change in live) Hold(key, change.Endpoint);
         var writes = new List<Tuple<ZDO, byte[]>>();
-        foreach (EndpointChange change in record.Plan.Changes.Where(x => IsLive(x.Endpoint)))
+        foreach (EndpointChange change in live)
         {
-            Hold(key, change.Endpoint);
             ZDO zdo = Find(change.Endpoint);
             Container descriptor = NetworkInventoryAccess.Descriptor(zdo);
             if (descriptor == null || !ManagedChestLedger.Ledger.NativeSnapshot(zdo, descriptor, out _, out _, out byte[] current))
