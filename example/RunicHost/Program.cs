@@ -34,7 +34,7 @@ internal static class Program
         "place <name> <prefab> [x z] [stranger]  place a piece or animal (chest, workbench, cooking, oven, smelter, fire, drawer, ward, wall, Boar, ...); stranger: another player's",
         "fill <name> <item> <count>       put items into a container",
         "move <x> <z>                     move the player",
-        "craft <item> [amount]            craft at the nearest station (InventoryGui.DoCrafting when the craft time is up)",
+        "craft <item> [amount]            craft at the nearest station (InventoryGui.OnCraftPressed; DoCrafting when the craft time is up)",
         "build <prefab>                   select the piece and press place (Player.UpdatePlacement)",
         "endbuild                         leave build mode",
         "cook <name>                      put a raw item on a cooking station (CookingStation.OnInteract)",
@@ -230,7 +230,9 @@ internal static class Program
         if (recipe.m_craftingStation != null)
             player.SetCraftingStation(Nearest<CraftingStation>(s => s.m_name == recipe.m_craftingStation.m_name) ?? throw new ArgumentException("no " + recipe.m_craftingStation.m_name + " in the world"));
         InventoryGui.instance.SelectRecipe(recipe, amount);
-        InventoryGui.instance.OnCraftPressed();
+        // The game's craft button is disabled while the requirements (with RunicCrafting, nearby ones too) are not met.
+        if (!player.HaveRequirements(recipe, false, 1, amount)) Out.WriteLine("  craft button disabled: requirements not met");
+        else InventoryGui.instance.OnCraftPressed();
     }
 
     static void Drawer(DrawerContainer drawer, string[] a)

@@ -1,7 +1,7 @@
 // Stand-in for the game's crafting panel (InventoryGui) and recipes: a recipe is selected, the
-// craft button starts the craft at the player's station, and when the craft time has passed
-// DoCrafting checks that the output fits, consumes the requirements and adds the output. There is
-// no panel to draw.
+// craft button starts the craft at the player's station while the player has its requirements, and
+// when the craft time has passed DoCrafting checks the requirements again and that the output fits,
+// consumes the requirements and adds the output. There is no panel to draw.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -48,7 +48,10 @@ public partial class InventoryGui : MonoBehaviour
         m_multiCraftAmount = amount;
     }
 
-    /// <summary>The craft button: starts crafting the selection when the player works at its station.</summary>
+    /// <summary>
+    /// The craft button: starts crafting the selection when the player works at its station. The
+    /// game disables the button while the requirements are not met; here the press is refused.
+    /// </summary>
     public void OnCraftPressed()
     {
         Player player = Player.m_localPlayer;
@@ -59,6 +62,7 @@ public partial class InventoryGui : MonoBehaviour
             player.Message(MessageHud.MessageType.Center, "$msg_missingstation");
             return;
         }
+        if (!player.HaveRequirements(recipe, false, 1, m_multiCraftAmount)) return;
         m_craftRecipe = recipe;
         m_craftUpgradeItem = m_selectedRecipe.ItemData;
         m_craftVariant = m_selectedVariant;
@@ -67,9 +71,16 @@ public partial class InventoryGui : MonoBehaviour
 
     private void Update()
     {
-        if (m_craftTimer < 0f || (m_craftTimer += Time.deltaTime) < m_craftDuration) return;
+        if (Player.m_localPlayer != null) UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
+    }
+
+    // The crafting animation: once the craft time has passed, the craft is done.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateRecipe(Player player, float dt)
+    {
+        if (m_craftTimer < 0f || (m_craftTimer += dt) < m_craftDuration) return;
+        DoCrafting(player);
         m_craftTimer = -1f;
-        if (Player.m_localPlayer != null) DoCrafting(Player.m_localPlayer);
     }
 
     // The stand-in's panel shows nothing, so there is nothing to redraw.
@@ -80,6 +91,7 @@ public partial class InventoryGui : MonoBehaviour
     {
         if (m_craftRecipe == null) return;
         int count = m_multiCrafting ? m_multiCraftAmount : 1;
+        if (!player.HaveRequirements(m_craftRecipe, false, 1, count) && !player.NoCostCheat()) return;
         GameObject output = m_craftRecipe.m_item.gameObject;
         if (!player.GetInventory().CanAddItem(output, m_craftRecipe.m_amount * count))
         {

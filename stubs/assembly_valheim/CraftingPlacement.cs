@@ -1,7 +1,8 @@
 // Stand-in for the game's building and crafting on the player's side: the selected piece (build
-// mode), the place button read each frame, placement (TryPlacePiece places a copy where the ghost
-// stands once the requirements are met), resource consumption, the station the player crafts at,
-// and the input (ZInput) and HUD state placement looks at.
+// mode), the place button read each frame, placement (once the requirements are met, TryPlacePiece
+// places a copy where the ghost stands), the requirement checks of pieces and recipes, resource
+// consumption, the station the player crafts at, and the input (ZInput) and HUD state placement
+// looks at.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,6 +11,8 @@ using UnityEngine;
 
 public partial class Player
 {
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+
     public float m_placeDelay = 0.25f;
     /// <summary>Set true to build without materials (the game's no-cost cheat).</summary>
     public bool m_noPlacementCost;
@@ -38,13 +41,21 @@ public partial class Player
         UpdatePlacement(true, Time.deltaTime);
     }
 
-    /// <summary>A recent press, once the tool delay has passed, places the piece and consumes its resources.</summary>
+    /// <summary>
+    /// A recent press, once the tool delay has passed, places the piece and consumes its resources
+    /// when the player can build it.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacement(bool takeInput, float dt)
     {
         Piece piece = GetSelectedPiece();
         if (!takeInput || piece == null || Time.time - m_placePressedTime > 0.2f || Time.time - m_lastToolUseTime <= m_placeDelay) return;
         m_placePressedTime = -9999f;
+        if (!HaveRequirements(piece, RequirementMode.CanBuild))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return;
+        }
         if (!TryPlacePiece(piece)) return;
         m_lastToolUseTime = Time.time;
         ConsumeResources(piece.m_resources, 0, -1, 1);
@@ -54,11 +65,6 @@ public partial class Player
     private bool TryPlacePiece(Piece piece)
     {
         UpdatePlacementGhost(false);
-        if (!HaveRequirements(piece))
-        {
-            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
-            return false;
-        }
         GameObject placed = Instantiate(piece.gameObject, m_placementPoint, transform.rotation);
         placed.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, GetPlayerID());
         return true;
@@ -68,13 +74,25 @@ public partial class Player
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdatePlacementGhost(bool flashGuardStone) => m_placementPoint = transform.position + Vector3.forward * 2f;
 
-    /// <summary>The piece's station is in build range and the inventory holds every requirement.</summary>
+    /// <summary>
+    /// CanBuild: the piece's station is in build range and the inventory holds every requirement.
+    /// The stand-in's player knows every material, so the other modes pass.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HaveRequirements(Piece piece)
+    public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
+        if (mode != RequirementMode.CanBuild) return true;
         if (piece.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) == null) return false;
         return NoCostCheat() || piece.m_resources.All(r => r.m_resItem == null || m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(0));
     }
+
+    /// <summary>
+    /// The inventory holds every requirement of amount crafts; with discover the game asks whether
+    /// the materials are known, and the stand-in's player knows every material.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1) =>
+        discover || recipe.m_resources.All(r => r.m_resItem == null || m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(qualityLevel) * amount);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)

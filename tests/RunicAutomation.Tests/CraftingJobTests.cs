@@ -27,15 +27,15 @@ public class CraftingJobTests
 
     static int Placed(string prefab) => ZDOMan.instance.GetObjects().Count(z => z.GetPrefab() == prefab.GetStableHashCode());
 
-    static int NewMessages(int from, string start) => MessageHud.instance.m_messages.Skip(from).Count(m => m.StartsWith(start, StringComparison.Ordinal));
+    static Recipe Club => StandInPrefabs.Recipes.First(r => r.name == "Recipe_Club");
 
     /// <summary>The player works at the station, selects the recipe, presses craft and waits.</summary>
-    static void Craft(Player player, CraftingStation station, Recipe recipe)
+    static void Craft(Player player, CraftingStation station, Recipe recipe, float wait = 2f)
     {
         player.SetCraftingStation(station);
         InventoryGui.instance.SelectRecipe(recipe);
         InventoryGui.instance.OnCraftPressed();
-        TestWorld.Run(2f);
+        TestWorld.Run(wait);
     }
 
     static void PlaceWall(Player player)
@@ -79,20 +79,43 @@ public class CraftingJobTests
         using var world = new TestWorld();
         Player player = world.Player;
         var workbench = TestWorld.Spawn<CraftingStation>("piece_workbench", new Vector3(0, 0, 2));
-        Recipe club = StandInPrefabs.Recipes.First(r => r.name == "Recipe_Club");
         Container near = Chest(new Vector3(3, 0, 0), "Wood", 10);
-        Craft(player, workbench, club);
+        Craft(player, workbench, Club);
         Assert.Equal(4, Count(near.GetInventory(), "Wood"));
         Assert.Equal(1, Count(player.GetInventory(), "Club"));
         Assert.Equal(0, Count(player.GetInventory(), "Wood"));
+        // The crafting animation owns the craft, so the game never stops it at its capacity check.
+        Assert.DoesNotContain("$inventory_full", MessageHud.instance.m_messages);
 
-        // Out of range (the workbench reaches 20 m): nothing moves and the player is told.
+        // Out of range (the workbench reaches 20 m): the press is refused and nothing moves.
         near.GetInventory().RemoveItem(near.GetInventory().GetAllItems()[0]);
         Container far = Chest(new Vector3(40, 0, 0), "Wood", 10);
-        int messages = MessageHud.instance.m_messages.Count;
-        Craft(player, workbench, club);
+        Craft(player, workbench, Club);
         Assert.Equal(new[] { 10, 0, 1 }, new[] { Count(far.GetInventory(), "Wood"), Count(player.GetInventory(), "Wood"), Count(player.GetInventory(), "Club") });
-        Assert.Equal(1, NewMessages(messages, "Nearby crafting: insufficient materials"));
+    }
+
+    [Fact]
+    public void WithCraftFromContainersOffACraftTheBagCannotCoverCraftsNothingAndTakesNothing()
+    {
+        using var world = new TestWorld();
+        var workbench = TestWorld.Spawn<CraftingStation>("piece_workbench", new Vector3(0, 0, 2));
+        Container chest = Chest(new Vector3(3, 0, 0), "Wood", 10);
+        world.Player.GetInventory().AddItem(Stack("Wood", 3));
+        using (Set(RunicCrafting.Configuration.CraftFromContainers, false)) Craft(world.Player, workbench, Club);
+        Assert.Equal(new[] { 10, 3, 0 }, new[] { Count(chest.GetInventory(), "Wood"), Count(world.Player.GetInventory(), "Wood"), Count(world.Player.GetInventory(), "Club") });
+    }
+
+    [Fact]
+    public void ASelectionChangedDuringTheCraftingAnimationCraftsNothing()
+    {
+        using var world = new TestWorld();
+        var workbench = TestWorld.Spawn<CraftingStation>("piece_workbench", new Vector3(0, 0, 2));
+        Container chest = Chest(new Vector3(3, 0, 0), "Wood", 10);
+        Craft(world.Player, workbench, Club, 0.5f);
+        InventoryGui.instance.SelectRecipe(StandInPrefabs.Recipes.First(r => r.name == "Recipe_Torch"));
+        TestWorld.Run(2f);
+        // The wood drawn for the club is not lost: it comes to the bag.
+        Assert.Equal(new[] { 4, 6, 0 }, new[] { Count(chest.GetInventory(), "Wood"), Count(world.Player.GetInventory(), "Wood"), Count(world.Player.GetInventory(), "Club") });
     }
 
     [Fact]

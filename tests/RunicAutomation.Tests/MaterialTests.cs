@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using BepInEx.Configuration;
 using RunicAutomation.Operations;
 using RunicCrafting;
 using RunicCrafting.Integration;
@@ -57,20 +56,6 @@ public class MaterialTests
         }
         TestWorld.Run(1f);
         return results;
-    }
-
-    private static IDisposable Set<T>(ConfigEntry<T> entry, T value)
-    {
-        T old = entry.Value;
-        entry.Value = value;
-        return new Restore(() => entry.Value = old);
-    }
-
-    private sealed class Restore : IDisposable
-    {
-        private readonly Action undo;
-        public Restore(Action undo) => this.undo = undo;
-        public void Dispose() => undo();
     }
 
     private static readonly Tuple<int, string> Insufficient = Tuple.Create(3, "insufficient-materials:Wood");

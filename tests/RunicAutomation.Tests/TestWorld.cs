@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using BepInEx;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace RunicAutomation.Tests;
@@ -78,6 +79,21 @@ public sealed class TestWorld : IDisposable
         if (item.Length > 0) pkg.Write(count);
         Zdo(drawer).Set("items", pkg.GetBase64());
         return drawer;
+    }
+
+    /// <summary>A setting changed until the result is disposed.</summary>
+    public static IDisposable Set<T>(ConfigEntry<T> entry, T value)
+    {
+        T old = entry.Value;
+        entry.Value = value;
+        return new Restore(() => entry.Value = old);
+    }
+
+    private sealed class Restore : IDisposable
+    {
+        private readonly Action undo;
+        public Restore(Action undo) => this.undo = undo;
+        public void Dispose() => undo();
     }
 
     public void Dispose()

@@ -262,7 +262,7 @@ namespace RunicCrafting.Integration
     {
         [HarmonyPriority(Priority.First)]
         static void Prefix(Player __instance)=>AuthorityBuildingExecution.NativePlacementEntered(__instance);
-        static void Postfix(Player __instance,bool __result){AuthorityBuildingExecution.NativePlacementReturned(__instance,__result);CraftingRuntime.PlacementReturned(__instance,__result);}
+        static void Postfix(Player __instance,bool __result)=>AuthorityBuildingExecution.NativePlacementReturned(__instance,__result);
 
         /// <summary>
         /// Inserts a call to ResumeAfterGhostUpdate right after the single UpdatePlacementGhost

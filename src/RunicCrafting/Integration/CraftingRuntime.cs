@@ -1,13 +1,17 @@
 /*
- * Decides when a craft or a placement goes through the server's material reservation. A craft at a
- * station that the player's inventory cannot cover is remembered when DoCrafting starts and is sent
- * at the game's output-capacity check, only when the output fits; the delivery later re-runs
- * DoCrafting, and the reservation-aware consumption then draws from the player's inventory and the
- * delivered store. A placement that failed while the player lacked its materials starts a building
- * reservation when UpdatePlacement ends; once the reserved store is exposed, the game's placement
- * check counts it too.
+ * Decides when a craft or a placement goes through the server's material reservation. The game's
+ * recipe check passes a craft at a station when the player's inventory and the accessible
+ * containers in the station's range cover it, counted as the previews count them. A press that
+ * starts a craft the inventory cannot cover sends the request during the crafting animation, which
+ * then owns the craft: it is made once the animation has ended and the materials have arrived. A
+ * DoCrafting reached without such an intent is remembered and sent at the game's output-capacity
+ * check, only when the output fits; the delivery later re-runs DoCrafting, and the reservation-aware
+ * consumption then draws from the player's inventory and the delivered store. A placement check
+ * that failed while the player lacked the selected piece's materials starts a building reservation
+ * when UpdatePlacement ends; once the reserved store is exposed, the game's checks count it too.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using RunicAutomation.Operations;
@@ -35,19 +39,70 @@ internal static class CraftingRuntime
     /// </summary>
     static InventoryGui delivered;
     static Player placementFailed;
+    static bool placing;
 
     internal static bool BeforeCraft(InventoryGui gui, Player player, Recipe recipe, ItemDrop.ItemData upgrade, bool multi, int amount)
     {
         pending = null;
         // A craft that a delivery runs crafts natively; BeforeVanillaConsume routes its consumption.
         if (AuthorityCraftExecution.Active) { delivered = gui; return true; }
-        CraftingStation station = player == null ? null : player.GetCurrentCraftingStation();
-        if (recipe == null || station == null || player != Player.m_localPlayer || player.NoCostCheat() || !Configuration.Enabled.Value || !Configuration.CraftFromContainers.Value || !InventoryOperationNetwork.Ready) return true;
+        // A craft whose request runs during the animation is made by its intent, not now.
+        if (AuthorityCraftExecution.ReachAnimationBoundary(gui, player)) return false;
+        pending = Shortfall(gui, player, recipe, upgrade, multi, amount);
+        return true;
+    }
+
+    /// <summary>
+    /// OnCraftPressed's postfix: a press that started a craft the inventory cannot cover sends the
+    /// request while the crafting animation runs.
+    /// </summary>
+    internal static void CraftStarted(InventoryGui gui, Recipe recipe, ItemDrop.ItemData upgrade, bool multi, int amount)
+    {
+        var craft = Shortfall(gui, Player.m_localPlayer, recipe, upgrade, multi, amount);
+        if (craft != null) AuthorityCraftExecution.BeginDuringAnimation(gui, craft.Player, recipe, upgrade, multi, amount, craft.Station, craft.Requirements);
+    }
+
+    /// <summary>
+    /// The craft when it goes through the server's reservation and the player's inventory does not
+    /// cover it; null when the game crafts it alone.
+    /// </summary>
+    static PendingCraft Shortfall(InventoryGui gui, Player player, Recipe recipe, ItemDrop.ItemData upgrade, bool multi, int amount)
+    {
+        CraftingStation station = Routed(player, recipe);
+        if (station == null) return null;
         // An upgrade needs the next quality level's amounts, and a multi-craft multiplies them.
         var requirements = Requirements(recipe.m_resources, upgrade == null ? 1 : upgrade.m_quality + 1, multi ? Math.Max(1, amount) : 1);
-        if (requirements.All(r => ValheimReflection.CountRequirementItems(player.GetInventory(), r.ResourceId) >= r.Quantity)) return true;
-        pending = new PendingCraft { Gui = gui, Player = player, Recipe = recipe, Upgrade = upgrade, Multi = multi, Amount = amount, Station = station, Requirements = requirements };
-        return true;
+        if (requirements.All(r => ValheimReflection.CountRequirementItems(player.GetInventory(), r.ResourceId) >= r.Quantity)) return null;
+        return new PendingCraft { Gui = gui, Player = player, Recipe = recipe, Upgrade = upgrade, Multi = multi, Amount = amount, Station = station, Requirements = requirements };
+    }
+
+    /// <summary>The station of a craft that may draw from nearby containers, or null.</summary>
+    static CraftingStation Routed(Player player, Recipe recipe)
+    {
+        CraftingStation station = player == null ? null : player.GetCurrentCraftingStation();
+        return recipe == null || station == null || player != Player.m_localPlayer || player.NoCostCheat() || !Configuration.Enabled.Value || !Configuration.CraftFromContainers.Value || !InventoryOperationNetwork.Ready ? null : station;
+    }
+
+    /// <summary>
+    /// The game's recipe check counts only the bag. While reserved materials are active the reserved
+    /// store counts too; otherwise a craft that may draw from nearby containers counts the accessible
+    /// ones in the station's range, as the server plans them and the previews count them.
+    /// </summary>
+    internal static bool CoveredNearby(Player player, Recipe recipe, int qualityLevel, int amount)
+    {
+        var requirements = Requirements(recipe.m_resources, qualityLevel, amount);
+        if (AuthorityCraftExecution.Active) return Covered(AuthorityCraftExecution.Sources(player, requirements), requirements);
+        CraftingStation station = Routed(player, recipe);
+        ZDO zdo = ValheimReflection.StationZdo(station);
+        if (zdo == null) return false;
+        float range = Math.Max(1, Math.Min(Configuration.SafeRangeCap, AuthorityStationRange.Resolve(zdo, station)));
+        return Covered(new ContainerQueryRuntime(new WorkshopAccessRuntime()).ResolveSources(player, zdo, zdo.GetPosition(), range, requirements, "runic.crafting.craft-preview", true, out _, true, true), requirements);
+    }
+
+    static bool Covered(IEnumerable<IMutableMaterialSource> sources, MaterialRequirement[] requirements)
+    {
+        var snapshots = sources.Select(s => s.Snapshot()).ToArray();
+        return requirements.All(r => snapshots.Sum(s => s.Available(r.ResourceId)) >= r.Quantity);
     }
 
     internal static bool AfterCraftCapacityCheck(Inventory inventory, GameObject prefab, bool fits)
@@ -95,13 +150,11 @@ internal static class CraftingRuntime
         return false;
     }
 
-    internal static void BeginPlacementScope() => placementFailed = null;
-    // TryPlacePiece's postfix (AuthorityBuildingPlacementPatch) tells who tried and failed.
-    internal static void PlacementReturned(Player player, bool placed) { if (!placed) placementFailed = player; }
+    internal static void BeginPlacementScope() { placementFailed = null; placing = true; }
 
     internal static void FinishPlacementScope(Exception error)
     {
-        Player player = placementFailed; placementFailed = null;
+        Player player = placementFailed; placementFailed = null; placing = false;
         if (error != null || player == null || player != Player.m_localPlayer || player.NoCostCheat() || !Configuration.Enabled.Value || !Configuration.BuildFromContainers.Value || !InventoryOperationNetwork.Ready) return;
         Piece piece = player.GetSelectedPiece();
         if (piece == null) return;
@@ -116,14 +169,16 @@ internal static class CraftingRuntime
 
     /// <summary>
     /// True when the exposed reserved store and the bag together cover the piece and its station is
-    /// in range, so the game's placement check lets a reserved placement through.
+    /// in range, so the game's placement check lets a reserved placement through. A failed check of
+    /// the selected piece during placement marks the shortfall for FinishPlacementScope.
     /// </summary>
     internal static bool CoveredByReserved(Player player, Piece piece)
     {
-        if (!AuthorityCraftExecution.Active || piece == null) return false;
+        if (piece == null) return false;
         var requirements = Requirements(piece.m_resources, 0, 1);
-        var snapshots = AuthorityCraftExecution.Sources(player, requirements).Select(s => s.Snapshot()).ToArray();
-        return requirements.All(r => snapshots.Sum(s => s.Available(r.ResourceId)) >= r.Quantity) && (piece.m_craftingStation == null || BuildStation(player, piece.m_craftingStation, out _));
+        if (AuthorityCraftExecution.Active && Covered(AuthorityCraftExecution.Sources(player, requirements), requirements) && (piece.m_craftingStation == null || BuildStation(player, piece.m_craftingStation, out _))) return true;
+        if (placing && piece == player.GetSelectedPiece()) placementFailed = player;
+        return false;
     }
 
     internal static void OnConfigurationChanged() => UiPreviewCache.Invalidate();
@@ -157,10 +212,47 @@ internal static class CraftingRuntime
 /// The game's placement check counts only the bag; a failed check is passed when the reserved store
 /// covers the rest.
 /// </summary>
-[HarmonyPatch(typeof(Player), nameof(Player.HaveRequirements), new[] { typeof(Piece) })]
+[HarmonyPatch(typeof(Player), nameof(Player.HaveRequirements), new[] { typeof(Piece), typeof(Player.RequirementMode) })]
 internal static class ReservedRequirementsPatch
 {
-    static void Postfix(Player __instance, Piece piece, ref bool __result) { if (!__result) __result = CraftingRuntime.CoveredByReserved(__instance, piece); }
+    static void Postfix(Player __instance, Piece piece, Player.RequirementMode mode, ref bool __result) { if (!__result && mode == Player.RequirementMode.CanBuild) __result = CraftingRuntime.CoveredByReserved(__instance, piece); }
+}
+
+/// <summary>
+/// The game's recipe check counts only the bag; a failed check is passed when nearby or reserved
+/// materials cover the rest. A check with discover stays the game's.
+/// </summary>
+[HarmonyPatch(typeof(Player), nameof(Player.HaveRequirements), new[] { typeof(Recipe), typeof(bool), typeof(int), typeof(int) })]
+internal static class NearbyRecipeRequirementsPatch
+{
+    static void Postfix(Player __instance, Recipe recipe, bool discover, int qualityLevel, int amount, ref bool __result) { if (!__result && !discover) __result = CraftingRuntime.CoveredNearby(__instance, recipe, qualityLevel, amount); }
+}
+
+/// <summary>
+/// A press that starts a craft (its timer at zero) may send the request during the animation.
+/// </summary>
+[HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.OnCraftPressed))]
+internal static class CraftPressedPatch
+{
+    static void Postfix(InventoryGui __instance, Recipe ___m_craftRecipe, ItemDrop.ItemData ___m_craftUpgradeItem, bool ___m_multiCrafting, int ___m_multiCraftAmount, float ___m_craftTimer) { if (___m_craftTimer == 0f) CraftingRuntime.CraftStarted(__instance, ___m_craftRecipe, ___m_craftUpgradeItem, ___m_multiCrafting, ___m_multiCraftAmount); }
+}
+
+/// <summary>
+/// The crafting animation: each frame a changed selection reaches the craft's intent, and the
+/// animation's end calls DoCrafting through NativeAnimationCompleted, which marks the boundary.
+/// </summary>
+[HarmonyPatch(typeof(InventoryGui), "UpdateRecipe")]
+internal static class CraftAnimationPatch
+{
+    static readonly System.Reflection.MethodInfo DoCrafting = AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.DoCrafting), new[] { typeof(Player) });
+    static void Prefix(InventoryGui __instance) => AuthorityCraftExecution.SelectionChanged(__instance);
+    static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+    {
+        List<CodeInstruction> values = new(instructions);
+        // The static replacement takes the panel as its first parameter, as ReservedConsumptionCallPatch's does.
+        foreach (CodeInstruction instruction in values.Where(i => i.Calls(DoCrafting))) { instruction.opcode = System.Reflection.Emit.OpCodes.Call; instruction.operand = AccessTools.Method(typeof(AuthorityCraftExecution), nameof(AuthorityCraftExecution.NativeAnimationCompleted)); }
+        return values;
+    }
 }
 
 internal static class PostCraftRefreshRuntime
