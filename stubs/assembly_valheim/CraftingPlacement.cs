@@ -83,7 +83,7 @@ public partial class Player
     {
         if (mode != RequirementMode.CanBuild) return true;
         if (piece.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position) == null) return false;
-        return NoCostCheat() || piece.m_resources.All(r => r.m_resItem == null || m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(0));
+        return NoCostCheat() || InBag(piece.m_resources, 0, 1);
     }
 
     /// <summary>
@@ -91,8 +91,10 @@ public partial class Player
     /// the materials are known, and the stand-in's player knows every material.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1) =>
-        discover || recipe.m_resources.All(r => r.m_resItem == null || m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(qualityLevel) * amount);
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1) => discover || InBag(recipe.m_resources, qualityLevel, amount);
+
+    private bool InBag(Piece.Requirement[] requirements, int qualityLevel, int multiplier) =>
+        requirements.All(r => r.m_resItem == null || m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(qualityLevel) * multiplier);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
