@@ -211,6 +211,11 @@ public sealed class OperationQueueTests : IDisposable
         OperationResult deferred = Run(Request("f", 1));
         Assert.Equal(OperationStatus.Busy, deferred.Status);
         Assert.Equal("starting", deferred.Reason);
+        // A handler that fails outright is denied for good and its reply is answered.
+        set.Planner = (request, _) => throw new InvalidOperationException("bug");
+        OperationResult failed = Run(Request("h", 1));
+        Assert.Equal((OperationStatus.Denied, "handler-failure"), (failed.Status, failed.Reason));
+        Assert.Equal(OperationStatus.Denied, queue.Submit(Request("h", 1), null).Status);
         set.Planner = new Kind().Planner;
         int asked = 0;
         set.Deny = _ => ++asked == 2 ? "revoked" : null;

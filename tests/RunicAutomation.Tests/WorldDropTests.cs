@@ -55,6 +55,19 @@ public class WorldDropTests
     }
 
     [Fact]
+    public void MarksThatNoProjectionTakesDoNotHoldBackTheDropsOfARemovedChest()
+    {
+        using var world = new TestWorld();
+        for (int i = 0; i < 32; i++)
+        {
+            SharedOperationHost.Import("unserved:" + i, new byte[0]);
+            SharedOperationHost.RefreshProjection("unserved:" + i);
+        }
+        RemoveManagedChest(new Vector3(2, 0, 0), Stack("Wood", 7));
+        Assert.Equal(7, OnGround(true, "$item_wood"));
+    }
+
+    [Fact]
     public void AManagedDropIsAskedForOnlyWhenItFitsAndIsRefusedOutOfReach()
     {
         using var world = new TestWorld();

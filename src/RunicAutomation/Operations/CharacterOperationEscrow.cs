@@ -262,6 +262,7 @@ internal static class CharacterOperationEscrow
             finished = false;
             corrupt = false;
             retry = 0;
+            status = "";
             if (player == null)
                 return;
             // The checkpoint is read before the try block, so an exception from it is not turned

@@ -71,8 +71,9 @@ internal sealed class FileOperationJournal : IOperationJournal, ICompactOperatio
     // CreateNew.
     var pending = destination + "." + Guid.NewGuid().ToString("N") + ".pending";
     try {
+      // Write-through puts the data on disk before the swap, so a crash leaves no torn record.
       using (var stream = new FileStream(pending, FileMode.CreateNew,
-        FileAccess.Write, FileShare.None, 4096, FileOptions.None))
+        FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
         stream.Write(data, 0, data.Length);
       // File.Replace swaps an existing destination in a single step, and Move handles the first
       // write. The finally block removes the temp file whenever the swap did not happen.

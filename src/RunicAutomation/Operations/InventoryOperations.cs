@@ -115,6 +115,7 @@ namespace RunicAutomation.Operations
       var projections = new Dictionary<string, Action<string, byte[]>>();
       // Holds only the latest image per endpoint; a newer change overwrites one not yet projected.
       var dirty = new Dictionary<string, byte[]>();
+      var dirtyCursor = 0;
       return new Dictionary<string, Delegate>
       {
         ["active"] = new Func<bool>(() => queue != null),
@@ -185,8 +186,12 @@ namespace RunicAutomation.Operations
           queue.Recover(4);
           queue.Pump(8, 8.0);
           // A structure may not be loaded yet; its dirty mark remains until some
-          // projection has taken it.
-          foreach (var changed in dirty.Take(32).ToArray())
+          // projection has taken it. Each tick starts past the marks the last one left, so
+          // marks that stay cannot hold every tick's places.
+          var marks = dirty.ToArray();
+          var start = marks.Length == 0 ? 0 : dirtyCursor % marks.Length;
+          var batch = marks.Skip(start).Concat(marks.Take(start)).Take(32).ToArray();
+          foreach (var changed in batch)
           {
             // At most 32 marks are handled per tick, from a snapshot so dirty can be changed
             // inside the loop; with 40 projectable marks, 32 go now and the rest on later ticks.
@@ -209,6 +214,7 @@ namespace RunicAutomation.Operations
               MutationGate.Report("inventory projection deferred: " + error.Message);
             }
           }
+          dirtyCursor = start + batch.Count(changed => dirty.ContainsKey(changed.Key));
         }),
         ["projection"] = new Action<string, Action<string, byte[]>>((prefix, projection) => projections[prefix] = projection),
         ["refresh"] = new Action<string>(endpoint => { var image = endpoints?.Read(endpoint); if (image != null) dirty[endpoint] = image; }),

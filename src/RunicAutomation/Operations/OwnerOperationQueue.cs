@@ -287,6 +287,11 @@ namespace RunicAutomation.Operations
             catch (Exception error) when (Disposition(error) == "deferred") {
                 return new OperationResult(OperationStatus.Busy, error.Message, null);
             }
+            catch (Exception error) when (Disposition(error) == null) {
+                // Nothing is journaled yet, so a failing handler is a denial, not pending recovery.
+                ReportError(error);
+                return Reject("handler-failure");
+            }
             if (plan == null) {
                 return Reject("requirements-not-met");
             }
@@ -317,6 +322,10 @@ namespace RunicAutomation.Operations
             }
             catch (Exception error) when (Disposition(error) == "deferred") {
                 return new OperationResult(OperationStatus.Busy, error.Message, null);
+            }
+            catch (Exception error) when (Disposition(error) == null) {
+                ReportError(error);
+                return Reject("handler-failure");
             }
             if (query || guarded && plan.Changes.Count == 0) {
                 return new OperationResult(OperationStatus.Committed, "", plan.Response);

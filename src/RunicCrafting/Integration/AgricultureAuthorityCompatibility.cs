@@ -33,7 +33,7 @@ using HarmonyLib;using RunicAutomation.Operations;using RunicCrafting.Domain;usi
         int count=Math.Min(requested.Count,available);if(count<=0)return true;
         // The checked product throws on overflow instead of wrapping; for example, 2 seeds per
         // plant over 3 plantings reserves 6.
-        var total=amounts.Select(r=>new MaterialRequirement(r.ResourceId,checked(r.Quantity*count))).ToArray();var positions=requested.ToArray();int completed=0;
+        var total=amounts.Select(r=>new MaterialRequirement(r.ResourceId,checked(r.Quantity*count))).ToArray();var positions=requested.Take(count).ToArray();int completed=0;
         // The original batch is invoked by reflection on the same instance with the trimmed
         // positions, after its budget expiry field is set to zero; the replant memory is cleared
         // only when at least one crop was planted.
