@@ -188,9 +188,8 @@ namespace RunicAutomation.Operations
           // A structure may not be loaded yet; its dirty mark remains until some
           // projection has taken it. Each tick starts past the marks the last one left, so
           // marks that stay cannot hold every tick's places.
-          var marks = dirty.ToArray();
-          var start = marks.Length == 0 ? 0 : dirtyCursor % marks.Length;
-          var batch = marks.Skip(start).Concat(marks.Take(start)).Take(32).ToArray();
+          var start = dirty.Count == 0 ? 0 : dirtyCursor % dirty.Count;
+          var batch = dirty.Skip(start).Concat(dirty.Take(start)).Take(32).ToArray();
           foreach (var changed in batch)
           {
             // At most 32 marks are handled per tick, from a snapshot so dirty can be changed
