@@ -311,7 +311,7 @@ internal static class CharacterOperationEscrow
             if (player == null || player.IsDead() || corrupt ||
                 receipt != null && !finished || !InventoryOperationNetwork.Ready ||
                 buildPayload == null ||
-                items == null || items.Length > 65535)
+                items == null || items.Length > NativeInventoryCodec.MaximumItems)
                 return false;
             var source = player.GetInventory();
             var release = new Inventory("Runic pending transfer",
@@ -437,13 +437,13 @@ internal static class CharacterOperationEscrow
                 return;
             // Code 2 means accepted with a result, and code 3 means rejected with the escrowed
             // items returned; any other code freezes the session as corrupt.
-            if (code != 2 && code != 3)
+            if (code != (int)OperationStatus.Committed && code != (int)OperationStatus.Denied)
             {
                 status = "Inventory operation requires reconciliation: " + reason;
                 corrupt = true;
                 return;
             }
-            byte[] result = code == 2 ? payload : receipt.Escrow;
+            byte[] result = code == (int)OperationStatus.Committed ? payload : receipt.Escrow;
             try
             {
                 // The result is test-loaded before it is stored, so a payload that cannot be
@@ -456,7 +456,7 @@ internal static class CharacterOperationEscrow
                 MutationGate.Report(status + ": " + error);
                 return;
             }
-            receipt.Accepted = code == 2;
+            receipt.Accepted = code == (int)OperationStatus.Committed;
             receipt.Reason = reason;
             receipt.Delivery = result;
             receipt.Stage = Stage.Returning;

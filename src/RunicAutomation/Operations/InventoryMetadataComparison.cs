@@ -19,7 +19,7 @@ internal static class InventoryMetadataComparison {
 
   internal static byte[] ForInventory(Inventory inventory) {
     var package = new ZPackage();
-    package.Write(109); package.Write(inventory.GetAllItems().Count);
+    package.Write((int)Version.Item.kJotunnVersion); package.Write(inventory.GetAllItems().Count);
     // Items are sorted by row and then column so the result does not depend on inventory list
     // order. It depends only on slot contents.
     foreach (var item in inventory.GetAllItems().OrderBy(i => i.m_gridPos.y)
@@ -32,7 +32,7 @@ internal static class InventoryMetadataComparison {
     var source = new ZPackage(bytes);
     int version = source.ReadInt();
     // Only version 109 payloads are normalized. Any other version is compared as raw bytes.
-    if (version != 109) return (byte[])bytes.Clone();
+    if (version != (int)Version.Item.kJotunnVersion) return (byte[])bytes.Clone();
     int count = source.ReadUShort();
     var items = new List<(int prefab, ItemDrop.ItemData item)>();
     for (int i = 0; i < count; i++) items.Add(ItemDrop.ItemData.Load(source, (Version.Item)version));

@@ -201,7 +201,7 @@ internal static class InventoryOperationNetwork
                 // Until the server confirms a match, the client sends Hello every 2 s.
                 nextHello = Time.realtimeSinceStartup + 2f;
                 ZPackage packet = new();
-                packet.Write(2);
+                packet.Write(SharedOperationHost.Protocol);
                 packet.Write(World);
                 packet.Write(BuildStamp);
                 registered.InvokeRoutedRPC(ZNet.instance.GetServerPeer().m_uid, HelloRpc, packet);
@@ -225,7 +225,7 @@ internal static class InventoryOperationNetwork
                 // Busy replies leave it in the queue.
                 request.Retry = Time.realtimeSinceStartup + (request.Kind == QueryKind ? .25f : 2f);
                 ZPackage packet = new();
-                packet.Write(2);
+                packet.Write(SharedOperationHost.Protocol);
                 packet.Write(request.World);
                 packet.Write(request.Id);
                 packet.Write(request.Kind);
@@ -304,14 +304,14 @@ internal static class InventoryOperationNetwork
                 OperationPacket.End(packet);
                 // A peer counts as compatible only when the protocol version, world id and build
                 // stamp all match. A later Hello that does not match withdraws it again.
-                bool match = version == 2 && world == World && build == BuildStamp;
+                bool match = version == SharedOperationHost.Protocol && world == World && build == BuildStamp;
                 if (match) {
                     compatible.Add(sender);
                 } else {
                     compatible.Remove(sender);
                 }
                 ZPackage reply = new();
-                reply.Write(2);
+                reply.Write(SharedOperationHost.Protocol);
                 reply.Write(World);
                 reply.Write(match);
                 reply.Write(BuildStamp);
@@ -338,7 +338,7 @@ internal static class InventoryOperationNetwork
                 // A reply from a different server build, or one that fails to parse, leaves the
                 // client not ready. The log message is repeated only when the server's stamp
                 // changes.
-                ready = version == 2 && world == World && match && build == BuildStamp;
+                ready = version == SharedOperationHost.Protocol && world == World && match && build == BuildStamp;
                 if (!ready && mismatch != build) {
                     mismatch = build;
                     Debug.Log("Runic uses native inventory handling for this server; optional Runic server transactions were not negotiated.");
@@ -353,7 +353,7 @@ internal static class InventoryOperationNetwork
             try {
                 if (!ready || ZNet.instance == null || !ZNet.instance.IsServer() ||
                     (sender != ZDOMan.GetSessionID() && !compatible.Contains(sender)) || packet == null ||
-                    packet.Size() > 66048 || packet.ReadInt() != 2) {
+                    packet.Size() > 66048 || packet.ReadInt() != SharedOperationHost.Protocol) {
                     return;
                 }
                 string world = packet.ReadString();
@@ -406,7 +406,7 @@ internal static class InventoryOperationNetwork
                 return;
             }
             ZPackage packet = new();
-            packet.Write(2);
+            packet.Write(SharedOperationHost.Protocol);
             packet.Write(world);
             packet.Write(id);
             packet.Write(status);
@@ -426,7 +426,7 @@ internal static class InventoryOperationNetwork
                 long server = ZNet.instance.IsServer() ? ZDOMan.GetSessionID() : ZNet.instance.GetServerPeer()?.m_uid ?? 0L;
                 // Results are taken only from the current server, or from this own session when it
                 // is the host.
-                if (server == 0L || sender != server || packet.ReadInt() != 2) {
+                if (server == 0L || sender != server || packet.ReadInt() != SharedOperationHost.Protocol) {
                     return;
                 }
                 string world = packet.ReadString();

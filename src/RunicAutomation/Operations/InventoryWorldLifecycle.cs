@@ -31,7 +31,7 @@ namespace RunicAutomation.Operations
         internal static void RecoverRemoved(ZDOID id,string kind,string token)=>((Action<ZDOID,string,string>)Routes["recover"])(id,kind,token);
         internal static ZDO PendingObject(string kind,string token)=>((Func<string,string,ZDO>)Routes["pending-object"])(kind,token);
         internal static void RetireMissingChest(ZDOID id,string token)=>RecoverRemoved(id,Kind,token);
-        sealed class Pending{internal string Token;internal bool Submitted,Recovered;internal string OperationKind="inventory.retire-chest.v2";internal byte[] NativeSnapshot,NativeRecord;}
+        sealed class Pending{internal string Token;internal bool Submitted,Recovered;internal string OperationKind=Kind;internal byte[] NativeSnapshot,NativeRecord;}
         sealed class Lifecycle{
             readonly Dictionary<ZDOID,Pending> pending=new Dictionary<ZDOID,Pending>();
             readonly Dictionary<string,Tuple<Func<ZDO,Tuple<string,string>>,Action>> adapters=new Dictionary<string,Tuple<Func<ZDO,Tuple<string,string>>,Action>>();
@@ -56,7 +56,7 @@ namespace RunicAutomation.Operations
                 // An id that is already pending is not captured twice.
                 ZDO zdo=ZDOMan.instance.GetZDO(id); if(pending.ContainsKey(id)||zdo is null)return true;
                 Pending item; Func<ZDO,byte[]> snapshot=null;
-                if(ManagedChestLedger.Managed(zdo)){item=new Pending{Token=zdo.GetString("runic.inventory.authority.v2","")};snapshot=ManagedChestLedger.CaptureRemoval;}
+                if(ManagedChestLedger.Managed(zdo)){item=new Pending{Token=zdo.GetString(ManagedChestLedger.Marker,"")};snapshot=ManagedChestLedger.CaptureRemoval;}
                 else{
                     var adapter=adapters.Select(a=>Tuple.Create(a.Key,a.Value.Item1(zdo))).FirstOrDefault(x=>x.Item2!=null);
                     if(adapter==null)return true;
@@ -84,7 +84,7 @@ namespace RunicAutomation.Operations
                     {
                         var body=ManagedChestLedger.Image.Decode(FileOperationEndpoints.Inventory(v.Item2));
                         if(!body.Retired)continue;
-                        foreach(ZDO z in NetworkInventoryAccess.Nearby(body.Position,1f).Where(z=>z.GetString("runic.inventory.authority.v2","")==body.Token))pending[z.m_uid]=new Pending{Token=body.Token,Recovered=true};
+                        foreach(ZDO z in NetworkInventoryAccess.Nearby(body.Position,1f).Where(z=>z.GetString(ManagedChestLedger.Marker,"")==body.Token))pending[z.m_uid]=new Pending{Token=body.Token,Recovered=true};
                     }
                     foreach(var a in adapters.Values)a.Item2();
                     recovered=true;
@@ -97,11 +97,11 @@ namespace RunicAutomation.Operations
                     // still exists, dropped from pending, and DestroyZDO is broadcast to all
                     // peers. For status 3 or 5 the item stays submitted and is reported. Any other
                     // status clears Submitted, so the next tick submits it again.
-                    Action<int,string,byte[]> observe=(status,reason,_)=>{if(status==2){completing=true;try{if(ZDOMan.instance.GetZDO(item.Key)!=null)AccessTools.Method(typeof(ZDOMan),"HandleDestroyedZDO").Invoke(ZDOMan.instance,new object[]{item.Key});pending.Remove(item.Key);var d=new ZPackage();d.Write(1);d.Write(item.Key);ZRoutedRpc.instance.InvokeRoutedRPC(0L,"DestroyZDO",d);}finally{completing=false;}}else{bool retry=status==3||status==5;item.Value.Submitted=retry;if(retry)MutationGate.Report("Removed inventory needs recovery: "+reason);}};
+                    Action<int,string,byte[]> observe=(status,reason,_)=>{if(status==(int)OperationStatus.Committed){completing=true;try{if(ZDOMan.instance.GetZDO(item.Key)!=null)AccessTools.Method(typeof(ZDOMan),"HandleDestroyedZDO").Invoke(ZDOMan.instance,new object[]{item.Key});pending.Remove(item.Key);var d=new ZPackage();d.Write(1);d.Write(item.Key);ZRoutedRpc.instance.InvokeRoutedRPC(0L,"DestroyZDO",d);}finally{completing=false;}}else{bool retry=status==(int)OperationStatus.Denied||status==(int)OperationStatus.RecoveryPending;item.Value.Submitted=retry;if(retry)MutationGate.Report("Removed inventory needs recovery: "+reason);}};
                     var r=SharedOperationHost.Submit(ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture),"world-destruction","retire:"+item.Value.Token,item.Value.OperationKind,actor.GetArray(),observe);
                     // A nonzero result from Submit is passed straight to the same observer as an
                     // asynchronous one.
-                    if(r.Item1!=0)observe(r.Item1,r.Item2,r.Item3);
+                    if(r.Item1!=(int)OperationStatus.Accepted)observe(r.Item1,r.Item2,r.Item3);
                 }
             }
             Tuple<Tuple<string,byte[],byte[]>[],byte[]> Plan(string actor,byte[] payload,Func<string,byte[]>read)
@@ -147,7 +147,7 @@ namespace RunicAutomation.Operations
             ZDO zdo=__instance.GetComponent<ZNetView>()?.GetZDO();
             if(zdo==null)return true;
             // Salvaged pieces never drop building resources.
-            if(zdo.GetBool("runic.inventory.salvage.v2",false))return false;
+            if(zdo.GetBool(ManagedChestLedger.SalvageKey,false))return false;
             if(!InventoryWorldLifecycle.Managed(zdo))return true;
             // A managed piece drops its resources at most once.
             if(zdo.GetBool(DroppedKey,false))return false;

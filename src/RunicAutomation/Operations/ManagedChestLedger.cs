@@ -28,7 +28,7 @@ internal static class ManagedChestLedger
         if (SharedOperationHost.Read("chest:" + token) != null) return null;
         // Same rule as in Read: a chest that has been published but has no ledger entry cannot be
         // snapshotted again.
-        if (zdo.GetLong("runic.inventory.native-revision.v1", -1) >= 0)
+        if (zdo.GetLong(NativeChestInterop.RevisionKey, -1) >= 0)
             throw new OperationRejectedException("chest-ledger-missing");
         Container descriptor = NetworkInventoryAccess.Descriptor(zdo);
         if (descriptor == null || !Ledger.NativeSnapshot(zdo, descriptor, out int w, out int h, out byte[] items))
@@ -121,7 +121,7 @@ internal static class ManagedChestLedger
                     // chests are recreated by the projection path instead.
                     if (chest.Retired || chest.Salvage || InventoryWorldLifecycle.ChestRemovalPending(chest.Token)) return;
                     ZDO restored = ZDOMan.instance.CreateNewZDO(chest.Position, chest.Prefab);
-                    restored.SetPrefab(chest.Prefab); restored.Set(Marker, chest.Token); restored.Set("runic.inventory.world-origin.v2", chest.SourceOrigin);
+                    restored.SetPrefab(chest.Prefab); restored.Set(Marker, chest.Token); restored.Set(WorldInventoryOrigin.Key, chest.SourceOrigin);
                     // The restored object carries only its identity, and is handed to the
                     // lifecycle code to be retired as a missing chest.
                     restored.SetOwner(ZDOMan.GetSessionID()); byEndpoint[endpoint] = restored.m_uid; InventoryWorldLifecycle.RetireMissingChest(restored.m_uid, chest.Token);
@@ -196,7 +196,7 @@ internal static class ManagedChestLedger
             // A chest that has a token and a published native revision but no ledger entry has
             // lost its authority record; importing again would bring back contents the ledger had
             // already moved on from.
-            if (token.Length != 0 && zdo.GetLong("runic.inventory.native-revision.v1", -1) >= 0)
+            if (token.Length != 0 && zdo.GetLong(NativeChestInterop.RevisionKey, -1) >= 0)
                 throw new OperationRejectedException("chest-ledger-missing");
             // Reuses the chest's own token, or the nonce of a pending capture, so retried reads
             // enroll under one stable identity.
@@ -254,7 +254,7 @@ internal static class ManagedChestLedger
                     // Another path has already enrolled this chest under its marker, so the
                     // capture is finished.
                     if (SharedOperationHost.Read("chest:" + owner) != null) { captures.Remove(entry.Key); continue; }
-                    if (zdo.GetLong("runic.inventory.native-revision.v1", -1) >= 0)
+                    if (zdo.GetLong(NativeChestInterop.RevisionKey, -1) >= 0)
                     {
                         capture.Failure = "chest-ledger-missing";
                         continue;
@@ -354,11 +354,11 @@ internal static class ManagedChestLedger
             try
             {
                 bool changed = false; NativeChestInterop.Published(zdo, image.Items, image.Width, image.Height, revision, image.NativeReceipts);
-                if (zdo.GetLong("runic.inventory.native-revision.v1", -1) != revision) { zdo.Set("runic.inventory.native-revision.v1", revision); changed = true; }
-                if (zdo.GetString("runic.inventory.native-receipts.v1", "") != image.NativeReceipts) { zdo.Set("runic.inventory.native-receipts.v1", image.NativeReceipts); changed = true; }
+                if (zdo.GetLong(NativeChestInterop.RevisionKey, -1) != revision) { zdo.Set(NativeChestInterop.RevisionKey, revision); changed = true; }
+                if (zdo.GetString(NativeChestInterop.ReceiptsKey, "") != image.NativeReceipts) { zdo.Set(NativeChestInterop.ReceiptsKey, image.NativeReceipts); changed = true; }
                 if (zdo.GetBool(SalvageKey, false) != image.Salvage) { zdo.Set(SalvageKey, image.Salvage); changed = true; }
                 if (zdo.GetString(Marker, "") != image.Token) { zdo.Set(Marker, image.Token); changed = true; }
-                if (image.SourceOrigin.Length != 0 && zdo.GetString("runic.inventory.world-origin.v2", "") != image.SourceOrigin) { zdo.Set("runic.inventory.world-origin.v2", image.SourceOrigin); changed = true; }
+                if (image.SourceOrigin.Length != 0 && zdo.GetString(WorldInventoryOrigin.Key, "") != image.SourceOrigin) { zdo.Set(WorldInventoryOrigin.Key, image.SourceOrigin); changed = true; }
                 // When there is no production token, the chest's own ledger token is used, so the
                 // world-object token field is always set.
                 string token = image.ProductionToken.Length == 0 ? image.Token : image.ProductionToken;

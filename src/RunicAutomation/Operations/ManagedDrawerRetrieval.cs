@@ -52,10 +52,10 @@ internal static class ManagedDrawerRetrieval
         void Reject(string reason)
         {
             // Do not delete a native item on requester-side rejection.
-            if (ground != null && ground.GetString("runic.inventory.world-drop.v1", "") == token &&
+            if (ground != null && ground.GetString(ManagedWorldDrops.Marker, "") == token &&
                 ManagedWorldDrops.Read(ground) == null)
             {
-                ground.Set("runic.inventory.world-drop.v1", "");
+                ground.Set(ManagedWorldDrops.Marker, "");
                 ZDOMan.instance.ForceSendZDO(ground.m_uid);
             }
             throw new OperationRejectedException(reason);
@@ -82,7 +82,7 @@ internal static class ManagedDrawerRetrieval
             // Only ground items emitted by this client's item-owner scan are
             // eligible for the first authoritative adoption.
             if (ground.GetOwner() != drawer.GetOwner() || ground.OwnerRevision != ownerRevision ||
-                ground.GetString("runic.inventory.world-drop.v1", "") != token)
+                ground.GetString(ManagedWorldDrops.Marker, "") != token)
                 Reject("ground-item-owner-changed");
             var prefab = ObjectDB.instance.GetItemPrefab(ground.GetPrefab());
             var source = prefab == null ? null : prefab.GetComponent<ItemDrop>()?.m_itemData.Clone();
@@ -156,7 +156,7 @@ internal static class ManagedDrawerRetrieval
             var native = drop.m_itemData.Clone();
             native.m_gridPos = Vector2i.zero;
             source.GetAllItems().Add(native);
-            var token = itemView.GetZDO().GetString("runic.inventory.world-drop.v1", "");
+            var token = itemView.GetZDO().GetString(ManagedWorldDrops.Marker, "");
             // A token that already exists is reused, so a retry refers to the same claim.
             bool minted = token.Length == 0;
             if (minted)
@@ -164,7 +164,7 @@ internal static class ManagedDrawerRetrieval
                 token = Guid.NewGuid().ToString("N");
                 // Claim the native path before any peer can turn the drop into
                 // a managed item.
-                itemView.GetZDO().Set("runic.inventory.world-drop.v1", token);
+                itemView.GetZDO().Set(ManagedWorldDrops.Marker, token);
                 ZDOMan.instance.ForceSendZDO(itemView.GetZDO().m_uid);
             }
             var pkg = new ZPackage();
@@ -184,7 +184,7 @@ internal static class ManagedDrawerRetrieval
             {
                 var submitted = SharedOperationHost.Submit(world,
                     "server-drawer:" + drawerUid, id, Kind, pkg.GetArray(), done);
-                if (submitted.Item1 != 0)
+                if (submitted.Item1 != (int)OperationStatus.Accepted)
                     done(submitted.Item1, submitted.Item2, submitted.Item3);
                 // At most one item is submitted per tick.
                 break;
@@ -194,9 +194,9 @@ internal static class ManagedDrawerRetrieval
             // Revert only this minted claim after transport failure.
             // Never clear a token whose acknowledged receipt won.
             if (minted && itemView.IsValid() &&
-                itemView.GetZDO().GetString("runic.inventory.world-drop.v1", "") == token)
+                itemView.GetZDO().GetString(ManagedWorldDrops.Marker, "") == token)
             {
-                itemView.GetZDO().Set("runic.inventory.world-drop.v1", "");
+                itemView.GetZDO().Set(ManagedWorldDrops.Marker, "");
                 ZDOMan.instance.ForceSendZDO(itemView.GetZDO().m_uid);
             }
             break;

@@ -364,8 +364,8 @@ namespace RunicAutomation.Operations
                 // Only origins held by exactly one object are usable. An origin shared by several
                 // objects is dropped so that a ledger is never attached to an ambiguous object.
                 var origins = objectsByID.Values
-                    .Where(z => z.GetString("runic.inventory.world-origin.v2").Length > 0)
-                    .GroupBy(z => z.GetString("runic.inventory.world-origin.v2"))
+                    .Where(z => z.GetString(WorldInventoryOrigin.Key).Length > 0)
+                    .GroupBy(z => z.GetString(WorldInventoryOrigin.Key))
                     .Where(g => g.Count() == 1)
                     .ToDictionary(g => g.Key, g => g.First());
                 foreach (var pair
@@ -456,7 +456,7 @@ namespace RunicAutomation.Operations
                         "Runic operation");
                     var item = inventory.GetAllItems().Single();
                     if (parsed.SourceOrigin.Length > 0)
-                        zdo.Set("runic.inventory.world-origin.v2", parsed.SourceOrigin);
+                        zdo.Set(WorldInventoryOrigin.Key, parsed.SourceOrigin);
                     ItemDrop.SaveToZDO(item, zdo);
                     ZDOMan.instance.ForceSendZDO(zdo.m_uid);
                 }

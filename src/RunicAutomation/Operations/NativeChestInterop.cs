@@ -85,7 +85,7 @@ internal static class NativeChestInterop
         var package = new ZPackage(bytes);
         // 109 is the only layout scanned here. Width and height grow so that every stored grid
         // position fits before the real load.
-        if (package.ReadInt() == 109)
+        if (package.ReadInt() == (int)Version.Item.kJotunnVersion)
         {
             var count = package.ReadUShort();
             // ReadUShort can never exceed ushort.MaxValue, so this check never fires.
@@ -394,7 +394,7 @@ internal static class NativeChestInterop
             var edit = new Edit
             {
                 Chest = zdo.m_uid,
-                Token = zdo.GetString("runic.inventory.authority.v2", ""),
+                Token = zdo.GetString(ManagedChestLedger.Marker, ""),
                 Id = Guid.NewGuid().ToString("N"),
                 World = ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture),
                 Before = NativeInventoryCodec.Clone(before),
@@ -512,7 +512,7 @@ internal static class NativeChestInterop
                 Send(edit, (status, reason, response) => {
                     // Status 2 is treated as committed. Any other status keeps the replica,
                     // retries after 2 seconds and writes a recovery copy.
-                    if (status == 2)
+                    if (status == (int)OperationStatus.Committed)
                     {
                         replicas.Remove(edit.Id);
                         return;
@@ -536,8 +536,8 @@ internal static class NativeChestInterop
                 var result = SharedOperationHost.Submit(edit.World, ServerActor, edit.Id, Kind, edit.Payload, completed);
                 // Results 1 and 4 leave the edit unsent so it is retried. Any other non-zero
                 // result is reported straight to the callback.
-                if (result.Item1 == 1 || result.Item1 == 4) edit.Sent = false;
-                else if (result.Item1 != 0) completed(result.Item1, result.Item2, result.Item3);
+                if (result.Item1 == (int)OperationStatus.Busy || result.Item1 == (int)OperationStatus.Retryable) edit.Sent = false;
+                else if (result.Item1 != (int)OperationStatus.Accepted) completed(result.Item1, result.Item2, result.Item3);
             }
             else edit.Sent = InventoryOperationNetwork.Send(edit.World, edit.Id, Kind, edit.Payload, completed);
         }
@@ -547,7 +547,7 @@ internal static class NativeChestInterop
             // A completion for an edit that was already removed, for example a duplicate reply, is
             // ignored.
             if (!entry.Pending.Contains(edit)) return;
-            if (status != 2)
+            if (status != (int)OperationStatus.Committed)
             {
                 edit.Sent = false;
                 edit.Retry = Time.realtimeSinceStartup + 2f;
@@ -575,7 +575,7 @@ internal static class NativeChestInterop
                 var zdo = ZDOMan.instance?.GetZDO(edit.Chest);
                 // The chest must still be managed and carry the same authority token the edit was
                 // made against.
-                if (zdo == null || !ManagedChestLedger.Managed(zdo) || zdo.GetString("runic.inventory.authority.v2", "") != edit.Token) return "native-chest-identity-changed";
+                if (zdo == null || !ManagedChestLedger.Managed(zdo) || zdo.GetString(ManagedChestLedger.Marker, "") != edit.Token) return "native-chest-identity-changed";
                 if (actor == ServerActor) return null;
                 string refusal;
                 return NetworkInventoryAccess.CanAccess(actor, zdo, 100f, false, false, out refusal) ? null : refusal;
@@ -663,7 +663,7 @@ internal static class NativeChestInterop
                 Directory.CreateDirectory(directory);
                 var package = new ZPackage();
                 package.Write(1); package.Write(zdo.m_uid); package.Write(zdo.GetPrefab()); package.Write(zdo.GetPosition());
-                package.Write(zdo.GetString("runic.inventory.authority.v2", "")); package.Write(reason); package.Write(items);
+                package.Write(zdo.GetString(ManagedChestLedger.Marker, "")); package.Write(reason); package.Write(items);
                 File.WriteAllBytes(Path.Combine(directory, name + ".native-inventory"), package.GetArray());
                 Debug.LogWarning("Runic preserved an external chest inventory for recovery: chest=" + zdo.m_uid + "; reason=" + reason + "; file=" + name + ".native-inventory");
             }

@@ -48,7 +48,7 @@ internal static class NativeInventoryCodec
         var version = verifier.ReadInt();
         // Only item format 109 is accepted. The count check also catches a serializer that added
         // or dropped entries.
-        if (version != 109 || verifier.ReadUShort() != inventory.GetAllItems().Count)
+        if (version != (int)Version.Item.kJotunnVersion || verifier.ReadUShort() != inventory.GetAllItems().Count)
             throw new System.IO.InvalidDataException("Extended stack serializer changed the inventory structure");
         foreach (var source in inventory.GetAllItems())
         {
@@ -64,7 +64,7 @@ internal static class NativeInventoryCodec
     {
         // A leading 32-bit marker selects the drawer format before dimensions are checked, so
         // drawer payloads ignore width and height.
-        if (bytes != null && bytes.Length >= 4 && BitConverter.ToInt32(bytes, 0) == -184723901) return ManagedDrawerInventory.Load(bytes);
+        if (bytes != null && bytes.Length >= 4 && BitConverter.ToInt32(bytes, 0) == ManagedDrawerInventory.Schema) return ManagedDrawerInventory.Load(bytes);
         if (!ValidDimensions(width, height) || bytes == null || bytes.Length > 1024 * 1024) throw new System.IO.InvalidDataException("Unsupported inventory dimensions or payload");
         var inventory = new Inventory(name, null, width, height);
         inventory.Load(new ZPackage(bytes));

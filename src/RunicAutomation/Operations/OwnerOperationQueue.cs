@@ -44,9 +44,9 @@ namespace RunicAutomation.Operations
             IOperationEndpoints endpoints, Func<double> millisecondsNow = null) {
             // The queue serves exactly one world. A pending journal record from any other world
             // stops construction.
-            this.world = world ?? throw new ArgumentNullException("world");
-            this.journal = journal ?? throw new ArgumentNullException("journal");
-            this.endpoints = endpoints ?? throw new ArgumentNullException("endpoints");
+            this.world = world ?? throw new ArgumentNullException(nameof(world));
+            this.journal = journal ?? throw new ArgumentNullException(nameof(journal));
+            this.endpoints = endpoints ?? throw new ArgumentNullException(nameof(endpoints));
             this.millisecondsNow = millisecondsNow ??
                 (() => Stopwatch.GetTimestamp() * (1000d / Stopwatch.Frequency));
             foreach (OperationRecord record in journal.Pending()) {
@@ -60,7 +60,7 @@ namespace RunicAutomation.Operations
         }
 
         public void Register(string kind, IOwnerOperationHandler handler) {
-            handlers.Add(kind, handler ?? throw new ArgumentNullException("handler"));
+            handlers.Add(kind, handler ?? throw new ArgumentNullException(nameof(handler)));
         }
 
         private bool IsReadOnly(string kind) {
@@ -191,7 +191,7 @@ namespace RunicAutomation.Operations
 
         public void Pump(int budget = 8, double milliseconds = double.PositiveInfinity) {
             if (double.IsNaN(milliseconds) || milliseconds < 0d) {
-                throw new ArgumentOutOfRangeException("milliseconds");
+                throw new ArgumentOutOfRangeException(nameof(milliseconds));
             }
             // The pumping flag keeps replies and handlers from re-entering Pump or Recover.
             if (pumping || budget <= 0 || milliseconds == 0d) {

@@ -109,13 +109,13 @@ namespace RunicAutomation.Operations
                     Action<int, string, byte[]> completed = (status, reason, _) => {
                         // Status 2 means the step finished. Since one plan caps the number of
                         // drops, the chest is re-read and queued again if it still holds items.
-                        if (status == 2) {
+                        if (status == (int)OperationStatus.Committed) {
                             inFlight.Remove(token); pending.Remove(token);
                             RetiredChestContents.Enqueue(ManagedChestLedger.Image.Decode(
                                 FileOperationEndpoints.Inventory(
                                     SharedOperationHost.Read("chest:" + token))));
                         }
-                        else if (status == 3 || status == 5) {
+                        else if (status == (int)OperationStatus.Denied || status == (int)OperationStatus.RecoveryPending) {
                             // Statuses 3 and 5 leave the token marked in flight, so it is not
                             // resubmitted on later ticks, and the problem is reported.
                             MutationGate.Report(
@@ -137,7 +137,7 @@ namespace RunicAutomation.Operations
                             Kind, arguments.GetArray(), completed);
                     // A nonzero status from Submit is a result that is already known, so it is
                     // routed through the same completion handling.
-                    if (started.Item1 != 0) {
+                    if (started.Item1 != (int)OperationStatus.Accepted) {
                         completed(started.Item1, started.Item2, started.Item3);
                     }
                 }

@@ -22,7 +22,7 @@ namespace RunicCrafting.Integration
         internal static void ExitMaterials(){materials=null;}
         internal static void Register()
         {
-            CharacterOperationEscrow.RegisterDeliveryProcessor("crafting.materials.v2",Process);
+            CharacterOperationEscrow.RegisterDeliveryProcessor(AuthorityMaterials.Kind,Process);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace RunicCrafting.Integration
                     AuthorityBuildingExecution.Accept(current,delivery);
                 return true;
             };
-            bool started=CharacterOperationEscrow.Begin("crafting.materials.v2",escrow=>{
+            bool started=CharacterOperationEscrow.Begin(AuthorityMaterials.Kind,escrow=>{
                 request.Escrow=escrow;return expected=request.Encode();
             },Array.Empty<Tuple<ItemDrop.ItemData,int>>(),(accepted,reason)=>{
                 if(Player.m_localPlayer!=player)return;
@@ -99,7 +99,7 @@ namespace RunicCrafting.Integration
             }
             if(request.Needed.Count==0)return false;
             pending=null;
-            return CharacterOperationEscrow.Begin("crafting.materials.v2",escrow=>{
+            return CharacterOperationEscrow.Begin(AuthorityMaterials.Kind,escrow=>{
                 request.Escrow=escrow;return request.Encode();
             },Array.Empty<Tuple<ItemDrop.ItemData,int>>(),(accepted,reason)=>{
                 if(Player.m_localPlayer!=player)return;
@@ -170,7 +170,7 @@ namespace RunicCrafting.Integration
                 finally{materials=null;}
                 return true;
             };
-            bool accepted=CharacterOperationEscrow.Begin("crafting.materials.v2",escrow=>{
+            bool accepted=CharacterOperationEscrow.Begin(AuthorityMaterials.Kind,escrow=>{
                 request.Escrow=escrow;return encoded=intent.Request=request.Encode();},
                 Array.Empty<Tuple<ItemDrop.ItemData,int>>(),(ok,reason)=>{
                     if(animation==intent){if(!ok)CancelAnimation(gui);else animation=null;}
@@ -200,7 +200,7 @@ namespace RunicCrafting.Integration
             if(Active||intent==null||intent.Gui!=gui||intent.Player!=player)return false;
             if(!intent.ReachedBoundary)return true;
             if(!Matches(intent))CancelAnimation(gui);
-            if(intent.Request!=null)CharacterOperationEscrow.WakeDelivery("crafting.materials.v2",intent.Request);
+            if(intent.Request!=null)CharacterOperationEscrow.WakeDelivery(AuthorityMaterials.Kind,intent.Request);
             return true;
         }
 
@@ -220,7 +220,7 @@ namespace RunicCrafting.Integration
             var intent=animation;if(Active||intent==null||gui!=intent.Gui)return;
             intent.Cancelled=true;animation=null;
             if(gui!=null)AccessTools.Field(typeof(InventoryGui),"m_craftTimer").SetValue(gui,-1f);
-            if(intent.Request!=null)CharacterOperationEscrow.WakeDelivery("crafting.materials.v2",intent.Request);
+            if(intent.Request!=null)CharacterOperationEscrow.WakeDelivery(AuthorityMaterials.Kind,intent.Request);
         }
 
         internal static void SelectionChanged(InventoryGui gui)
