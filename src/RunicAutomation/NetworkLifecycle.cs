@@ -328,7 +328,7 @@ namespace RunicAutomation
                 // The server answers only if the sender owns the object at the same owner
                 // revision, the object is not in use, and neither block applies.
                 if (zdo == null || zdo.GetOwner() != sender || zdo.OwnerRevision != check.OwnerRevision ||
-                    zdo.GetInt(ZDOVars.s_inUse, 0) != 0 || MutationGate.IsBlocked((object)id) ||
+                    zdo.GetInt(ZDOVars.s_inUse, 0) != 0 || MutationGate.IsBlocked(id) ||
                     MutationGate.IsBlocked("valheim.zdo:" + id)) return;
                 // When the data differs, the server pushes its copy of the object to the sender
                 // instead of replying, so a later request can match.

@@ -36,7 +36,7 @@ namespace RunicAutomation.Operations
             ((Action<object, string, string, bool>)Routes["vault-record"])(service, before, after, silent);
         internal static void ClearVaultOrigin(object service) => ((Action<object>)Routes["vault-clear"])(service);
         internal static bool IsVaultFollowUpSilent(object service, string pending) =>
-            (bool)((Func<object, string, bool>)Routes["vault-silent"])(service, pending);
+            ((Func<object, string, bool>)Routes["vault-silent"])(service, pending);
         internal static void Verified(PlayerProfile profile, byte[] playerData)
         {
             // A missing proof only disables reuse later, so a failure here is logged and the
@@ -67,21 +67,19 @@ namespace RunicAutomation.Operations
                 ["vault-silent"] = (Func<object, string, bool>)((service, pending) => service != null && pending != null && origins.TryGetValue(service, out var value) && value.Value == pending),
                 ["vault-install"] = (Action)(() =>
                 {
-                    Assembly vaultAssembly; Type service;
                     lock (SharedState.Sync)
                     {
                         // The failed flag makes one failure final for the process; no install is
                         // retried once patches have been rolled back.
                         if (installed || installing || failed) return;
-                        vaultAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.GetName().Name == "RunicCharacterVault");
+                        var vaultAssembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.GetName().Name == "RunicCharacterVault");
                         if (vaultAssembly == null) return;
                         installing = true;
                         try
                         {
-                            service = vaultAssembly.GetType("RunicCharacterVault.ProfileTransferService", throwOnError: true);
+                            var service = vaultAssembly.GetType("RunicCharacterVault.ProfileTransferService", throwOnError: true);
                             InstallVault(service);
                             installed = true;
-                            return;
                         }
                         catch (Exception exception)
                         {
@@ -90,7 +88,6 @@ namespace RunicAutomation.Operations
                             // Harmony id, so the vault is never left half patched.
                             try { new Harmony(VaultHarmonyId).UnpatchSelf(); } catch { }
                             Warn("optional Character Vault queued-save compatibility unavailable: " + exception.GetType().Name);
-                            return;
                         }
                         finally { installing = false; }
                     }

@@ -108,7 +108,7 @@ namespace RunicAutomation.Operations
             {
                 var p=new ZPackage(payload);string token=p.ReadString();OperationPacket.End(p);
                 // The token must be a Guid in "N" form, 32 hex digits with no dashes.
-                Guid g;if(!Guid.TryParseExact(token,"N",out g))throw new OperationRejectedException("invalid-chest-identity");
+                if(!Guid.TryParseExact(token,"N",out _))throw new OperationRejectedException("invalid-chest-identity");
                 string name="chest:"+token;
                 byte[] current=read(name);
                 // When no stored record exists yet, it is imported from the snapshot captured

@@ -28,7 +28,7 @@ internal static class ManagedAnimalConsumption
         // A headless server acts for the animals it owns under the "server-animal:" actor.
         var owned = animal.GetOwner() == ZDOMan.GetSessionID() &&
             actor == "server-animal:" + animal.m_uid;
-        if (!owned && NetworkInventoryAccess.TryPosition(actor, out var principal, out var position))
+        if (!owned && NetworkInventoryAccess.TryPosition(actor, out var principal, out _))
             owned = ((Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == principal &&
                 animal.GetOwner() == ZDOMan.GetSessionID()) || System.Linq.Enumerable.Any(ZNet.instance.GetPeers(),
                     p => NetworkInventoryAccess.TryPeerPrincipal(p, out var candidate, out _) &&

@@ -29,7 +29,7 @@ internal static class ManagedDrawerInteraction
             // Needs a drawer within 5 units with mutating access. The rejection reason is dropped
             // in favour of one generic code.
             return ManagedDrawerInventory.IsDrawer(NetworkInventoryAccess.Descriptor(drawer)) &&
-                NetworkInventoryAccess.CanAccess(actor, drawer, 5f, requireWard: true, excludePrivate: false, out var reason)
+                NetworkInventoryAccess.CanAccess(actor, drawer, 5f, requireWard: true, excludePrivate: false, out _)
                     ? null : "drawer-access-denied";
         }
         catch { return "invalid-drawer-request"; }

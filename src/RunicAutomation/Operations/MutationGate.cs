@@ -51,7 +51,7 @@ internal static class ContainerAuthority
         var view = View(chest);
         if (view == null || !view.IsValid() || !view.IsOwner() || chest.GetInventory() == null) return false;
         var id = view.GetZDO().m_uid;
-        return allowBlocked || !MutationGate.IsBlocked((object)id) && !MutationGate.IsBlocked("valheim.zdo:" + id);
+        return allowBlocked || !MutationGate.IsBlocked(id) && !MutationGate.IsBlocked("valheim.zdo:" + id);
     }
 
     internal static void Clear() => Views.Clear();

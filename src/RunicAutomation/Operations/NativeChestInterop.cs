@@ -265,10 +265,9 @@ internal static class NativeChestInterop
                 var package = new ZPackage(expanded.ToArray());
                 if (package.ReadInt() != 1) throw new InvalidDataException("Unsupported native edit");
                 var edit = new Edit { Chest = package.ReadZDOID(), Token = package.ReadString(), Id = package.ReadString() };
-                Guid id;
                 // Token and id must both be 32-hex-digit GUIDs in "N" form. Anything else is
                 // rejected before any inventory is parsed.
-                if (!Guid.TryParseExact(edit.Token, "N", out id) || !Guid.TryParseExact(edit.Id, "N", out id)) throw new InvalidDataException("Invalid native edit identity");
+                if (!Guid.TryParseExact(edit.Token, "N", out _) || !Guid.TryParseExact(edit.Id, "N", out _)) throw new InvalidDataException("Invalid native edit identity");
                 int w = package.ReadInt(), h = package.ReadInt();
                 edit.Before = LoadFlexible(OperationPacket.Bytes(package, 1048576), w, h);
                 w = package.ReadInt(); h = package.ReadInt();
@@ -577,8 +576,7 @@ internal static class NativeChestInterop
                 // made against.
                 if (zdo == null || !ManagedChestLedger.Managed(zdo) || zdo.GetString(ManagedChestLedger.Marker, "") != edit.Token) return "native-chest-identity-changed";
                 if (actor == ServerActor) return null;
-                string refusal;
-                return NetworkInventoryAccess.CanAccess(actor, zdo, 100f, false, false, out refusal) ? null : refusal;
+                return NetworkInventoryAccess.CanAccess(actor, zdo, 100f, false, false, out var refusal) ? null : refusal;
             }
             catch { return "invalid-native-chest-edit"; }
         }

@@ -184,8 +184,7 @@ namespace RunicAutomation.Operations
                         }
                         // The drop is built from a clone, so changing its shared data and count
                         // leaves the inventory item untouched until RemoveItem.
-                        ItemDrop.ItemData originalStack = item.Clone();
-                        ItemDrop.ItemData sourceStack = originalStack;
+                        ItemDrop.ItemData sourceStack = item.Clone();
                         sourceStack.m_shared = shared;
                         sourceStack.m_stack = stack;
                         // The drop id is derived from the token, the ledger revision and the drop

@@ -279,7 +279,7 @@ namespace RunicCrafting.Integration
             }
             if(marker<0||marker+1>=output.Count)throw new MissingMethodException("TryPlacePiece placement-ghost update boundary is unavailable");
             Label proceed=generator.DefineLabel();
-            ((System.Collections.IList)AccessTools.Field(typeof(CodeInstruction),"labels").GetValue(output[marker+1])).Add(proceed);
+            output[marker+1].labels.Add(proceed);
             output.InsertRange(marker+1,new[]{
                 new CodeInstruction(OpCodes.Ldarg_0),
                 new CodeInstruction(OpCodes.Ldarg_1),

@@ -191,7 +191,7 @@ namespace RunicCrafting.Integration
             {
                 // The access distance is the search range plus the distance from the origin to the
                 // actor, capped at 100. For example, range 20 with the station 6 m away allows 26.
-                string reason; if (!NetworkInventoryAccess.CanAccess(actor, zdo, Math.Min(100f, range + Vector3.Distance(origin, actorPosition)), Configuration.RequireWardAccess.Value, Configuration.ExcludePersonalContainers.Value, out reason)) continue;
+                if (!NetworkInventoryAccess.CanAccess(actor, zdo, Math.Min(100f, range + Vector3.Distance(origin, actorPosition)), Configuration.RequireWardAccess.Value, Configuration.ExcludePersonalContainers.Value, out _)) continue;
                 // Stops once the returned-container limit of readable sources is reached.
                 // Exceptions not marked as deferred are not caught and abort the plan.
                 try { byte[] id = ManagedChestLedger.Read(zdo); var image = ManagedChestLedger.Image.Decode(FileOperationEndpoints.Inventory(id)); accessible.Add(Tuple.Create(zdo, id, NativeInventoryCodec.Load(image.Items, image.Width, image.Height, "Runic operation"))); if (accessible.Count >= Configuration.SafeMaximumReturned) break; }
@@ -414,7 +414,7 @@ namespace RunicCrafting.Integration
                 var extension = prefab == null ? null : prefab.GetComponent<StationExtension>();
                 // Only prefabs that have both a StationExtension and a Piece are kept, since
                 // Resolve needs the Piece name.
-                if (extension != null && prefab.GetComponent<Piece>() != null) extensions[StringExtensionMethods.GetStableHashCode(prefab.name)] = extension;
+                if (extension != null && prefab.GetComponent<Piece>() != null) extensions[prefab.name.GetStableHashCode()] = extension;
             }
         }
         private static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
