@@ -189,8 +189,8 @@ namespace RunicAutomation
         {
             byte[] items = zdo.GetByteArray(ZDOVars.s_items);
             if (items == null || items.Length == 0) return null;
-            using var digest = System.Security.Cryptography.SHA256.Create();
-            return Convert.ToBase64String(digest.ComputeHash(items));
+            using var sha256 = System.Security.Cryptography.SHA256.Create();
+            return Convert.ToBase64String(sha256.ComputeHash(items));
         }
 
         // Returns true only for the nonce request exchanged with the current server peer, after the

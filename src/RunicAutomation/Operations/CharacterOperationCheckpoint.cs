@@ -105,10 +105,10 @@ namespace RunicAutomation.Operations
             // The transpiler sets this flag only when it rewrote the call; it is reset first so an
             // earlier install attempt cannot make it look already done.
             vaultAckValidated = false;
-            harmony.Patch(ack, transpiler: fp("VaultAckTranspiler"));
+            harmony.Patch(ack, transpiler: PatchMethod("VaultAckTranspiler"));
             if (!vaultAckValidated) throw new MissingMethodException("Character Vault queued-save call changed");
-            harmony.Patch(vaultUpload, prefix: fp("VaultUploadPrefix"), postfix: fp("VaultUploadPostfix"), finalizer: fp("VaultUploadFinalizer"));
-            foreach (var method in visibleBoundaries) harmony.Patch(method, prefix: fp("VaultVisiblePrefix"), finalizer: fp("VaultVisibleFinalizer"));
+            harmony.Patch(vaultUpload, prefix: PatchMethod("VaultUploadPrefix"), postfix: PatchMethod("VaultUploadPostfix"), finalizer: PatchMethod("VaultUploadFinalizer"));
+            foreach (var method in visibleBoundaries) harmony.Patch(method, prefix: PatchMethod("VaultVisiblePrefix"), finalizer: PatchMethod("VaultVisibleFinalizer"));
         }
         private static void Warn(string message) { try { Debug.LogWarning("Runic checkpoint presentation: " + message); } catch { } }
         private static string Pending(object service) => (string)vaultPending.GetValue(service);
@@ -194,7 +194,7 @@ namespace RunicAutomation.Operations
             }
             catch { return false; }
         }
-        internal static HarmonyMethod fp(string name) => new HarmonyMethod(AccessTools.Method(typeof(CharacterCheckpointPresentation), name));
+        internal static HarmonyMethod PatchMethod(string name) => new HarmonyMethod(AccessTools.Method(typeof(CharacterCheckpointPresentation), name));
         private sealed class Scope : IDisposable
         {
             private Action close;

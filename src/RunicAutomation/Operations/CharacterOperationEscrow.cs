@@ -610,18 +610,18 @@ internal static class CharacterOperationEscrow
             player.Message(MessageHud.MessageType.TopLeft, status);
         }
 
-        private static bool AddDelivery(Inventory destination, Inventory delivery, Receipt pending)
+        private static bool AddDelivery(Inventory destination, Inventory delivery, Receipt receipt)
         {
-            if (pending.Origins == null || pending.Origins.Length == 0)
+            if (receipt.Origins == null || receipt.Origins.Length == 0)
                 return NativeInventoryCodec.AddAll(destination, delivery);
-            var release = NativeInventoryCodec.Load(pending.Escrow, 32, 32, "Runic operation");
+            var release = NativeInventoryCodec.Load(receipt.Escrow, 32, 32, "Runic operation");
             var ordered = NativeInventoryCodec.Clone(delivery);
             foreach (var stack in ordered.GetAllItems().ToArray())
             {
                 int index = stack.m_gridPos.y * 32 + stack.m_gridPos.x;
                 // Only stacks in the staged grid with an index that has a recorded origin are
                 // placed by slot; all others go through the general add at the end.
-                if (stack.m_gridPos.x >= 32 || index < 0 || index >= pending.Origins.Length)
+                if (stack.m_gridPos.x >= 32 || index < 0 || index >= receipt.Origins.Length)
                     continue;
                 ItemDrop.ItemData expected = release.GetItemAt(
                     stack.m_gridPos.x, stack.m_gridPos.y);
@@ -631,7 +631,7 @@ internal static class CharacterOperationEscrow
                     NativeInventoryCodec.ItemIdentity(expected) !=
                         NativeInventoryCodec.ItemIdentity(stack))
                     continue;
-                Vector2i origin = pending.Origins[index];
+                Vector2i origin = receipt.Origins[index];
                 if (origin.x < 0 || origin.y < 0 ||
                     origin.x >= destination.GetWidth() ||
                     origin.y >= destination.GetHeight())

@@ -44,11 +44,11 @@ internal sealed class FileOperationEndpoints : IOperationEndpoints {
     // MiB matches the upper bound Parse accepts.
     if (new FileInfo(path).Length > 4L * 1024 * 1024)
       throw new InvalidDataException("Endpoint too large");
-    var image = File.ReadAllBytes(path); Parse(image, out var eworld, out var eid,
+    var image = File.ReadAllBytes(path); Parse(image, out var storedWorld, out var storedEndpoint,
       out _, out _);
     // The file name is a hash, so the embedded identity is compared to catch a file stored under
     // the wrong world or endpoint.
-    if (world != eworld || endpoint != eid) throw new InvalidDataException("Endpoint identity mismatch");
+    if (world != storedWorld || endpoint != storedEndpoint) throw new InvalidDataException("Endpoint identity mismatch");
     cache[endpoint] = image; return (byte[])image.Clone();
   }
 
@@ -56,12 +56,15 @@ internal sealed class FileOperationEndpoints : IOperationEndpoints {
     // Comparison is against the exact current image, including revision and checksum, so any
     // concurrent write makes the exchange fail.
     var exact = Read(endpoint); if (!OwnerOperationQueue.Same(exact, expected)) return false;
-    Parse(expected, out var ew, out var ee, out var er, out _);
-    Parse(replacement, out var nw, out var ne, out var nr, out _);
+    Parse(expected, out var expectedWorld, out var expectedEndpoint, out var expectedRevision,
+      out _);
+    Parse(replacement, out var replacementWorld, out var replacementEndpoint,
+      out var replacementRevision, out _);
     // The replacement must keep the same identity and advance the revision by exactly one;
-    // long.MaxValue is refused so er + 1 cannot overflow.
-    if (ew != world || nw != world || ee != endpoint || ne != endpoint || er == long.MaxValue ||
-      nr != er + 1) throw new InvalidDataException("Invalid endpoint revision or identity");
+    // long.MaxValue is refused so expectedRevision + 1 cannot overflow.
+    if (expectedWorld != world || replacementWorld != world || expectedEndpoint != endpoint ||
+      replacementEndpoint != endpoint || expectedRevision == long.MaxValue ||
+      replacementRevision != expectedRevision + 1) throw new InvalidDataException("Invalid endpoint revision or identity");
     FileOperationJournal.DurableReplace(PathFor(endpoint), replacement);
     // The cache and the Changed callback are updated only after the durable write succeeds. Both
     // receive copies so later caller edits to replacement cannot leak in.
@@ -75,10 +78,10 @@ internal sealed class FileOperationEndpoints : IOperationEndpoints {
       if (new FileInfo(path).Length > 4L * 1024 * 1024)
         throw new InvalidDataException("Endpoint too large");
       var image = File.ReadAllBytes(path);
-      Parse(image, out var eworld, out var endpoint, out _, out _);
+      Parse(image, out var storedWorld, out var endpoint, out _, out _);
       // Recomputing the hashed path proves the file sits at the name its own identity maps to. The
       // case-insensitive match tolerates file systems that change name casing.
-      if (eworld != world || !string.Equals(path, PathFor(endpoint),
+      if (storedWorld != world || !string.Equals(path, PathFor(endpoint),
         StringComparison.OrdinalIgnoreCase))
         throw new InvalidDataException("Endpoint identity mismatch");
       // Files outside the prefix are still validated before being skipped, so a single corrupt

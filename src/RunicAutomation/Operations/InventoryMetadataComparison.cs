@@ -45,20 +45,20 @@ internal static class InventoryMetadataComparison {
     return package.GetArray();
   }
 
-  private static void WriteItem(ZPackage key, int prefab, ItemDrop.ItemData item,
+  private static void WriteItem(ZPackage package, int prefab, ItemDrop.ItemData item,
     bool includeSlot) {
-    key.Write(prefab);
-    if (includeSlot) { key.Write(item.m_gridPos.x); key.Write(item.m_gridPos.y); key.Write(item.m_stack); }
-    key.Write(item.m_quality); key.Write(item.m_variant); key.Write(item.m_worldLevel);
+    package.Write(prefab);
+    if (includeSlot) { package.Write(item.m_gridPos.x); package.Write(item.m_gridPos.y); package.Write(item.m_stack); }
+    package.Write(item.m_quality); package.Write(item.m_variant); package.Write(item.m_worldLevel);
     // The crafter name counts only when a crafter id is set; otherwise an empty string is written
     // so stray names do not matter.
-    key.Write(item.m_crafterID); key.Write(item.m_crafterID != 0L ?
+    package.Write(item.m_crafterID); package.Write(item.m_crafterID != 0L ?
       item.m_crafterName ?? "" : "");
-    key.Write(item.m_cheated);
-    key.Write(item.m_customData?.Count ?? 0);
+    package.Write(item.m_cheated);
+    package.Write(item.m_customData?.Count ?? 0);
     // Custom data is sorted by key with ordinal ordering, so dictionary enumeration order cannot
     // change the bytes produced.
     if (item.m_customData != null) foreach (var pair in item.m_customData
-      .OrderBy(p => p.Key, StringComparer.Ordinal)) { key.Write(pair.Key); key.Write(pair.Value); }
+      .OrderBy(p => p.Key, StringComparer.Ordinal)) { package.Write(pair.Key); package.Write(pair.Value); }
   }
 }

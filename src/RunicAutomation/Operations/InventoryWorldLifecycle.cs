@@ -27,7 +27,7 @@ namespace RunicAutomation.Operations
         /// The first assembly to read this becomes the patch owner under SharedState.Sync, and
         /// later copies get false, so only one copy applies the Piece patch.
         /// </summary>
-        internal static bool OwnsPatches{get{var best=SharedState.Get("operations.lifecycle.patch-owner.v1",()=>new Dictionary<string,string>()); string me=typeof(InventoryWorldLifecycle).Assembly.FullName; lock(SharedState.Sync){string h; if(!best.TryGetValue("owner",out h))best["owner"]=h=me; return h==me;}}}
+        internal static bool OwnsPatches{get{var owners=SharedState.Get("operations.lifecycle.patch-owner.v1",()=>new Dictionary<string,string>()); string assembly=typeof(InventoryWorldLifecycle).Assembly.FullName; lock(SharedState.Sync){if(!owners.TryGetValue("owner",out var owner))owners["owner"]=owner=assembly; return owner==assembly;}}}
         internal static void RecoverRemoved(ZDOID id,string kind,string token)=>((Action<ZDOID,string,string>)Routes["recover"])(id,kind,token);
         internal static ZDO PendingObject(string kind,string token)=>((Func<string,string,ZDO>)Routes["pending-object"])(kind,token);
         internal static void RetireMissingChest(ZDOID id,string token)=>RecoverRemoved(id,Kind,token);
@@ -66,7 +66,7 @@ namespace RunicAutomation.Operations
                 // The item stays pending even if the typed snapshot fails. In that case a raw
                 // record is kept: version 1, id, position, owner, owner revision, data revision
                 // and the serialized ZDO.
-                try{item.NativeSnapshot=snapshot!=null?snapshot(zdo):null;}catch(Exception e){try{var pkg=new ZPackage();zdo.Serialize(pkg);var native=new ZPackage();native.Write(1);native.Write(id);native.Write(zdo.GetPosition());native.Write(zdo.GetOwner());native.Write((int)zdo.OwnerRevision);native.Write(zdo.DataRevision);native.Write(pkg.GetArray());item.NativeRecord=native.GetArray();}catch(Exception ignored){MutationGate.Report("Removed inventory native record capture failed: "+ignored.Message);}MutationGate.Report("Removed inventory retained for recovery; typed snapshot unavailable: "+e.Message);}
+                try{item.NativeSnapshot=snapshot!=null?snapshot(zdo):null;}catch(Exception e){try{var pkg=new ZPackage();zdo.Serialize(pkg);var native=new ZPackage();native.Write(1);native.Write(id);native.Write(zdo.GetPosition());native.Write(zdo.GetOwner());native.Write((int)zdo.OwnerRevision);native.Write(zdo.DataRevision);native.Write(pkg.GetArray());item.NativeRecord=native.GetArray();}catch(Exception recordError){MutationGate.Report("Removed inventory native record capture failed: "+recordError.Message);}MutationGate.Report("Removed inventory retained for recovery; typed snapshot unavailable: "+e.Message);}
                 return true;
             }
             void Tick()
@@ -92,16 +92,16 @@ namespace RunicAutomation.Operations
                 // At most 8 unsubmitted removals go out per tick.
                 foreach(var item in pending.Where(p=>!p.Value.Submitted).Take(8).ToArray())
                 {
-                    var actor=new ZPackage();actor.Write(item.Value.Token);item.Value.Submitted=true;
+                    var payload=new ZPackage();payload.Write(item.Value.Token);item.Value.Submitted=true;
                     // Status 2 means the retirement committed. The ZDO is destroyed locally if it
                     // still exists, dropped from pending, and DestroyZDO is broadcast to all
                     // peers. For status 3 or 5 the item stays submitted and is reported. Any other
                     // status clears Submitted, so the next tick submits it again.
-                    Action<int,string,byte[]> observe=(status,reason,_)=>{if(status==(int)OperationStatus.Committed){completing=true;try{if(ZDOMan.instance.GetZDO(item.Key)!=null)AccessTools.Method(typeof(ZDOMan),"HandleDestroyedZDO").Invoke(ZDOMan.instance,new object[]{item.Key});pending.Remove(item.Key);var d=new ZPackage();d.Write(1);d.Write(item.Key);ZRoutedRpc.instance.InvokeRoutedRPC(0L,"DestroyZDO",d);}finally{completing=false;}}else{bool retry=status==(int)OperationStatus.Denied||status==(int)OperationStatus.RecoveryPending;item.Value.Submitted=retry;if(retry)MutationGate.Report("Removed inventory needs recovery: "+reason);}};
-                    var r=SharedOperationHost.Submit(ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture),"world-destruction","retire:"+item.Value.Token,item.Value.OperationKind,actor.GetArray(),observe);
+                    Action<int,string,byte[]> observe=(status,reason,_)=>{if(status==(int)OperationStatus.Committed){completing=true;try{if(ZDOMan.instance.GetZDO(item.Key)!=null)AccessTools.Method(typeof(ZDOMan),"HandleDestroyedZDO").Invoke(ZDOMan.instance,new object[]{item.Key});pending.Remove(item.Key);var d=new ZPackage();d.Write(1);d.Write(item.Key);ZRoutedRpc.instance.InvokeRoutedRPC(0L,"DestroyZDO",d);}finally{completing=false;}}else{bool needsRecovery=status==(int)OperationStatus.Denied||status==(int)OperationStatus.RecoveryPending;item.Value.Submitted=needsRecovery;if(needsRecovery)MutationGate.Report("Removed inventory needs recovery: "+reason);}};
+                    var started=SharedOperationHost.Submit(ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture),"world-destruction","retire:"+item.Value.Token,item.Value.OperationKind,payload.GetArray(),observe);
                     // A nonzero result from Submit is passed straight to the same observer as an
                     // asynchronous one.
-                    if(r.Item1!=(int)OperationStatus.Accepted)observe(r.Item1,r.Item2,r.Item3);
+                    if(started.Item1!=(int)OperationStatus.Accepted)observe(started.Item1,started.Item2,started.Item3);
                 }
             }
             Tuple<Tuple<string,byte[],byte[]>[],byte[]> Plan(string actor,byte[] payload,Func<string,byte[]>read)

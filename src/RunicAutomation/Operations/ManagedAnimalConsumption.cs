@@ -48,9 +48,9 @@ internal static class ManagedAnimalConsumption
     }
     internal static bool Remove(ItemDrop item, MonsterAI ai, Humanoid humanoid)
     {
-        var zdo = item?.GetComponent<ZNetView>();
+        var foodView = item?.GetComponent<ZNetView>();
         // Unmanaged drops keep the stock removal.
-        if (!ManagedWorldDrops.Managed(zdo?.GetZDO())) return item.RemoveOne();
+        if (!ManagedWorldDrops.Managed(foodView?.GetZDO())) return item.RemoveOne();
         var animalView = ai.GetComponent<ZNetView>();
         if (!InventoryOperationNetwork.Ready || animalView == null ||
             !animalView.IsValid() || !animalView.IsOwner()) return false;
@@ -61,7 +61,7 @@ internal static class ManagedAnimalConsumption
         var foodPrefab = item.m_itemData.m_dropPrefab.GetComponent<ItemDrop>();
         var body = new ZPackage();
         body.Write(animalId);
-        body.Write(zdo.GetZDO().m_uid);
+        body.Write(foodView.GetZDO().m_uid);
         System.Action<int, string, byte[]> complete = (status, _, _) =>
         {
             // Cleared before any check, so a failed or rejected request still frees the animal for

@@ -249,17 +249,17 @@ internal static class ManagedChestLedger
                 var zdo = ZDOMan.instance.GetZDO(entry.Key); var capture = entry.Value;
                 if (zdo == null) { captures.Remove(entry.Key); continue; }
                 if (Time.realtimeSinceStartup - capture.Started < CaptureWindow) continue;
-                string owner = zdo.GetString(Marker, ""); if (owner.Length != 0)
+                string token = zdo.GetString(Marker, ""); if (token.Length != 0)
                 {
                     // Another path has already enrolled this chest under its marker, so the
                     // capture is finished.
-                    if (SharedOperationHost.Read("chest:" + owner) != null) { captures.Remove(entry.Key); continue; }
+                    if (SharedOperationHost.Read("chest:" + token) != null) { captures.Remove(entry.Key); continue; }
                     if (zdo.GetLong(NativeChestInterop.RevisionKey, -1) >= 0)
                     {
                         capture.Failure = "chest-ledger-missing";
                         continue;
                     }
-                    capture.Nonce = owner;
+                    capture.Nonce = token;
                 }
                 try { ImportNative(zdo, capture.Nonce); } catch (Exception exception) { capture.Failure = exception.Message; }
             }

@@ -66,9 +66,9 @@ internal static class ManagedDrawerRetrieval
         if (drawer == null || ground == null || !Guid.TryParseExact(token, "N", out _) ||
             !ManagedDrawerInventory.IsDrawer(NetworkInventoryAccess.Descriptor(drawer)) ||
             !Owner(actor, drawer)) Reject("drawer-retrieval-owner-changed");
-        var drawerType = Type.GetType("itemdrawers.ItemDrawerPlugin, itemdrawers", true);
-        var enabled = (bool)AccessTools.Property(drawerType, "RetreiveEnabled").GetValue(null);
-        var radius = (float)AccessTools.Property(drawerType, "RetreiveRadius").GetValue(null);
+        var pluginType = Type.GetType("itemdrawers.ItemDrawerPlugin, itemdrawers", true);
+        var enabled = (bool)AccessTools.Property(pluginType, "RetreiveEnabled").GetValue(null);
+        var radius = (float)AccessTools.Property(pluginType, "RetreiveRadius").GetValue(null);
         // Checks the radius from one unit above the drawer, as the scan does, and rejects values
         // that are not finite or lie outside 0 to 100.
         if (!enabled || float.IsNaN(radius) || float.IsInfinity(radius) || radius < 0 || radius > 100 ||
@@ -90,11 +90,11 @@ internal static class ManagedDrawerRetrieval
             source.m_dropPrefab = prefab;
             ItemDrop.LoadFromZDO(source, ground, -1);
             source.m_gridPos = Vector2i.zero;
-            var item = new Inventory("Ground item", null, 1, 1);
-            item.GetAllItems().Add(source);
+            var snapshot = new Inventory("Ground item", null, 1, 1);
+            snapshot.GetAllItems().Add(source);
             // When the client's snapshot does not yet match the ZDO, the operation waits and is
             // retried rather than rejected.
-            if (!OwnerOperationQueue.Same(NativeInventoryCodec.Save(item), native))
+            if (!OwnerOperationQueue.Same(NativeInventoryCodec.Save(snapshot), native))
                 throw new OperationDeferredException("ground-item-snapshot-pending");
             groundBytes = ManagedWorldDrops.Adopt(ground, native, token);
         }
@@ -119,21 +119,21 @@ internal static class ManagedDrawerRetrieval
 
     internal static void Tick(Container drawer)
     {
-        var zNetView = drawer.GetComponent<ZNetView>();
+        var drawerView = drawer.GetComponent<ZNetView>();
         // Only the drawer's owner scans, with one request in flight for each drawer.
-        if (!InventoryOperationNetwork.Ready || zNetView == null || !zNetView.IsValid() ||
-            !zNetView.IsOwner() || Pending.Contains(zNetView.GetZDO().m_uid)) return;
-        var drawerType = Type.GetType("itemdrawers.ItemDrawerPlugin, itemdrawers", true);
-        if (!(bool)AccessTools.Property(drawerType, "RetreiveEnabled").GetValue(null)) return;
+        if (!InventoryOperationNetwork.Ready || drawerView == null || !drawerView.IsValid() ||
+            !drawerView.IsOwner() || Pending.Contains(drawerView.GetZDO().m_uid)) return;
+        var pluginType = Type.GetType("itemdrawers.ItemDrawerPlugin, itemdrawers", true);
+        if (!(bool)AccessTools.Property(pluginType, "RetreiveEnabled").GetValue(null)) return;
         var delayField = AccessTools.Field(drawer.GetType(), "_pickupDelay");
         var delay = (int)delayField.GetValue(drawer);
         // Counts the add-on's pickup delay down by one tick per call before any scan happens.
         if (delay > 0) { delayField.SetValue(drawer, delay - 1); return; }
         var assignment = ManagedDrawerInventory.Assignment(
-            NativeInventoryCodec.Load(ManagedDrawerInventory.ReadNative(zNetView.GetZDO()),
+            NativeInventoryCodec.Load(ManagedDrawerInventory.ReadNative(drawerView.GetZDO()),
                 1, 1, "Runic operation"));
         if (assignment.Length == 0) return;
-        var radius = (float)AccessTools.Property(drawerType, "RetreiveRadius").GetValue(null);
+        var radius = (float)AccessTools.Property(pluginType, "RetreiveRadius").GetValue(null);
         foreach (var collider in Physics.OverlapSphere(drawer.transform.position + Vector3.up,
                      radius, LayerMask.GetMask("item")))
         {
@@ -168,12 +168,12 @@ internal static class ManagedDrawerRetrieval
                 ZDOMan.instance.ForceSendZDO(itemView.GetZDO().m_uid);
             }
             var pkg = new ZPackage();
-            pkg.Write(zNetView.GetZDO().m_uid);
+            pkg.Write(drawerView.GetZDO().m_uid);
             pkg.Write(itemView.GetZDO().m_uid);
             pkg.Write(token);
             pkg.Write((int)itemView.GetZDO().OwnerRevision);
             pkg.Write(NativeInventoryCodec.Save(source));
-            var drawerUid = zNetView.GetZDO().m_uid;
+            var drawerUid = drawerView.GetZDO().m_uid;
             Pending.Add(drawerUid);
             Action<int, string, byte[]> done = (_, _, _) => Pending.Remove(drawerUid);
             var world = ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);

@@ -600,7 +600,7 @@ internal static class NativeChestInterop
             byte[] wire;
             using (var output = new MemoryStream())
             {
-                using (var stream = new DeflateStream(output, CompressionLevel.Fastest, true)) { var bytes2 = response.GetArray(); stream.Write(bytes2, 0, bytes2.Length); }
+                using (var stream = new DeflateStream(output, CompressionLevel.Fastest, true)) { var uncompressed = response.GetArray(); stream.Write(uncompressed, 0, uncompressed.Length); }
                 wire = output.ToArray();
             }
             // A response too big for one packet defers the operation after a copy of the merged

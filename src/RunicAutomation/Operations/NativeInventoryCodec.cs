@@ -377,12 +377,12 @@ internal static class NetworkInventoryAccess
     internal static IReadOnlyList<ZDO> Nearby(Vector3 point, float radius)
     {
         if (!Finite(point) || !Finite(radius) || radius < 0 || radius > 2048 || ZDOMan.instance == null || ZoneSystem.instance == null) throw new InvalidOperationException("World spatial index unavailable");
-        var zones = new List<ZDO>();
+        var sectorObjects = new List<ZDO>();
         // Zones are 64 units wide, plus one ring of margin. For example, radius 100 searches 3
         // zones out, then filters by exact distance.
         var zoneRadius = Mathf.CeilToInt(radius / 64f) + 1;
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), new SimulationDistance(zoneRadius, 0, true), zones, null);
-        return zones.Where(x => x != null && (x.GetPosition() - point).sqrMagnitude <= radius * radius).ToArray();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), new SimulationDistance(zoneRadius, 0, true), sectorObjects, null);
+        return sectorObjects.Where(x => x != null && (x.GetPosition() - point).sqrMagnitude <= radius * radius).ToArray();
     }
     internal static bool WardAllows(Vector3 point, long principal)
     {
@@ -399,10 +399,10 @@ internal static class NetworkInventoryAccess
             maximumRadius = Math.Max(maximumRadius, area.m_radius);
         }
         var conflict = false; var owner = false;
-        var zones = new List<ZDO>();
+        var sectorObjects = new List<ZDO>();
         var zoneRadius = Mathf.CeilToInt(maximumRadius / 64f) + 1;
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), new SimulationDistance(zoneRadius, 0, true), zones, null);
-        foreach (var instance in zones)
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), new SimulationDistance(zoneRadius, 0, true), sectorObjects, null);
+        foreach (var instance in sectorObjects)
         {
             if (!areas.TryGetValue(instance.GetPrefab(), out var prototype) || !instance.GetBool(ZDOVars.s_enabled, false)) continue;
             var offset = instance.GetPosition() - point;

@@ -166,7 +166,7 @@ namespace RunicAutomation.Operations
                 Inventory inventory = ManagedChestLedger.Inventory(ownerBefore);
                 List<Tuple<string, byte[], byte[]>> changes =
                     new List<Tuple<string, byte[], byte[]>>();
-                long exact = FileOperationEndpoints.Revision(ownerBefore);
+                long revision = FileOperationEndpoints.Revision(ownerBefore);
                 foreach (ItemDrop.ItemData item in inventory.GetAllItems().ToArray()) {
                     // One plan holds at most 127 drops plus one ledger update, so 128 changes in
                     // total. The limit applies across all items, not per item.
@@ -190,13 +190,13 @@ namespace RunicAutomation.Operations
                         // The drop id is derived from the token, the ledger revision and the drop
                         // index. Re-planning against the same revision therefore yields the same
                         // ids.
-                        string guid = OperationRequest.Hash(
-                            "retired-contents:" + token + ":" + exact.ToString(
+                        string dropId = OperationRequest.Hash(
+                            "retired-contents:" + token + ":" + revision.ToString(
                                 System.Globalization.CultureInfo.InvariantCulture) +
                             ":" + changes.Count.ToString(
                                 System.Globalization.CultureInfo.InvariantCulture))
                             .Substring(0, 32).ToLowerInvariant();
-                        changes.Add(ManagedWorldDrops.Create(guid,
+                        changes.Add(ManagedWorldDrops.Create(dropId,
                             body.Position + UnityEngine.Vector3.up * 0.35f,
                             sourceStack));
                         if (!inventory.RemoveItem(item, stack)) {

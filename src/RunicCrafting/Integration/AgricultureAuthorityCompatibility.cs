@@ -19,7 +19,7 @@ using HarmonyLib;using RunicAutomation.Operations;using RunicCrafting.Domain;usi
         // Each requirement uses its level-0 amount with a floor of 1, and items whose resource id
         // resolves empty are dropped.
         var amounts=(piece.m_resources??Array.Empty<Piece.Requirement>()).Where(r=>r?.m_resItem!=null).Select(r=>new MaterialRequirement(ValheimReflection.ResourceId(r.m_resItem),Math.Max(1,r.GetAmount(0)))).Where(r=>!string.IsNullOrEmpty(r.ResourceId)).ToArray();
-        var fixedInventory=AuthorityBuildingExecution.Materials(player);
+        var reserved=AuthorityBuildingExecution.Materials(player);
         // When the bag alone covers the whole batch, the original runs unchanged; for example, 1
         // seed per plant at 5 positions needs 5 seeds.
         if(amounts.All(r=>ValheimReflection.CountRequirementItems(player.GetInventory(),r.ResourceId)>=(long)r.Quantity*requested.Count))return true;
@@ -40,7 +40,7 @@ using HarmonyLib;using RunicAutomation.Operations;using RunicCrafting.Domain;usi
         Action run=()=>AuthorityBuildingExecution.RunReserved(player,()=>{AccessTools.Field(__instance.GetType(),"_seedBudgetExpiresAt")?.SetValue(__instance,0f);int result=(int)__originalMethod.Invoke(__instance,new object[]{player,piece,expectedCropId,positions,rotation});completed=result;if(result>0){var memory=AccessTools.Field(__instance.GetType(),"_replant")?.GetValue(__instance);if(memory!=null)AccessTools.Method(memory.GetType(),"Clear")?.Invoke(memory,null);}});
         // If the bag and the reserved store together already hold the totals, the run starts at
         // once; otherwise ReserveBuilding receives it as the callback.
-        if(total.All(r=>ValheimReflection.CountRequirementItems(player.GetInventory(),r.ResourceId)+ValheimReflection.CountRequirementItems(fixedInventory,r.ResourceId)>=r.Quantity))run();else AuthorityCraftExecution.ReserveBuilding(player,ZDOID.None,total,fixedInventory,run);
+        if(total.All(r=>ValheimReflection.CountRequirementItems(player.GetInventory(),r.ResourceId)+ValheimReflection.CountRequirementItems(reserved,r.ResourceId)>=r.Quantity))run();else AuthorityCraftExecution.ReserveBuilding(player,ZDOID.None,total,reserved,run);
         // The result is whatever the run recorded by the time ReserveBuilding returned, and stays
         // 0 if the run has not executed.
         __result=completed;return false;
